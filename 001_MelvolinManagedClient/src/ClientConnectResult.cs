@@ -35,5 +35,6 @@ namespace Melvolin.ManagedClient
         SsdpError,
         LockedError,
         FeatureNotSupported,
+        UserSessionDenied,
     }
 }

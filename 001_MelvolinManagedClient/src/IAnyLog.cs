@@ -10,6 +10,10 @@ namespace Melvolin.ManagedClient
         /// level is at least one.
         /// </summary>
         Off=0,
+        /// <summary>
+        /// None is zero, the same as Off: no level is enabled.
+        /// </summary>
+        None = 0,
         Fatal=1,
         Error=2,
         Warn=3,
@@ -22,8 +26,21 @@ namespace Melvolin.ManagedClient
     /// </summary>
     public interface IAnyLog
     {
+        /// <summary>
+        /// The EnabledLogLevel property indicates which log levels are enabled.
+        /// All other levels will be ignored by operations to transfer logging to
+        /// the client application.
+        /// So regardless of the choice of log levels for the internal logging output,
+        /// the client application can choose freely which of those log messages it wants
+        /// to receive.
+        /// </summary>
         LogLevel EnabledLogLevel { get; }
+        /// <summary>
+        /// Check this before building costly DebugFormat arguments, so they are skipped when debug
+        /// output is off.
+        /// </summary>
         bool IsDebugEnabled { get; }
+
         void DebugFormat(string format, params object[] parameters);
         void InfoFormat(string format, params object[] parameters);
         void WarnFormat(string format, params object[] parameters);

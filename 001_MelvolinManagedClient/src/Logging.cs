@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("Melvolin.ManagedClient.Test")]
+[assembly: InternalsVisibleTo("Melvolin.ProtocolProxies")]
 namespace Melvolin.ManagedClient
 {
     public static class Logging

@@ -1,6 +1,6 @@
 using Newtonsoft.Json.Linq;
 using Melvolin.ManagedClient.Internal;
-using Melvolin.ManagedClient.Internal.HostnameResolverForTests;
+using static Melvolin.ManagedClient.Internal.HostnameResolverForTests;
 using Melvolin.ManagedClient.MelvolinMessages;
 using Melvolin.ManagedClient.WebSocket.Common;
 using Melvolin.ManagedClient.WebSocket.Events;
@@ -349,7 +349,7 @@ namespace Melvolin.ManagedClient
             if (!await _receivedMessageEvent.WaitOneAsync(Timeout, _cancellationTokenSource.Token) || State != ConnectionState.Connected)
             {
                 State = ConnectionState.Disconnected;
-                if (_helloResponseStatus != null && _helloResponseStatus.Value != ClientConnectResult.OK)
+                if (_helloResponseStatus != null && _helloResponseStatus.Value != ClientConnectResult.Success)
                 {
                     // ensure that all spawned fbox threads are finished before throwing exception
                     // to avoid initialize race conditions with the device when trying to reconnect
@@ -761,7 +761,7 @@ namespace Melvolin.ManagedClient
                     {
                         var helloResponseStatus = MapEnums.MapHelloResponseStatus(rsp.Status);
                         _helloResponseStatus = helloResponseStatus;
-                        if (helloResponseStatus == ClientConnectResult.OK)
+                        if (helloResponseStatus == ClientConnectResult.Success)
                         {
                             // The hub gives the keep-alive interval in seconds.
                             _hubConnection.SetKeepAliveInterval(TimeSpan.FromSeconds(rsp.KeepaliveInterval));

@@ -61,7 +61,7 @@ namespace Melvolin.ManagedClient
         public IPAddress LocalAddress { get; private set; }
         public bool IsSendConfirmed { get; set; }
         public bool SupportsUnconfirmedSend =>
-            this.MelvolinClient.ServiceCapabilities.Contains(ServiceCapability.UnconfirmedTcp);
+            this.MelvolinClient.ServiceCapabilities.Contains(ServiceCapability.UnconfirmedTcpSend);
 
         public int MaxChunkPacketSize { get; set; }
         public int SendWindowSize { get; set; }

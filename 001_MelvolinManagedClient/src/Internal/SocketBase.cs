@@ -245,6 +245,11 @@ namespace Melvolin.ManagedClient.Internal
         {
             private readonly SocketBase _this;
 
+            public SocketImpl(SocketBase socketBase)
+            {
+                _this = socketBase;
+            }
+
             public void OnMessageFromRemote(MelvolinMessageWithSocket msg)
             {
                 _this.ProcessMessageFromRemote(msg);

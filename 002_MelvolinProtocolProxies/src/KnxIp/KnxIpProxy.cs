@@ -47,7 +47,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
             _exposeOnlyOnLocalhost = exposeOnlyOnLocalhost;
             _onConnectionClosed = onConnectionClosed;
 
-            if (enableOptimisticCommunication && _currentCon.ServiceCapabilities.Contains(ServiceCapability.OptimisticCommunication))
+            if (enableOptimisticCommunication && _currentCon.ServiceCapabilities.Contains(ServiceCapability.KnxIpLocalAck))
             {
                 Device.UsesOptimizedKnx = true;
                 _performOptimisticCommunication = true;

@@ -5,8 +5,6 @@ using System.Linq;
 using Melvolin.ProtocolProxies.KnxIp.KnxIpMessages;
 
 using Melvolin.ManagedClient;
-using Melvolin.ManagedClient.Caching;
-using Melvolin.ManagedClient.WebRequestHandling;
 using Melvolin.ProtocolProxies.Settings;
 
 namespace Melvolin.ProtocolProxies.KnxIp

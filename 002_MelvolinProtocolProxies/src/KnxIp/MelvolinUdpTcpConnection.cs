@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using Melvolin.ManagedClient;
 using Melvolin.ManagedClient.Internal;
-using Melvolin.ManagedClient.WebRequestHandling;
 
 namespace Melvolin.ProtocolProxies.KnxIp
 {

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using Melvolin.ManagedClient;
-using Melvolin.ManagedClient.WebRequestHandling;
 
 namespace Melvolin.ProtocolProxies.KnxIp
 {

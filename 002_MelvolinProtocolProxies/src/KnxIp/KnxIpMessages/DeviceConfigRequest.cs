@@ -9,7 +9,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
     {
         public byte[] KnxTelegram;
 
-        public DeviceConfigRequest() : base(ServiceTypeId.DeviceConfigReq)
+        public DeviceConfigRequest() : base(ServiceTypeId.DeviceConfigRequest)
         {
             KnxTelegram = new byte[0];
             // Starts at 10 for the empty telegram. Callers that set KnxTelegram must update

@@ -8,8 +8,8 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
         private static readonly Dictionary<DescriptionTypeCode, Type> _wellKnownDibs = new Dictionary<DescriptionTypeCode, Type>
         {
             {DescriptionTypeCode.DeviceInfo, typeof(DeviceInfoDescription)},
-            {DescriptionTypeCode.SupportedServiceFamilies, typeof(SupportedServiceFamilies)},
-            {DescriptionTypeCode.TunnelingInformation, typeof(TunnelingInformation)},
+            {DescriptionTypeCode.SuppSvcFamilies, typeof(SupportedServiceFamilies)},
+            {DescriptionTypeCode.TunnelingInfo, typeof(TunnelingInformation)},
             {DescriptionTypeCode.ExtendedDeviceInfo, typeof(ExtendedDeviceInformation)},
         };
 
