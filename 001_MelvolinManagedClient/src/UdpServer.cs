@@ -148,7 +148,7 @@ namespace Melvolin.ManagedClient
             switch (msg)
             {
                 case UdpServerStartResponse udpServerStartResponse:
-                    if ((State != ConnectionState.Disconnected) ||
+                    if ((State != ConnectionState.Connecting) ||
                         ((LocalPort != 0) && (LocalPort != udpServerStartResponse.Port)))
                     {
                         _log.FatalFormat(
