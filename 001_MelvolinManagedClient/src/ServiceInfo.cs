@@ -12,6 +12,25 @@ namespace Melvolin.ManagedClient
     /// </summary>
     public struct ServiceInfo
     {
+        /// <summary>
+        /// Reads a service object of the portal; its keys are the property names. A missing entry
+        /// leaves its property empty (IPAddress.Any for the addresses, false for IsOnline).
+        /// </summary>
+        public ServiceInfo(JToken json)
+        {
+            Id = new ServiceId(GetString(nameof(Id), json), false);
+            DisplayName = GetString(nameof(DisplayName), json);
+            Location = GetString(nameof(Location), json);
+            Description = GetString(nameof(Description), json);
+            IsOnline = json[nameof(IsOnline)]?.Value<bool>() ?? false;
+            LocalIp = GetIpv4Addr(nameof(LocalIp), json);
+            ExternalIp = GetIpv4Addr(nameof(ExternalIp), json);
+            ServiceVersion = GetString(nameof(ServiceVersion), json);
+            var mac = GetString(nameof(MacAddress), json);
+            MacAddress = mac != null ? PhysicalAddress.Parse(mac) : null;
+            LastConnected = GetDateTime(nameof(LastConnected), json);
+        }
+
         public override string ToString()
         {
             var res = new StringBuilder(250);
