@@ -77,7 +77,7 @@ namespace Melvolin.StandIn
                 {
                     foreach (var socket in _sockets.Values)
                     {
-                        socket.Dispose();
+                        Close(socket);
                     }
 
                     _sockets.Clear();
@@ -195,7 +195,7 @@ namespace Melvolin.StandIn
                     await SendUdpAsync(message, new IPEndPoint(message.ReadIp(), targetPort), message.ReadRest());
                     break;
                 case HubOpcode.CloseSocketRequest:
-                    Remove(message.Socket)?.Dispose();
+                    Close(Remove(message.Socket));
                     await SendAsync(Reply(HubOpcode.CloseSocketResponse, message));
                     break;
                 default:
@@ -400,9 +400,29 @@ namespace Melvolin.StandIn
             var socket = Remove(id);
             if (socket != null)
             {
-                socket.Dispose();
+                Close(socket);
                 await SendAsync(new HubMessageWriter(HubOpcode.CloseSocketIndication, _clientId, 0, id));
             }
+        }
+
+        /// <summary>
+        /// Closes a relayed socket; a TCP connection is shut down first so that its peer sees an
+        /// orderly end.
+        /// </summary>
+        private static void Close(Socket socket)
+        {
+            try
+            {
+                if (socket?.SocketType == SocketType.Stream && socket.Connected)
+                {
+                    socket.Shutdown(SocketShutdown.Both);
+                }
+            }
+            catch (SocketException)
+            {
+            }
+
+            socket?.Dispose();
         }
 
         private HubMessageWriter Reply(HubOpcode opcode, HubMessageReader request)

@@ -52,7 +52,7 @@ namespace Melvolin.ManagedClient.Test
         [Fact]
         public async Task ReportsFailedConnect()
         {
-            var failed = new TaskCompletionSource<ClientConnectResult>();
+            var failed = new TaskCompletionSource<ClientConnectResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             using var client = new AutoReconnectMelvolinClient(_standIn.ServiceId, _standIn.User, "wrong password", "test");
             client.ConnectFailed += result => failed.TrySetResult(result);
 

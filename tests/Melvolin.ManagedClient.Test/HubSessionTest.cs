@@ -82,7 +82,7 @@ namespace Melvolin.ManagedClient.Test
         {
             using var client = new MelvolinClient(_standIn.ServiceId, _standIn.AKey, "test");
             await client.ConnectAsync();
-            var closed = new TaskCompletionSource();
+            var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             client.Closed += () => closed.TrySetResult();
 
             await _standIn.Server.DisconnectAllSessionsAsync((ushort)ClientDisconnectReason.AccessRightsUpdated);

@@ -73,7 +73,7 @@ namespace Melvolin.ManagedClient.Test
         {
             using var client = await ConnectAsync();
             using var server = new TcpServer(client);
-            var accepted = new TaskCompletionSource<TcpConnection>();
+            var accepted = new TaskCompletionSource<TcpConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
             var received = new BlockingCollection<byte[]>();
             server.OnNewConnection += connection =>
             {
