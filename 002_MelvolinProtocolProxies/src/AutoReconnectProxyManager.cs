@@ -244,7 +244,7 @@ namespace Melvolin.ProtocolProxies
     }
 
     [Serializable]
-    internal struct KnxServer2LocalPort
+    public struct KnxServer2LocalPort
     {
         public KnxServerId KnxServer;
         public uint LocalIpPort;
@@ -257,7 +257,7 @@ namespace Melvolin.ProtocolProxies
     }
 
     [Serializable]
-    internal struct KnxServerId : IComparable
+    public struct KnxServerId : IComparable
     {
         public MacAddress MacAddress;
         public uint ConfigIpPort;

@@ -192,4 +192,38 @@ namespace Melvolin.ProtocolProxies.Settings {
 			_cachedSettings = null;
 		}
 	}
+
+	/// <summary>
+	/// KNX/IP proxy settings of a service: the local port each KNX/IP server was last published on,
+	/// so it gets the same port again.
+	/// </summary>
+	[Serializable]
+	public class KnxIpProxySettings : IEquatable<KnxIpProxySettings> {
+		/// <summary>
+		/// The mapping from KNX/IP server to local port; never null.
+		/// </summary>
+		public KnxServer2LocalPort[] KnxServerMapping { get; set; } = new KnxServer2LocalPort[0];
+
+		/// <summary>
+		/// Order-sensitive, like TcpProxySettings: every entry must match at the same index.
+		/// </summary>
+		public bool Equals(KnxIpProxySettings other) {
+			if (other == null) return false;
+			if (KnxServerMapping.Length != other.KnxServerMapping.Length) return false;
+			for (var index = 0; index < KnxServerMapping.Length; index++) {
+				var mine = KnxServerMapping[index];
+				var theirs = other.KnxServerMapping[index];
+				if (mine.LocalIpPort != theirs.LocalIpPort || mine.KnxServer.CompareTo(theirs.KnxServer) != 0)
+					return false;
+			}
+			return true;
+		}
+	}
+
+	/// <summary>
+	/// External command settings of a service; no setting is kept in them.
+	/// </summary>
+	[Serializable]
+	public class ExternalCommandSettings {
+	}
 }

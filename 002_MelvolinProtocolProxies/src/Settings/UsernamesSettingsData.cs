@@ -36,4 +36,12 @@ namespace Melvolin.ProtocolProxies.Settings
 			return string.IsNullOrEmpty(username) ? null : this.FirstOrDefault(setting=>setting.Username == username);
 		}
 	}
+
+	/// <summary>
+	/// The settings kept for one login username.
+	/// </summary>
+	public class UsernameSettingsData
+	{
+		public string Username { get; set; }
+	}
 }

@@ -2,6 +2,12 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
 {
 	internal class CRDMgmt : CRD
 	{
+		public CRDMgmt()
+		{
+			StructureLength = 2;
+			ConnectionType = ConnectionType.DeviceMgmtConnection;
+		}
+
 		public override void FromByteArray(byte[] data, int index)
 		{
 			base.FromByteArray(data, index);

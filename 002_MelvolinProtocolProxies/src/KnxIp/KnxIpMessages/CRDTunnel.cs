@@ -4,6 +4,12 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
 	{
 		public IndividualAddress KnxAddress;
 
+		public CRDTunnel()
+		{
+			StructureLength = 4;
+			ConnectionType = ConnectionType.TunnelConnection;
+		}
+
 		public override string ToString()
 		{
 			return $"{base.ToString()}, IA: {KnxAddress}";

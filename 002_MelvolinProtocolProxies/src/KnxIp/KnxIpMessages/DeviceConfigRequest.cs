@@ -45,7 +45,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
 
         public static bool IsOfType(byte[] data)
         {
-            return data.Length >= 10 && IsValidHeader(data) && MakeUShort(data, 2) == (ushort)ServiceTypeId.DeviceConfigReq;
+            return data.Length >= 10 && IsValidHeader(data) && MakeUShort(data, 2) == (ushort)ServiceTypeId.DeviceConfigRequest;
         }
     }
 }

@@ -18,8 +18,6 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
         {
             get
             {
-                // ExtendedDeviceInfo is not counted here even though ToByteArray writes it, so a
-                // buffer sized from Length is eight bytes short when that block is present.
                 var len = 0;
                 if(DeviceInfo != null)
                 {
@@ -28,6 +26,10 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
                 if (SupportedServiceFamilies != null)
                 {
                     len += SupportedServiceFamilies.Length;
+                }
+                if (ExtendedDeviceInfo != null)
+                {
+                    len += ExtendedDeviceInfo.Length;
                 }
                 if (UntypedDibs != null)
                 {

@@ -29,7 +29,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
     /// Compares by the colon-separated text form, so two addresses are equal only when the bytes
     /// are equal.
     /// </summary>
-    internal class MacAddress : IComparable<MacAddress>, IEquatable<MacAddress>
+    public class MacAddress : IComparable<MacAddress>, IEquatable<MacAddress>
     {
         private PhysicalAddress _address;
 
