@@ -422,8 +422,8 @@ namespace Melvolin.ProtocolProxies.KnxIp
             }
             else if (DisconnectResponse.IsOfType(frame))
             {
-                con.SendToLocalClient(frame, _localSocket, true);
                 EndTunnel(con);
+                con.SendToLocalClient(frame, _localSocket, true);
             }
             else if (ConnectionStateResponse.IsOfType(frame) || DisconnectRequest.IsOfType(frame))
             {
@@ -460,8 +460,8 @@ namespace Melvolin.ProtocolProxies.KnxIp
                 response.DataEndPoint.EndPoint = con.LocalEndPoint;
             }
 
-            con.SendToLocalClient(response, _localSocket, true);
             _connectionNotifications?.AddOpenedConnection(con.Id, $"KNX/IP {response.Crd.ConnectionType}", $"{con.ClientControlEndPoint} - {_device.Name}");
+            con.SendToLocalClient(response, _localSocket, true);
         }
 
         void AnswerRequest(ActiveKnxConnection con, Header response)

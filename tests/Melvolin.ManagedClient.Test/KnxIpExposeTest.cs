@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Melvolin.ProtocolProxies;
+using Melvolin.ProtocolProxies.KnxIp;
+using Melvolin.ProtocolProxies.KnxIp.KnxIpMessages;
+using Melvolin.ProtocolProxies.ProxyHandlers;
+using Melvolin.ProtocolProxies.Settings;
+using Melvolin.StandIn;
+using Xunit;
+
+namespace Melvolin.ManagedClient.Test
+{
+    /// <summary>
+    /// KNX/IP expose through the stand-in hub: the KNXnet/IP interface stand-in (control endpoint
+    /// 127.0.0.1:3711) is discovered, published on a local proxy port (from 35000, or as mapped in
+    /// the settings) and a local client (the test in the part of ETS) talks to it.
+    /// </summary>
+    [Collection(StandInCollection.Name)]
+    public sealed class KnxIpExposeTest : IDisposable
+    {
+        const int DevicePort = 3711;
+        const string DeviceMac = "02-00-00-00-37-11";
+        const string DeviceName = "KNX StandIn Test";
+
+        readonly StandInFixture _standIn;
+        readonly KnxIpInterfaceStandIn _device = new KnxIpInterfaceStandIn(DevicePort, DeviceName, DeviceMac);
+        readonly UdpClient _ets = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        readonly string _settingsPath = Path.Combine(Path.GetTempPath(), "melvolin-knx-" + Guid.NewGuid().ToString("N"));
+
+        public KnxIpExposeTest(StandInFixture standIn)
+        {
+            _standIn = standIn;
+            _device.Start();
+            ServiceIdSettings.AppSpecificSettingsPath = _settingsPath;
+            ServiceIdSettings.Reset();
+        }
+
+        public void Dispose()
+        {
+            _device.Dispose();
+            _ets.Dispose();
+            ServiceIdSettings.Reset();
+            ServiceIdSettings.AppSpecificSettingsPath = null;
+            if (Directory.Exists(_settingsPath))
+            {
+                Directory.Delete(_settingsPath, true);
+            }
+        }
+
+        /// <summary>
+        /// The service id as the proxy keys its settings.
+        /// </summary>
+        ServiceId SettingsId => new ServiceId(_standIn.ServiceId.ToString(), true);
+
+        KnxServerId DeviceServerId => new KnxServerId(new MacAddress(DeviceMac), DevicePort);
+
+        [Fact]
+        public async Task ExposedDeviceIsFoundLocallyAndRelaysAnEtsSession()
+        {
+            // A port mapped earlier is saved in ServiceConfigs/<id>.config and used again.
+            var settings = ServiceIdSettings.GetSettingsWithCache(SettingsId);
+            settings.KnxIpSettings.KnxServerMapping = new[] {new KnxServer2LocalPort(DeviceServerId, 35170)};
+            settings.Save();
+            ServiceIdSettings.Reset();
+            Assert.Single(Directory.GetFiles(Path.Combine(_settingsPath, "ServiceConfigs"), "*.config"));
+
+            using var client = new MelvolinClient(_standIn.User, _standIn.Password, _standIn.ServiceId, "knx-test");
+            await client.ConnectAsync();
+            var notifications = new RecordedNotifications();
+            using var handler = new EtsClientHandler(client, line => { }, "RA - ", false, a => a(), notifications, true, false);
+            Assert.True(string.IsNullOrEmpty(await handler.DoExposeWithoutContinuousDiscover(true)));
+
+            var device = await WaitForAsync(() => handler.Devices.FirstOrDefault(d => d.KnxIpPort == DevicePort && d.ProxyIpPort != null));
+            Assert.Equal(35170, device.ProxyIpPort);
+            var proxy = new IPEndPoint(IPAddress.Loopback, 35170);
+
+            // A local search request is answered with the proxy endpoint.
+            var search = new SearchRequest();
+            search.Hpai.EndPoint = EtsEndPoint;
+            await SendAsync(search, new IPEndPoint(IPAddress.Loopback, 3671));
+            var found = await ReceiveAsync(data => SearchResponse.IsOfType(data), new SearchResponse(), r => r.Hpai.Port == 35170);
+            Assert.Equal("RA - " + DeviceName, found.DeviceInfo.DeviceFriendlyName);
+
+            // The description comes from the device, with its extended device information.
+            var description = new DescriptionRequest();
+            description.Hpai.EndPoint = EtsEndPoint;
+            await SendAsync(description, proxy);
+            var described = await ReceiveAsync(DescriptionResponse.IsOfType, new DescriptionResponse());
+            Assert.Equal("RA - " + DeviceName, described.DeviceInfo.DeviceFriendlyName);
+            Assert.NotNull(described.DeviceInfoContainer.ExtendedDeviceInfo);
+
+            var channel = await ConnectAsync(proxy);
+            Assert.Single(notifications.Opened);
+
+            var state = new ConnectionStateRequest {Channel = channel};
+            state.ControlEndPoint.EndPoint = EtsEndPoint;
+            await SendAsync(state, proxy);
+            Assert.Equal(ErrorCodes.NoError, (await ReceiveAsync(ConnectionStateResponse.IsOfType, new ConnectionStateResponse())).Status);
+
+            // L_Data.req of a group write: acknowledged, then confirmed (L_Data.con) by the device.
+            var request = new TunnelingRequest {KnxTelegram = new byte[] {0x11, 0, 0xBC, 0xE0, 0x11, 0xFB, 0x08, 0x01, 0x01, 0x00, 0x81}};
+            request.ConHeader.Channel = channel;
+            request.TotalLength += (ushort) request.KnxTelegram.Length;
+            await SendAsync(request, proxy);
+            var ack = await ReceiveAsync(TunnelingAck.IsOfType, new TunnelingAck());
+            Assert.Equal((channel, 0, ErrorCodes.NoError), (ack.ConHeader.Channel, ack.ConHeader.SequenceCounter, ack.ConHeader.Status));
+            var confirmation = await ReceiveAsync(TunnelingRequest.IsOfType, new TunnelingRequest());
+            Assert.Equal(channel, confirmation.ConHeader.Channel);
+            Assert.Equal(new byte[] {0x2E}.Concat(request.KnxTelegram.Skip(1)), confirmation.KnxTelegram);
+            var confirmationAck = new TunnelingAck();
+            confirmationAck.ConHeader.Channel = channel;
+            confirmationAck.ConHeader.SequenceCounter = confirmation.ConHeader.SequenceCounter;
+            await SendAsync(confirmationAck, proxy);
+
+            await DisconnectAsync(proxy, channel);
+            Assert.Equal(notifications.Opened, notifications.Closed);
+        }
+
+        [Fact]
+        public async Task ProxyManagerExposesDeviceOnLocalMachineAndReportsEtsConnections()
+        {
+            var opened = new BlockingCollection<string>();
+            var closed = new BlockingCollection<string>();
+            using var melvolin = new AutoReconnectMelvolinClient(_standIn.ServiceId, _standIn.User, _standIn.Password, "knx-test");
+            var manager = new AutoReconnectProxyManager(melvolin, null, () => { }, line => { }, AutoReconnectProxyManager.KnxIpProxyMode.LocalMachine)
+            {
+                TestModeWithLocalDeviceSupport = true
+            };
+            manager.KnxIpConnectionOpened += opened.Add;
+            manager.KnxIpConnectionClosed += closed.Add;
+            try
+            {
+                melvolin.Start();
+                var device = await WaitForAsync(() => manager.EtsKnxIpProxy?.Devices.FirstOrDefault(d => d.KnxIpPort == DevicePort && d.ProxyIpPort != null));
+                var proxy = new IPEndPoint(IPAddress.Loopback, device.ProxyIpPort.Value);
+
+                // The port chosen for the device was saved and reads back from the config file.
+                ServiceIdSettings.Reset();
+                Assert.Equal((uint) proxy.Port, MacAddressIpPortMapper.GetMap(SettingsId).TryGetValue(DeviceServerId));
+
+                var channel = await ConnectAsync(proxy);
+                Assert.True(opened.TryTake(out var openedText, TimeSpan.FromSeconds(5)));
+                Assert.Contains(DeviceName, openedText);
+                await DisconnectAsync(proxy, channel);
+                Assert.True(closed.TryTake(out var closedText, TimeSpan.FromSeconds(5)));
+                Assert.Equal(openedText, closedText);
+            }
+            finally
+            {
+                manager.Close();
+            }
+        }
+
+        IPEndPoint EtsEndPoint => (IPEndPoint) _ets.Client.LocalEndPoint;
+
+        async Task<byte> ConnectAsync(IPEndPoint proxy)
+        {
+            var connect = new ConnectRequest(ConnectionType.TunnelConnection, false);
+            ((CRITunnel) connect.Cri).Layer = KnxLayer.TunnelLinkLayer;
+            connect.ControlEndPoint.EndPoint = EtsEndPoint;
+            connect.DataEndPoint.EndPoint = EtsEndPoint;
+            await SendAsync(connect, proxy);
+            var connected = await ReceiveAsync(ConnectResponse.IsOfType, new ConnectResponse(ConnectionType.TunnelConnection));
+            Assert.Equal(ErrorCodes.NoError, connected.StatusCode);
+            // The client is to send its tunnelling requests to the proxy, not to the device.
+            Assert.Equal(proxy, connected.DataEndPoint.EndPoint);
+            return connected.Channel;
+        }
+
+        async Task DisconnectAsync(IPEndPoint proxy, byte channel)
+        {
+            var disconnect = new DisconnectRequest {Channel = channel};
+            disconnect.ControlEndPoint.EndPoint = EtsEndPoint;
+            await SendAsync(disconnect, proxy);
+            var disconnected = await ReceiveAsync(DisconnectResponse.IsOfType, new DisconnectResponse());
+            Assert.Equal((channel, ErrorCodes.NoError), (disconnected.Channel, disconnected.Status));
+        }
+
+        async Task SendAsync(Header message, IPEndPoint target)
+        {
+            await _ets.SendAsync(message, message.TotalLength, target);
+        }
+
+        /// <summary>
+        /// The next datagram of the expected type that matches; others are skipped.
+        /// </summary>
+        async Task<T> ReceiveAsync<T>(Func<byte[], bool> isOfType, T message, Func<T, bool> matches = null) where T : Header
+        {
+            for (;;)
+            {
+                var data = (await _ets.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer;
+                if (isOfType(data))
+                {
+                    message.FromByteArray(data);
+                    if (matches == null || matches(message))
+                    {
+                        return message;
+                    }
+                }
+            }
+        }
+
+        static async Task<T> WaitForAsync<T>(Func<T> find) where T : class
+        {
+            for (var tries = 0; tries < 100; tries++)
+            {
+                var found = find();
+                if (found != null)
+                {
+                    return found;
+                }
+                await Task.Delay(100);
+            }
+
+            throw new TimeoutException("KNX/IP device was not published");
+        }
+
+        sealed class RecordedNotifications : IConnectionNotifications
+        {
+            public readonly ConcurrentQueue<string> Opened = new ConcurrentQueue<string>();
+            public readonly ConcurrentQueue<string> Closed = new ConcurrentQueue<string>();
+
+            public void AddOpenedConnection(string id, string type, string details) => Opened.Enqueue(id);
+
+            public void RemoveOpenedConnection(string id) => Closed.Enqueue(id);
+        }
+    }
+}

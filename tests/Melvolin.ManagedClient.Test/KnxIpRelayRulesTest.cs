@@ -1,0 +1,74 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Melvolin.ProtocolProxies.KnxIp;
+using Melvolin.ProtocolProxies.KnxIp.KnxIpMessages;
+using Xunit;
+
+namespace Melvolin.ManagedClient.Test
+{
+    /// <summary>
+    /// Rules of the KNX/IP relay that need no hub: answers it gives on its own to a local client.
+    /// </summary>
+    public sealed class KnxIpRelayRulesTest : IDisposable
+    {
+        readonly UdpClient _ets = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        readonly KnxIpConnection _relay;
+
+        public KnxIpRelayRulesTest()
+        {
+            // No hub client: every remote socket fails to open, as for a device out of reach.
+            var device = new KnxIpDevice(null, new SearchResponse()) {Name = "unreachable", IpAddress = IPAddress.Loopback, KnxIpPort = 3719};
+            _relay = new KnxIpConnection(new ActiveKnxConnections(), false, new IPEndPoint(IPAddress.Loopback, 0), Protocol.Udp, null, device, name => name, null);
+            _relay.Start();
+        }
+
+        public void Dispose()
+        {
+            _relay.Dispose();
+            _ets.Dispose();
+        }
+
+        IPEndPoint EtsEndPoint => (IPEndPoint) _ets.Client.LocalEndPoint;
+
+        async Task<byte[]> ExchangeAsync(Header request)
+        {
+            await _ets.SendAsync(request, request.TotalLength, _relay.LocalEndPoint);
+            return (await _ets.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer;
+        }
+
+        [Theory]
+        [InlineData(0x04, 20)] // tunnel
+        [InlineData(0x03, 18)] // device management
+        public async Task ConnectToUnreachableDeviceIsRefusedWithACompleteConnectResponse(byte connectionType, int length)
+        {
+            var type = (ConnectionType) connectionType;
+            var request = new ConnectRequest(type, false);
+            request.ControlEndPoint.EndPoint = EtsEndPoint;
+            request.DataEndPoint.EndPoint = EtsEndPoint;
+
+            var data = await ExchangeAsync(request);
+
+            Assert.Equal(length, data.Length);
+            Assert.True(ConnectResponse.IsOfType(data));
+            var response = new ConnectResponse(type);
+            response.FromByteArray(data);
+            Assert.Equal(ErrorCodes.NoMoreConnections, response.StatusCode);
+            Assert.Equal(type, response.Crd.ConnectionType);
+        }
+
+        [Fact]
+        public async Task ConnectionStateOfUnknownChannelIsAnsweredWithConnectionIdError()
+        {
+            var request = new ConnectionStateRequest {Channel = 9};
+            request.ControlEndPoint.EndPoint = EtsEndPoint;
+
+            var response = new ConnectionStateResponse();
+            response.FromByteArray(await ExchangeAsync(request));
+
+            Assert.Equal(9, response.Channel);
+            Assert.Equal(ErrorCodes.ConnectionId, response.Status);
+        }
+    }
+}
