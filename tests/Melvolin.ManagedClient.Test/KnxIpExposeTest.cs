@@ -76,7 +76,7 @@ namespace Melvolin.ManagedClient.Test
             Assert.True(string.IsNullOrEmpty(await handler.DoExposeWithoutContinuousDiscover(true)));
 
             var device = await WaitForAsync(() => handler.Devices.FirstOrDefault(d => d.KnxIpPort == DevicePort && d.ProxyIpPort != null));
-            Assert.Equal(35170, device.ProxyIpPort);
+            Assert.Equal((ushort?) 35170, device.ProxyIpPort);
             var proxy = new IPEndPoint(IPAddress.Loopback, 35170);
 
             // A local search request is answered with the proxy endpoint.
