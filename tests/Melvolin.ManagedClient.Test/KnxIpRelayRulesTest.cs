@@ -16,11 +16,12 @@ namespace Melvolin.ManagedClient.Test
         readonly UdpClient _ets = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         readonly KnxIpConnection _relay;
 
+        // No hub client: every remote socket fails to open, as for a device out of reach.
+        readonly KnxIpDevice _device = new KnxIpDevice(null, new SearchResponse()) {Name = "unreachable", IpAddress = IPAddress.Loopback, KnxIpPort = 3719};
+
         public KnxIpRelayRulesTest()
         {
-            // No hub client: every remote socket fails to open, as for a device out of reach.
-            var device = new KnxIpDevice(null, new SearchResponse()) {Name = "unreachable", IpAddress = IPAddress.Loopback, KnxIpPort = 3719};
-            _relay = new KnxIpConnection(new ActiveKnxConnections(), false, new IPEndPoint(IPAddress.Loopback, 0), Protocol.Udp, null, device, name => name, null);
+            _relay = new KnxIpConnection(new ActiveKnxConnections(), false, new IPEndPoint(IPAddress.Loopback, 0), Protocol.Udp, null, _device, name => name, null);
             _relay.Start();
         }
 
@@ -69,6 +70,24 @@ namespace Melvolin.ManagedClient.Test
 
             Assert.Equal(9, response.Channel);
             Assert.Equal(ErrorCodes.ConnectionId, response.Status);
+        }
+
+        [Fact]
+        public async Task TcpClientOfUnreachableDeviceIsClosedAndReported()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var ets = new TcpClient();
+            await ets.ConnectAsync((IPEndPoint) listener.LocalEndpoint);
+            var closed = new TaskCompletionSource<KnxIpConnection>();
+            using var relay = new KnxIpConnection(new ActiveKnxConnections(), false, await listener.AcceptTcpClientAsync(), null, _device, name => name, null);
+            listener.Stop();
+            relay.OnConnectionClosed += closed.SetResult;
+
+            relay.Start();
+
+            Assert.Same(relay, await closed.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+            Assert.Equal(0, await ets.GetStream().ReadAsync(new byte[16]).AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
         }
     }
 }
