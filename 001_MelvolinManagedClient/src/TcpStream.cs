@@ -156,6 +156,18 @@ namespace Melvolin.ManagedClient
 
         public override int Read(byte[] buffer, int offset, int count)
         {
+            // A zero-byte read (SslStream waits for data with one) returns once data is queued or
+            // the connection has closed; the loop below would never find data to return for it.
+            if (count == 0)
+            {
+                while (!HasQueuedData() && !_closeSignaled.WaitOne(0))
+                {
+                    WaitHandle.WaitAny(_waitHandles);
+                }
+
+                return 0;
+            }
+
             int bytesReadFromBuffer;
             do
             {
@@ -183,6 +195,14 @@ namespace Melvolin.ManagedClient
 
             _bytesRead += bytesReadFromBuffer;
             return bytesReadFromBuffer;
+        }
+
+        private bool HasQueuedData()
+        {
+            lock (_readBufferLock)
+            {
+                return _readDataQueue.Count > 0;
+            }
         }
 
         private int DequeueFromReadBuffer(byte[] buffer, int offset, int count)

@@ -276,7 +276,8 @@ namespace Melvolin.ManagedClient
         /// </summary>
         public async Task CloseAsync()
         {
-            if (_sslStream == null)
+            // Once the peer has closed the relayed socket, no close_notify can be sent on it.
+            if (_sslStream == null || State != ConnectionState.Connected)
             {
                 return;
             }
