@@ -47,7 +47,7 @@ namespace Melvolin.ManagedClient.Test
             var received = new BlockingCollection<byte[]>();
             connection.DataReceived += (c, data) => received.Add(data);
 
-            await connection.ConnectAsync("webserver.lan", Port(site));
+            await connection.ConnectAsync("webserver.lan", Port(site)).WaitAsync(Wait);
             await connection.SendAsync(Encoding.ASCII.GetBytes("world"));
 
             Assert.True(received.TryTake(out var answer, Wait));
@@ -105,7 +105,8 @@ namespace Melvolin.ManagedClient.Test
             using var client = await ConnectAsync();
             using var http = new SimpleMelvolinHttpClient(client);
 
-            var body = await http.Get(new Uri($"https://webserver.lan:{Port(site)}/page?x=1"));
+            // Well within the client's timeout: the close after the server has gone must not wait for it.
+            var body = await http.Get(new Uri($"https://webserver.lan:{Port(site)}/page?x=1")).WaitAsync(TimeSpan.FromSeconds(5));
 
             Assert.Equal("hello, world", body);
             await server.WaitAsync(Wait);
