@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Melvolin.StandIn;
 using Xunit;
@@ -13,8 +14,8 @@ namespace Melvolin.ManagedClient.Test
     ///
     /// Ports on 127.0.0.1: portal 44311 (server.config in this project points the client there),
     /// hub 44312, site web page 44313. Trust: test.runsettings gives the test process
-    /// SSL_CERT_FILE=/tmp/melvolin-standin/ca.pem, and the stand-in writes (or reuses) its test CA
-    /// there before the first TLS use, so run the tests through dotnet test.
+    /// SSL_CERT_FILE=/tmp/melvolin-standin/ca.pem, and <see cref="StandInTrust"/> writes (or reuses)
+    /// the stand-in's test CA there when the assembly loads, so run the tests through dotnet test.
     ///
     /// Members: <see cref="Server"/> (the running stand-in: Data, Certificates, SiteUri,
     /// SessionCount, DropAllSessions, DisconnectAllSessionsAsync), and from its data file a portal
@@ -57,6 +58,26 @@ namespace Melvolin.ManagedClient.Test
         public async Task DisposeAsync()
         {
             await Server.DisposeAsync();
+        }
+    }
+
+    /// <summary>
+    /// Writes (or finds) the stand-in's test CA at SSL_CERT_FILE as soon as the test assembly loads:
+    /// .NET reads that file on the process's first TLS use, which may come from a test running in
+    /// parallel before <see cref="StandInFixture"/> starts.
+    /// </summary>
+    internal static class StandInTrust
+    {
+#pragma warning disable CA2255 // runs once per test process, before any test
+        [ModuleInitializer]
+#pragma warning restore CA2255
+        internal static void WriteCaFile()
+        {
+            var caFile = Environment.GetEnvironmentVariable("SSL_CERT_FILE");
+            if (caFile != null)
+            {
+                StandInCertificates.LoadOrCreate(caFile).Dispose();
+            }
         }
     }
 
