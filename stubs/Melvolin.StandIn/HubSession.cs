@@ -186,8 +186,9 @@ namespace Melvolin.StandIn
 
                     break;
                 case HubOpcode.StartUdpServerRequest:
-                    // knxIpLocalAck, listenBroadcast, notListenOnLocalAddress: all three need no
-                    // more than the bind on 127.0.0.1, since answers to searches come back unicast.
+                    // The flags that follow (knxIpLocalAck, listenBroadcast, notListenOnLocalAddress)
+                    // are not acted on: searches (KNX, SSDP) leave as multicast through 127.0.0.1 and
+                    // their answers come back unicast to this socket; no service reports KnxIpLocalAck.
                     await StartUdpAsync(message, message.ReadUInt16(), message.ReadIp());
                     break;
                 case HubOpcode.SendUdpToRequest:
