@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Melvolin.ManagedClient;
 using Melvolin.ProtocolProxies;
@@ -11,17 +12,21 @@ namespace Melvolin.Example
     /// The caller's part for the libraries: keeps a connection to one service and opens TCP
     /// proxies and the KNX/IP proxy while it is connected.
     /// Usage: Melvolin.Example --service ID (--akey KEY | --user NAME --password PW)
-    ///        [--proxy REMOTEHOST:REMOTEPORT:LOCALPORT[:NAME]]...
+    ///        [--proxy REMOTEHOST:REMOTEPORT:LOCALPORT[:NAME]]... [--local-site]
+    /// --local-site: the remote site is this machine (the stand-ins), so KNX/IP devices on its
+    /// own addresses are exposed too.
     /// </summary>
     public static class Program
     {
         public static int Main(string[] args)
         {
             string serviceId = null, aKey = null, user = null, password = null;
+            var localSite = args.Contains("--local-site");
+            args = args.Where(a => a != "--local-site").ToArray();
             var proxies = new List<ProxiesConfiguration.ProxyConfiguration>();
-            for (var i = 0; i + 1 < args.Length; i += 2)
+            for (var i = 0; i < args.Length; i += 2)
             {
-                switch (args[i])
+                switch (i + 1 < args.Length ? args[i] : "")
                 {
                     case "--service": serviceId = args[i + 1]; break;
                     case "--akey": aKey = args[i + 1]; break;
@@ -33,14 +38,14 @@ namespace Melvolin.Example
                             ushort.Parse(parts[2]), parts.Length > 3 ? parts[3] : parts[0]));
                         break;
                     default:
-                        Console.Error.WriteLine($"unknown option {args[i]}");
+                        Console.Error.WriteLine($"unknown or incomplete option {args[i]}");
                         return 2;
                 }
             }
 
             if (serviceId == null || (aKey == null && (user == null || password == null)))
             {
-                Console.Error.WriteLine("usage: Melvolin.Example --service ID (--akey KEY | --user NAME --password PW) [--proxy HOST:PORT:LOCALPORT[:NAME]]...");
+                Console.Error.WriteLine("usage: Melvolin.Example --service ID (--akey KEY | --user NAME --password PW) [--proxy HOST:PORT:LOCALPORT[:NAME]]... [--local-site]");
                 return 2;
             }
 
@@ -57,7 +62,10 @@ namespace Melvolin.Example
             var manager = new AutoReconnectProxyManager(client, proxies,
                 () => { fatal = true; stop.Set(); },
                 line => Console.WriteLine(line),
-                AutoReconnectProxyManager.KnxIpProxyMode.LocalMachine);
+                AutoReconnectProxyManager.KnxIpProxyMode.LocalMachine)
+            {
+                TestModeWithLocalDeviceSupport = localSite
+            };
             manager.KnxIpConnectionOpened += id => Console.WriteLine($"KNX/IP connection opened: {id}");
             manager.KnxIpConnectionClosed += id => Console.WriteLine($"KNX/IP connection closed: {id}");
 
