@@ -31,6 +31,9 @@ namespace Melvolin.StandIn
             await using var server = await StandInServer.StartAsync(options);
             Console.WriteLine($"portal {server.PortalUri}, hub {server.HubUri}, site page {server.SiteUri}");
             Console.WriteLine($"clients: SSL_CERT_FILE={options.CaFile}, server.config <MelvolinServer>127.0.0.1:{options.PortalPort}</MelvolinServer>");
+            using var knxInterface = new KnxIpInterfaceStandIn();
+            knxInterface.Start();
+            Console.WriteLine($"KNXnet/IP interface {knxInterface.ControlEndPoint}");
             await server.WaitForShutdownAsync();
         }
     }
