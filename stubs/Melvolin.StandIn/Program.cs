@@ -34,6 +34,9 @@ namespace Melvolin.StandIn
             using var knxInterface = new KnxIpInterfaceStandIn();
             knxInterface.Start();
             Console.WriteLine($"KNXnet/IP interface {knxInterface.ControlEndPoint}");
+            using var upnpDevice = new UpnpDeviceStandIn("Stand-in UPnP device");
+            upnpDevice.Start();
+            Console.WriteLine($"UPnP device {upnpDevice.Location} (SSDP 239.255.255.250:1900 via 127.0.0.1)");
             await server.WaitForShutdownAsync();
         }
     }
