@@ -24,7 +24,7 @@ namespace Melvolin.ManagedClient.Test
         [Fact]
         public async Task LatencyTestMeasuresEchoes()
         {
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             var tester = new UdpLatencyTester(client);
 
             Assert.True(await tester.Run(5, 64));
@@ -37,7 +37,7 @@ namespace Melvolin.ManagedClient.Test
         [Fact]
         public async Task LatencyTestFailsWhenNoEchoComes()
         {
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             client.Timeout = TimeSpan.FromSeconds(1);
             var tester = new UdpLatencyTester(client);
 
@@ -51,7 +51,7 @@ namespace Melvolin.ManagedClient.Test
         {
             using var device = new UpnpDeviceStandIn("Stand-in media box");
             device.Start();
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
 
             var devices = await new SsdpDiscoveryClient(client).Discover(TimeSpan.FromSeconds(1));
 
@@ -61,13 +61,6 @@ namespace Melvolin.ManagedClient.Test
             Assert.Equal("StandIn Device", found.ModelName);
             Assert.Equal(new Uri(device.Location, "/index.html"), found.PresentationUri);
             Assert.Equal(new Uri("http://127.0.0.1/model.html"), found.ModelUri);
-        }
-
-        private async Task<MelvolinClient> ConnectAsync()
-        {
-            var client = new MelvolinClient(_standIn.ServiceId, _standIn.AKey, "test");
-            await client.ConnectAsync();
-            return client;
         }
     }
 }

@@ -39,7 +39,7 @@ namespace Melvolin.ManagedClient.Test
                     await stream.WriteAsync(buffer.AsMemory(0, count));
                 }
             });
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             using var connection = new TcpConnection(client);
             var received = new BlockingCollection<byte[]>();
             connection.DataReceived += (c, data) => received.Add(data);
@@ -62,7 +62,7 @@ namespace Melvolin.ManagedClient.Test
             unused.Start();
             var port = (ushort)((IPEndPoint)unused.LocalEndpoint).Port;
             unused.Stop();
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             using var connection = new TcpConnection(client);
 
             await Assert.ThrowsAsync<IpCommunicationException>(() => connection.ConnectAsync(IPAddress.Loopback, port));
@@ -71,7 +71,7 @@ namespace Melvolin.ManagedClient.Test
         [Fact]
         public async Task RemoteTcpServerAcceptsConnection()
         {
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             using var server = new TcpServer(client);
             var accepted = new TaskCompletionSource<TcpConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
             var received = new BlockingCollection<byte[]>();
@@ -107,7 +107,7 @@ namespace Melvolin.ManagedClient.Test
             using var peer = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
             peer.JoinMulticastGroup(group, IPAddress.Loopback);
             var groupEndPoint = new IPEndPoint(group, ((IPEndPoint)peer.Client.LocalEndPoint).Port);
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             using var udp = new UdpServer(client);
             var received = new BlockingCollection<(IPEndPoint From, byte[] Data)>();
             udp.DataReceived += (s, from, data) => received.Add((from, data));
@@ -122,13 +122,6 @@ namespace Melvolin.ManagedClient.Test
             Assert.True(received.TryTake(out var answer, Wait));
             Assert.Equal("found", Encoding.ASCII.GetString(answer.Data));
             Assert.Equal(((IPEndPoint)peer.Client.LocalEndPoint).Port, answer.From.Port);
-        }
-
-        private async Task<MelvolinClient> ConnectAsync()
-        {
-            var client = new MelvolinClient(_standIn.ServiceId, _standIn.AKey, "test");
-            await client.ConnectAsync();
-            return client;
         }
     }
 }

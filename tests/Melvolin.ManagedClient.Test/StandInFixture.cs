@@ -59,6 +59,14 @@ namespace Melvolin.ManagedClient.Test
         {
             await Server.DisposeAsync();
         }
+
+        /// <summary>A client connected by access key to <see cref="ServiceId"/>.</summary>
+        public async Task<MelvolinClient> ConnectAsync()
+        {
+            var client = new MelvolinClient(ServiceId, AKey, "test");
+            await client.ConnectAsync();
+            return client;
+        }
     }
 
     /// <summary>

@@ -33,7 +33,7 @@ namespace Melvolin.ManagedClient.Test
             var notifications = new Notifications();
             var configuration = new ProxiesConfiguration();
             configuration.ProxyConfigurations.Add(new ProxiesConfiguration.ProxyConfiguration("webserver.lan", site.Port, 47101, "site"));
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             using var handler = new TcpHandler(client, _ => { }, notifications, configuration);
             handler.DoExpose(IPAddress.Loopback);
 
@@ -68,7 +68,7 @@ namespace Melvolin.ManagedClient.Test
             using var site = new SiteListener();
             var configuration = new ProxiesConfiguration();
             configuration.ProxyConfigurations.Add(new ProxiesConfiguration.ProxyConfiguration("127.0.0.1", site.Port, 47102, "limited", 1));
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             using var handler = new TcpHandler(client, _ => { }, null, configuration);
             handler.DoExpose(IPAddress.Loopback);
 
@@ -85,12 +85,6 @@ namespace Melvolin.ManagedClient.Test
             Assert.Equal("next", await ReadAsync(accepted, 4));
         }
 
-        private async Task<MelvolinClient> ConnectAsync()
-        {
-            var client = new MelvolinClient(_standIn.ServiceId, _standIn.AKey, "test");
-            await client.ConnectAsync();
-            return client;
-        }
 
         private static async Task<TcpClient> ConnectLocalAsync(int port)
         {

@@ -42,7 +42,7 @@ namespace Melvolin.ManagedClient.Test
                 await tls.WriteAsync(Encoding.ASCII.GetBytes("hello " + Encoding.ASCII.GetString(name)));
                 Assert.Equal(0, await tls.ReadAsync(name));
             });
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             using var connection = new TlsConnection(client);
             var received = new BlockingCollection<byte[]>();
             connection.DataReceived += (c, data) => received.Add(data);
@@ -66,7 +66,7 @@ namespace Melvolin.ManagedClient.Test
             using var site = new TcpListener(IPAddress.Loopback, 0);
             site.Start();
             _ = ServeTlsAsync(site, certificate, tls => Task.CompletedTask);
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
 
             using (var checking = new TlsConnection(client))
             {
@@ -81,7 +81,7 @@ namespace Melvolin.ManagedClient.Test
         [Fact]
         public async Task HttpGetReturnsSitePage()
         {
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             using var http = new SimpleMelvolinHttpClient(client);
 
             var body = await http.Get(new Uri($"http://webserver.lan:{_standIn.Server.SiteUri.Port}/status"));
@@ -102,7 +102,7 @@ namespace Melvolin.ManagedClient.Test
                 await tls.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n"
                                                               + "5\r\nhello\r\n7\r\n, world\r\n0\r\n\r\n"));
             });
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             using var http = new SimpleMelvolinHttpClient(client);
 
             // Well within the client's timeout: the close after the server has gone must not wait for it.
@@ -117,7 +117,7 @@ namespace Melvolin.ManagedClient.Test
         {
             using var device = new UpnpDeviceStandIn("web");
             device.Start();
-            using var client = await ConnectAsync();
+            using var client = await _standIn.ConnectAsync();
             using var http = new SimpleMelvolinHttpClient(client);
 
             await Assert.ThrowsAsync<InvalidDataException>(() => http.Get(new Uri(device.Location, "/missing")));
@@ -143,13 +143,6 @@ namespace Melvolin.ManagedClient.Test
             using var tls = new SslStream(peer.GetStream());
             await tls.AuthenticateAsServerAsync(certificate);
             await serve(tls);
-        }
-
-        private async Task<MelvolinClient> ConnectAsync()
-        {
-            var client = new MelvolinClient(_standIn.ServiceId, _standIn.AKey, "test");
-            await client.ConnectAsync();
-            return client;
         }
     }
 }
