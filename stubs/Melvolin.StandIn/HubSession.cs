@@ -215,6 +215,12 @@ namespace Melvolin.StandIn
                 return new List<IPAddress> { IPAddress.Loopback };
             }
 
+            // an address literal stands for itself, as with a resolver
+            if (IPAddress.TryParse(name, out var literal))
+            {
+                return new List<IPAddress> { literal };
+            }
+
             var entry = _data.Hosts.FirstOrDefault(h => string.Equals(h.Key, name, StringComparison.OrdinalIgnoreCase));
             return entry.Value?.Select(IPAddress.Parse).ToList() ?? new List<IPAddress>();
         }
