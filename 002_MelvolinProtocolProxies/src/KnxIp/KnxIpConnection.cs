@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -453,6 +454,13 @@ namespace Melvolin.ProtocolProxies.KnxIp
                 return;
             }
 
+            // A tunnel of ours that the device has already given up keeps its channel until it is
+            // closed; the device hands that channel out again, so the old entry goes now.
+            foreach (var stale in _activeConnections.FindByAddedBy(this).Where(c => c != con && c.IsUdp && c.Channel == response.Channel))
+            {
+                Close(stale, false);
+            }
+
             con.Channel = response.Channel;
             con.RemoteDeviceEndPoint = ResolveEndPoint(response.DataEndPoint, source);
             if (con.IsUdp)
@@ -519,6 +527,13 @@ namespace Melvolin.ProtocolProxies.KnxIp
             }
             remote.OnDataHandler += (source, data, port) => OnRemoteData(con, source, data);
             _activeConnections.Add(con);
+            if (_isDisposed)
+            {
+                // Dispose ran while the hub opened the socket and did not see this connection.
+                Close(con, true);
+                return false;
+            }
+
             return true;
         }
 
