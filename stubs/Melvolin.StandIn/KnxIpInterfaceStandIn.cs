@@ -278,9 +278,9 @@ namespace Melvolin.StandIn
         }
 
         /// <summary>
-        /// Core, device management and tunnelling, each version 1.
+        /// Core and tunnelling, each version 1.
         /// </summary>
-        static byte[] ServiceFamiliesDib() => new byte[] {8, 0x02, 0x02, 1, 0x03, 1, 0x04, 1};
+        static byte[] ServiceFamiliesDib() => new byte[] {6, 0x02, 0x02, 1, 0x04, 1};
 
         /// <summary>
         /// Medium status OK, max APDU 254, mask version 0x091A (TP1 IP interface).

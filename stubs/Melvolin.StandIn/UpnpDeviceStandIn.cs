@@ -53,7 +53,7 @@ namespace Melvolin.StandIn
             _httpListener.Start();
             _ssdpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             _ssdpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            _ssdpSocket.Bind(new IPEndPoint(IPAddress.Any, SsdpPort));
+            _ssdpSocket.Bind(new IPEndPoint(SsdpGroup, SsdpPort));
             _ssdpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(SsdpGroup, IPAddress.Loopback));
             _ssdpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, IPAddress.Loopback.GetAddressBytes());
             _ = Task.Run(SsdpLoop);

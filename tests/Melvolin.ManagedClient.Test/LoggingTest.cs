@@ -9,10 +9,28 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Level filtering of the two built-in loggers.
+    /// Job 15: the logger factory and the level filtering of the two built-in loggers.
     /// </summary>
     public class LoggingTest
     {
+        [Fact]
+        public void LoggersComeFromTheClientsFactoryElseFromLog4Net()
+        {
+            try
+            {
+                Logging.ResetLogging();
+                Assert.IsType<Log4NetLogger>(Logging.GetLogger(typeof(LoggingTest)));
+
+                Logging.SetLoggerFactoryByClient(type => new ConsoleLogger(type));
+                Assert.IsType<ConsoleLogger>(Logging.GetLogger(typeof(LoggingTest)));
+                Assert.Throws<ArgumentNullException>(() => Logging.SetLoggerFactoryByClient(null));
+            }
+            finally
+            {
+                Logging.ResetLogging();
+            }
+        }
+
         [Fact]
         public void ConsoleLoggerPrintsOnlyUpToItsLevel()
         {

@@ -104,7 +104,7 @@ namespace Melvolin.ManagedClient.Test
         public async Task UdpSendsMulticastAndReceivesAnswer()
         {
             var group = IPAddress.Parse("239.255.77.77");
-            using var peer = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
+            using var peer = new UdpClient(new IPEndPoint(group, 0));
             peer.JoinMulticastGroup(group, IPAddress.Loopback);
             var groupEndPoint = new IPEndPoint(group, ((IPEndPoint)peer.Client.LocalEndPoint).Port);
             using var client = await _standIn.ConnectAsync();
