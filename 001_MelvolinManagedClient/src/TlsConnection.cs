@@ -276,8 +276,7 @@ namespace Melvolin.ManagedClient
         /// </summary>
         public async Task CloseAsync()
         {
-            // Once the peer has closed the relayed socket, no close_notify can be sent on it.
-            if (_sslStream == null || State != ConnectionState.Connected)
+            if (_sslStream == null)
             {
                 return;
             }

@@ -180,10 +180,10 @@ namespace Melvolin.StandIn
                         {
                             _log.LogInformation("client #{Id}: send on socket #{Socket} failed: {Message}", _clientId, message.Socket, e.Message);
                         }
-
-                        await SendAsync(Reply(HubOpcode.SendTcpResponse, message));
                     }
 
+                    // answered also for a socket that is gone, so the sender does not wait
+                    await SendAsync(Reply(HubOpcode.SendTcpResponse, message));
                     break;
                 case HubOpcode.StartUdpServerRequest:
                     // The flags that follow (knxIpLocalAck, listenBroadcast, notListenOnLocalAddress)

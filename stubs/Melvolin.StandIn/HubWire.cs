@@ -52,7 +52,7 @@ namespace Melvolin.StandIn
         {
             _data = data;
             Opcode = (HubOpcode)ReadByte();
-            ClientId = ReadByte();
+            ReadByte(); // client id
             MessageId = ReadByte();
             if (HasSocket(Opcode))
             {
@@ -61,8 +61,6 @@ namespace Melvolin.StandIn
         }
 
         public HubOpcode Opcode { get; }
-
-        public byte ClientId { get; }
 
         public byte MessageId { get; }
 
@@ -80,11 +78,6 @@ namespace Melvolin.StandIn
         {
             Need(1);
             return _data[_pos++];
-        }
-
-        public bool ReadBool()
-        {
-            return ReadByte() != 0;
         }
 
         public ushort ReadUInt16()

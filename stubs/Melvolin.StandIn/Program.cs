@@ -9,25 +9,11 @@ namespace Melvolin.StandIn
     public static class Program
     {
         /// <summary>
-        /// Runs the stand-in until Ctrl-C. Arguments (all optional): --portal-port N, --hub-port N,
-        /// --site-port N, --data FILE, --ca-file FILE.
+        /// Runs the stand-in on its default ports (<see cref="StandInOptions"/>) until Ctrl-C.
         /// </summary>
-        public static async Task Main(string[] args)
+        public static async Task Main()
         {
             var options = new StandInOptions { MinimumLogLevel = LogLevel.Information };
-            for (var i = 0; i + 1 < args.Length; i += 2)
-            {
-                switch (args[i])
-                {
-                    case "--portal-port": options.PortalPort = int.Parse(args[i + 1]); break;
-                    case "--hub-port": options.HubPort = int.Parse(args[i + 1]); break;
-                    case "--site-port": options.SitePort = int.Parse(args[i + 1]); break;
-                    case "--data": options.DataFile = args[i + 1]; break;
-                    case "--ca-file": options.CaFile = args[i + 1]; break;
-                    default: throw new ArgumentException("unknown argument " + args[i]);
-                }
-            }
-
             await using var server = await StandInServer.StartAsync(options);
             Console.WriteLine($"portal {server.PortalUri}, hub {server.HubUri}, site page {server.SiteUri}");
             Console.WriteLine($"clients: SSL_CERT_FILE={options.CaFile}, server.config <MelvolinServer>127.0.0.1:{options.PortalPort}</MelvolinServer>");

@@ -78,11 +78,6 @@ namespace Melvolin.StandIn
         public List<StandInAKey> AKeys { get; set; } = new List<StandInAKey>();
 
         /// <summary>
-        /// The first ten characters of the id, the short id the client sends.
-        /// </summary>
-        public string ShortId => Id.Substring(0, 10);
-
-        /// <summary>
         /// The service as the portal reports it in service lists and device infos.
         /// </summary>
         public JsonObject ToServiceInfoJson()

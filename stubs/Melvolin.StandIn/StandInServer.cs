@@ -101,9 +101,6 @@ namespace Melvolin.StandIn
 
         public Uri SiteUri => new Uri($"http://127.0.0.1:{_options.SitePort}/");
 
-        /// <summary>Number of hub sessions open now.</summary>
-        public int SessionCount => _sessions.Count;
-
         public static async Task<StandInServer> StartAsync(StandInOptions options)
         {
             var server = new StandInServer(options);

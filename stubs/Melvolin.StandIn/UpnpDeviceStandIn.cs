@@ -1,7 +1,6 @@
 // Stand-in for a UPnP root device in the remote LAN (e.g. a router or media box). It answers SSDP
 // M-SEARCH requests received on 239.255.255.250:1900 through 127.0.0.1 with a LOCATION header and
-// serves its device description (and a small presentation page) over HTTP on 127.0.0.1. It is not
-// a real device: see README.md.
+// serves its device description over HTTP on 127.0.0.1. It is not a real device: see README.md.
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -166,7 +165,7 @@ namespace Melvolin.StandIn
                         request.Append(Encoding.ASCII.GetString(buffer, 0, count));
                     }
                     var requestLine = request.ToString().Split("\r\n")[0].Split(' ');
-                    string status = "200 OK", contentType = "text/xml; charset=\"utf-8\"", body;
+                    string status = "200 OK", body;
                     if (requestLine[0] != "GET")
                     {
                         status = "405 Method Not Allowed";
@@ -176,18 +175,13 @@ namespace Melvolin.StandIn
                     {
                         body = Description();
                     }
-                    else if (requestLine.Length > 1 && requestLine[1] == "/index.html")
-                    {
-                        contentType = "text/html; charset=utf-8";
-                        body = $"<html><head><title>{FriendlyName}</title></head><body><h1>{FriendlyName}</h1><p>{Udn}</p></body></html>";
-                    }
                     else
                     {
                         status = "404 Not Found";
                         body = string.Empty;
                     }
                     var bodyBytes = Encoding.UTF8.GetBytes(body);
-                    var header = $"HTTP/1.0 {status}\r\nContent-Type: {contentType}\r\nContent-Length: {bodyBytes.Length}\r\nConnection: close\r\n\r\n";
+                    var header = $"HTTP/1.0 {status}\r\nContent-Type: text/xml; charset=\"utf-8\"\r\nContent-Length: {bodyBytes.Length}\r\nConnection: close\r\n\r\n";
                     await stream.WriteAsync(Encoding.ASCII.GetBytes(header), _stop.Token);
                     await stream.WriteAsync(bodyBytes, _stop.Token);
                 }

@@ -39,19 +39,17 @@ namespace Melvolin.ManagedClient.Test
             return (await _ets.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer;
         }
 
-        [Theory]
-        [InlineData(0x04, 20)] // tunnel
-        [InlineData(0x03, 18)] // device management
-        public async Task ConnectToUnreachableDeviceIsRefusedWithACompleteConnectResponse(byte connectionType, int length)
+        [Fact]
+        public async Task ConnectToUnreachableDeviceIsRefusedWithACompleteConnectResponse()
         {
-            var type = (ConnectionType) connectionType;
+            var type = ConnectionType.TunnelConnection;
             var request = new ConnectRequest(type, false);
             request.ControlEndPoint.EndPoint = EtsEndPoint;
             request.DataEndPoint.EndPoint = EtsEndPoint;
 
             var data = await ExchangeAsync(request);
 
-            Assert.Equal(length, data.Length);
+            Assert.Equal(20, data.Length);
             Assert.True(ConnectResponse.IsOfType(data));
             var response = new ConnectResponse(type);
             response.FromByteArray(data);

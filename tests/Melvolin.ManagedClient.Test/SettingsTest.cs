@@ -33,7 +33,7 @@ namespace Melvolin.ManagedClient.Test
                 Assert.True(File.Exists(Path.Combine(path, "ServiceConfigs", "AB12CDEFGH.config")));
                 var loaded = ServiceIdSettings.GetSettingsWithCache(id);
                 Assert.NotSame(settings, loaded);
-                Assert.True(loaded.TcpSettings.Equals(settings.TcpSettings));
+                Assert.True(loaded.Equals(settings));
                 var proxy = Assert.Single(((ProxiesConfiguration)loaded.TcpSettings).ProxyConfigurations);
                 Assert.Equal(("webserver.lan", (ushort)80, (ushort)8080), (proxy.RemoteIpOrDns, proxy.RemotePort, proxy.LocalPort));
             }

@@ -18,7 +18,7 @@ namespace Melvolin.ManagedClient.Test
     /// the stand-in's test CA there when the assembly loads, so run the tests through dotnet test.
     ///
     /// Members: <see cref="Server"/> (the running stand-in: Data, Certificates, SiteUri,
-    /// SessionCount, DropAllSessions, DisconnectAllSessionsAsync), and from its data file a portal
+    /// DropAllSessions, DisconnectAllSessionsAsync), and from its data file a portal
     /// <see cref="User"/> / <see cref="Password"/>, the <see cref="ServiceId"/> of an online
     /// service that user may use, and an access key <see cref="AKey"/> of that service.
     /// </summary>

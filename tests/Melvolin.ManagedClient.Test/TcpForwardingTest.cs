@@ -13,7 +13,7 @@ namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
     /// Job 18: local TCP ports forwarded through the hub to a TCP service at the remote site
-    /// (<see cref="TcpHandler.DoExpose"/>). Local ports 47101-47102.
+    /// (<see cref="TcpHandler.DoExpose"/>, <see cref="TcpProxy"/>). Local ports 47101-47102.
     /// </summary>
     [Collection(StandInCollection.Name)]
     public class TcpForwardingTest
@@ -66,11 +66,10 @@ namespace Melvolin.ManagedClient.Test
         public async Task ConnectionLimitHoldsNextClientUntilOneCloses()
         {
             using var site = new SiteListener();
-            var configuration = new ProxiesConfiguration();
-            configuration.ProxyConfigurations.Add(new ProxiesConfiguration.ProxyConfiguration("127.0.0.1", site.Port, 47102, "limited", 1));
             using var client = await _standIn.ConnectAsync();
-            using var handler = new TcpHandler(client, _ => { }, null, configuration);
-            handler.DoExpose(IPAddress.Loopback);
+            // as AutoReconnectProxyManager starts each of its caller's proxies
+            using var proxy = new TcpProxy(new ProxiesConfiguration.ProxyConfiguration("127.0.0.1", site.Port, 47102, "limited", 1), _ => { }, null);
+            proxy.Start(client, true, null);
 
             var first = await ConnectLocalAsync(47102);
             using var remote1 = await site.AcceptAsync();

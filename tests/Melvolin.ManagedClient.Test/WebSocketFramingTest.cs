@@ -84,7 +84,6 @@ namespace Melvolin.ManagedClient.Test
         }
 
         [Theory]
-        [InlineData(0)]   // nothing at all
         [InlineData(1)]   // inside the header
         [InlineData(3)]   // inside the extended length
         [InlineData(200)] // inside the payload

@@ -56,9 +56,7 @@ namespace Melvolin.ProtocolProxies.ProxyHandlers {
 				// and skipped so the remaining ones still open.
 				foreach (var tcpProxySetting in ProxiesConfiguration.ProxyConfigurations) {
 					try {
-						var proxyConfiguration = tcpProxySetting.MaximumConcurrentConnections > 0
-							? new ProxiesConfiguration.ProxyConfiguration(tcpProxySetting.RemoteIpOrDns, tcpProxySetting.RemotePort, tcpProxySetting.LocalPort, TcpConnectionSendOptions.Default, "TCP", tcpProxySetting.MaximumConcurrentConnections)
-							: new ProxiesConfiguration.ProxyConfiguration(tcpProxySetting.RemoteIpOrDns, tcpProxySetting.RemotePort, tcpProxySetting.LocalPort, TcpConnectionSendOptions.Default, "TCP");
+						var proxyConfiguration = new ProxiesConfiguration.ProxyConfiguration(tcpProxySetting.RemoteIpOrDns, tcpProxySetting.RemotePort, tcpProxySetting.LocalPort, TcpConnectionSendOptions.Default, "TCP");
 						// Errors reported by the proxy are copied back onto the setting so they
 						// can be shown next to that entry.
 						proxyConfiguration.ErrorInfoChanged += text => tcpProxySetting.ConnectionErrorInfo = text;

@@ -221,9 +221,12 @@ namespace Melvolin.ProtocolProxies.Settings {
 	}
 
 	/// <summary>
-	/// External command settings of a service; no setting is kept in them.
+	/// External command settings of a service; no setting is kept in them, so any two are equal.
 	/// </summary>
 	[Serializable]
-	public class ExternalCommandSettings {
+	public class ExternalCommandSettings : IEquatable<ExternalCommandSettings> {
+		public bool Equals(ExternalCommandSettings other) {
+			return other != null;
+		}
 	}
 }
