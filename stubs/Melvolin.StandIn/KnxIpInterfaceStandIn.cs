@@ -1,12 +1,18 @@
 // Stand-in for a KNXnet/IP interface (a KNX IP tunnelling interface on a TP line) at the remote
 // site, on 127.0.0.1 only. It is not a real KNX device and has no bus behind it: it answers search
 // requests (multicast 224.0.23.12:3671 received through 127.0.0.1, and unicast at its control
-// endpoint), description requests, tunnel connect requests, connection-state requests, tunnelling
-// requests (an ack, then its own L_Data.con back as a tunnelling request) and disconnect requests,
-// keeping real state per tunnel (channel, endpoints, sequence counters). Its control endpoint is its
-// own port (3700 by default), apart from the proxies' local ports (3671, 35000 and up).
+// endpoint), description requests, connect requests for tunnels and device management connections,
+// connection-state requests, tunnelling requests (its own L_Data.con comes back as a tunnelling
+// request), device configuration requests (an M_PropRead.req is answered with an M_PropRead.con of
+// its own individual address, serial number or friendly name) and disconnect requests, keeping real
+// state per connection (channel, endpoints, sequence counters). It serves them over UDP, with acks,
+// and over TCP, without acks, each answer on the TCP connection its request came on. Its control
+// endpoint is its own port (3700 by default), apart from the proxies' local ports (3671, 35000 and
+// up).
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -16,20 +22,25 @@ using System.Threading.Tasks;
 namespace Melvolin.StandIn
 {
     /// <summary>
-    /// A KNXnet/IP tunnelling interface on loopback (core, device management and tunnelling v1,
-    /// UDP only). Start and Stop can be called from tests in-process or from the program.
+    /// A KNXnet/IP tunnelling interface on loopback (core v2, device management and tunnelling v1,
+    /// over UDP and TCP). Start and Stop can be called from tests in-process or from the program.
     /// </summary>
     public sealed class KnxIpInterfaceStandIn : IDisposable
     {
-        const int MaxTunnels = 4;
+        const int MaxConnections = 4;
         static readonly IPAddress SearchGroup = IPAddress.Parse("224.0.23.12");
-        static readonly byte[] EmptyHpai = new byte[8];
+
+        /// <summary>
+        /// The HPAI of a TCP peer: protocol code 2, zero address and port.
+        /// </summary>
+        static readonly byte[] RouteBackHpai = {8, 2, 0, 0, 0, 0, 0, 0};
 
         readonly object _lock = new object();
-        readonly Dictionary<byte, Tunnel> _tunnels = new Dictionary<byte, Tunnel>();
+        readonly Dictionary<byte, Connection> _connections = new Dictionary<byte, Connection>();
         readonly byte[] _macAddress;
         UdpClient _control;
         UdpClient _search;
+        TcpListener _tcp;
         CancellationTokenSource _stop;
 
         /// <param name="controlPort">Port of the control (and data) endpoint on 127.0.0.1.</param>
@@ -61,8 +72,11 @@ namespace Melvolin.StandIn
             // never reaches this socket.
             _search.Client.Bind(new IPEndPoint(SearchGroup, 3671));
             _search.JoinMulticastGroup(SearchGroup, IPAddress.Loopback);
+            _tcp = new TcpListener(ControlEndPoint);
+            _tcp.Start();
             Receive(_control, _stop.Token);
             Receive(_search, _stop.Token);
+            Accept(_stop.Token);
         }
 
         public void Stop()
@@ -70,9 +84,10 @@ namespace Melvolin.StandIn
             _stop?.Cancel();
             _control?.Dispose();
             _search?.Dispose();
+            _tcp?.Stop();
             lock (_lock)
             {
-                _tunnels.Clear();
+                _connections.Clear();
             }
         }
 
@@ -87,7 +102,7 @@ namespace Melvolin.StandIn
                     try
                     {
                         var received = await socket.ReceiveAsync(token);
-                        Handle(received.Buffer, received.RemoteEndPoint);
+                        Handle(received.Buffer, received.RemoteEndPoint, null);
                     }
                     catch (Exception e) when (e is OperationCanceledException || e is ObjectDisposedException)
                     {
@@ -101,7 +116,66 @@ namespace Melvolin.StandIn
             });
         }
 
-        void Handle(byte[] data, IPEndPoint sender)
+        void Accept(CancellationToken token)
+        {
+            Task.Run(async () =>
+            {
+                while (!token.IsCancellationRequested)
+                {
+                    try
+                    {
+                        _ = ServeTcpAsync(await _tcp.AcceptTcpClientAsync(token), token);
+                    }
+                    catch (Exception e) when (e is OperationCanceledException || e is ObjectDisposedException || e is SocketException)
+                    {
+                        return;
+                    }
+                }
+            });
+        }
+
+        /// <summary>
+        /// One TCP client: its frames one after the other, each as long as its header says. Its
+        /// connections end with it.
+        /// </summary>
+        async Task ServeTcpAsync(TcpClient client, CancellationToken token)
+        {
+            using (client)
+            {
+                var stream = client.GetStream();
+                try
+                {
+                    var header = new byte[6];
+                    for (;;)
+                    {
+                        await stream.ReadExactlyAsync(header, token);
+                        var frame = new byte[Math.Max(6, (header[4] << 8) | header[5])];
+                        header.CopyTo(frame, 0);
+                        await stream.ReadExactlyAsync(frame.AsMemory(6), token);
+                        Handle(frame, (IPEndPoint) client.Client.RemoteEndPoint, stream);
+                    }
+                }
+                catch (Exception e) when (e is IOException || e is OperationCanceledException || e is ObjectDisposedException)
+                {
+                }
+                finally
+                {
+                    lock (_lock)
+                    {
+                        foreach (var channel in _connections.Where(c => c.Value.Stream == stream).Select(c => c.Key).ToList())
+                        {
+                            _connections.Remove(channel);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// One frame from a UDP sender, or from a TCP client when <paramref name="stream"/> is its
+        /// connection: answers go back on that connection, else to the request's HPAI.
+        /// </summary>
+        void Handle(byte[] data, IPEndPoint sender, NetworkStream stream)
         {
             if (data.Length < 6 || data[0] != 6 || data[1] != 0x10 || ((data[4] << 8) | data[5]) != data.Length)
             {
@@ -116,19 +190,19 @@ namespace Melvolin.StandIn
                     if (data.Length >= 14)
                     {
                         var dibs = service == 0x0201 ? Concat(DeviceInfoDib(), ServiceFamiliesDib()) : Concat(DeviceInfoDib(), ServiceFamiliesDib(), ExtendedDeviceInfoDib());
-                        Send(Frame(service + 1, Hpai(ControlEndPoint), dibs), Target(data, 6, sender));
+                        Send(Frame(service + 1, Hpai(ControlEndPoint), dibs), Target(data, 6, sender), stream);
                     }
                     break;
                 case 0x0203: // DESCRIPTION_REQUEST
                     if (data.Length == 14)
                     {
-                        Send(Frame(0x0204, DeviceInfoDib(), ServiceFamiliesDib(), ExtendedDeviceInfoDib()), Target(data, 6, sender));
+                        Send(Frame(0x0204, DeviceInfoDib(), ServiceFamiliesDib(), ExtendedDeviceInfoDib()), Target(data, 6, sender), stream);
                     }
                     break;
                 case 0x0205: // CONNECT_REQUEST
                     if (data.Length >= 24)
                     {
-                        Connect(data, sender);
+                        Connect(data, sender, stream);
                     }
                     break;
                 case 0x0207: // CONNECTIONSTATE_REQUEST
@@ -138,103 +212,177 @@ namespace Melvolin.StandIn
                         bool known;
                         lock (_lock)
                         {
-                            known = service == 0x0207 ? _tunnels.ContainsKey(data[6]) : _tunnels.Remove(data[6]);
+                            known = Find(data[6], stream) != null && (service == 0x0207 || _connections.Remove(data[6]));
                         }
                         // E_CONNECTION_ID for an unknown channel.
-                        Send(Frame(service + 1, new[] {data[6], (byte) (known ? 0x00 : 0x21)}), Target(data, 8, sender));
+                        Send(Frame(service + 1, new[] {data[6], (byte) (known ? 0x00 : 0x21)}), Target(data, 8, sender), stream);
                     }
                     break;
+                case 0x0310: // DEVICE_CONFIGURATION_REQUEST
                 case 0x0420: // TUNNELLING_REQUEST
                     if (data.Length > 10)
                     {
-                        Tunnelling(data);
+                        ChannelRequest(data, service, stream);
                     }
                     break;
             }
         }
 
-        void Connect(byte[] data, IPEndPoint sender)
+        void Connect(byte[] data, IPEndPoint sender, NetworkStream stream)
         {
-            // CRI at 22: length, connection type (4 = tunnel), KNX layer (2 = link layer).
-            if (data[23] != 0x04 || data[24] != 0x02)
+            // CRI at 22: length, connection type (3 = device management; 4 = tunnel, then the KNX
+            // layer, 2 = link layer).
+            var isManagement = data[22] == 2 && data[23] == 0x03;
+            if (!isManagement && (data.Length < 26 || data[23] != 0x04 || data[24] != 0x02))
             {
-                Send(Frame(0x0206, new byte[] {0, 0x22}), Target(data, 6, sender)); // E_CONNECTION_TYPE
+                Send(Frame(0x0206, new byte[] {0, 0x22}), Target(data, 6, sender), stream); // E_CONNECTION_TYPE
                 return;
             }
 
             byte channel = 0;
             lock (_lock)
             {
-                if (_tunnels.Count < MaxTunnels)
+                if (_connections.Count < MaxConnections)
                 {
                     channel = 1;
-                    while (_tunnels.ContainsKey(channel))
+                    while (_connections.ContainsKey(channel))
                     {
                         channel++;
                     }
-                    _tunnels[channel] = new Tunnel {DataEndPoint = Target(data, 14, sender)};
+                    _connections[channel] = new Connection {DataEndPoint = Target(data, 14, sender), Stream = stream, IsManagement = isManagement};
                 }
             }
 
             if (channel == 0)
             {
-                Send(Frame(0x0206, new byte[] {0, 0x24}), Target(data, 6, sender)); // E_NO_MORE_CONNECTIONS
+                Send(Frame(0x0206, new byte[] {0, 0x24}), Target(data, 6, sender), stream); // E_NO_MORE_CONNECTIONS
                 return;
             }
 
             var tunnelAddress = (ushort) (IndividualAddress + channel);
-            Send(Frame(0x0206, new byte[] {channel, 0}, Hpai(ControlEndPoint), new byte[] {4, 4, (byte) (tunnelAddress >> 8), (byte) tunnelAddress}), Target(data, 6, sender));
+            var crd = isManagement ? new byte[] {2, 3} : new byte[] {4, 4, (byte) (tunnelAddress >> 8), (byte) tunnelAddress};
+            Send(Frame(0x0206, new byte[] {channel, 0}, stream == null ? Hpai(ControlEndPoint) : RouteBackHpai, crd), Target(data, 6, sender), stream);
         }
 
         /// <summary>
-        /// A request with the expected sequence number is acknowledged and an L_Data.req (0x11) is
-        /// confirmed with an L_Data.con (0x2E); a repeat of the last one is acknowledged again and
-        /// dropped, anything else is dropped.
+        /// The connection on the channel, when it was opened over the same TCP connection (or both
+        /// over UDP). Called under the lock.
         /// </summary>
-        void Tunnelling(byte[] data)
+        Connection Find(byte channel, NetworkStream stream)
+        {
+            return _connections.TryGetValue(channel, out var connection) && connection.Stream == stream ? connection : null;
+        }
+
+        /// <summary>
+        /// A tunnelling request on a tunnel or a device configuration request on a device
+        /// management connection. Over UDP, one with the expected sequence number is acknowledged
+        /// and answered, a repeat of the last one is acknowledged again and dropped, anything else
+        /// is dropped; over TCP there are no acks and each one is answered. The answer is sent as
+        /// a request of the same service.
+        /// </summary>
+        void ChannelRequest(byte[] data, int service, NetworkStream stream)
         {
             var channel = data[7];
             var sequence = data[8];
-            Tunnel tunnel;
-            byte[] confirmation = null;
+            Connection connection;
+            byte[] answer = null;
             lock (_lock)
             {
-                if (!_tunnels.TryGetValue(channel, out tunnel))
+                connection = Find(channel, stream);
+                if (connection == null || connection.IsManagement != (service == 0x0310))
                 {
                     return;
                 }
 
-                if (sequence == tunnel.ReceiveSequence)
+                if (stream != null || sequence == connection.ReceiveSequence)
                 {
-                    tunnel.ReceiveSequence++;
-                    if (data[10] == 0x11)
+                    connection.ReceiveSequence++;
+                    var cemi = Answer(data.AsSpan(10).ToArray());
+                    if (cemi != null)
                     {
-                        var cemi = new byte[data.Length - 10];
-                        Array.Copy(data, 10, cemi, 0, cemi.Length);
-                        cemi[0] = 0x2E;
-                        confirmation = Frame(0x0420, new byte[] {4, channel, tunnel.SendSequence++, 0}, cemi);
+                        answer = Frame(service, new byte[] {4, channel, connection.SendSequence++, 0}, cemi);
                     }
                 }
-                else if (sequence != (byte) (tunnel.ReceiveSequence - 1))
+                else if (sequence != (byte) (connection.ReceiveSequence - 1))
                 {
                     return;
                 }
             }
 
-            Send(Frame(0x0421, new byte[] {4, channel, sequence, 0}), tunnel.DataEndPoint);
-            if (confirmation != null)
+            if (stream == null)
             {
-                Send(confirmation, tunnel.DataEndPoint);
+                Send(Frame(service + 1, new byte[] {4, channel, sequence, 0}), connection.DataEndPoint, null);
+            }
+            if (answer != null)
+            {
+                Send(answer, connection.DataEndPoint, stream);
             }
         }
 
-        void Send(byte[] frame, IPEndPoint target)
+        /// <summary>
+        /// An L_Data.req (0x11) is confirmed with an L_Data.con (0x2E), an M_PropRead.req (0xFC)
+        /// with an M_PropRead.con (0xFB); other cEMI messages get no answer.
+        /// </summary>
+        byte[] Answer(byte[] cemi)
+        {
+            if (cemi[0] == 0x11)
+            {
+                cemi[0] = 0x2E;
+                return cemi;
+            }
+
+            return cemi[0] == 0xFC && cemi.Length == 7 ? PropertyRead(cemi) : null;
+        }
+
+        /// <summary>
+        /// M_PropRead.req: object type, object instance, property id, then the number of elements
+        /// (4 bits) and the start index (12 bits). The M_PropRead.con carries the elements read
+        /// from the interface's own values, or no elements and error code 0x07 (void DP) for a
+        /// property it does not have or elements beyond its end.
+        /// </summary>
+        byte[] PropertyRead(byte[] request)
+        {
+            var (value, elementSize) = (((request[1] << 8) | request[2]), request[4]) switch
+            {
+                (0, 11) => (_macAddress, 6), // device object: PID_SERIAL_NUMBER
+                (11, 52) => (new[] {(byte) (IndividualAddress >> 8), (byte) IndividualAddress}, 2), // KNXnet/IP parameter object: PID_KNX_INDIVIDUAL_ADDRESS
+                (11, 76) => (FriendlyNameField(), 1), // KNXnet/IP parameter object: PID_FRIENDLY_NAME
+                _ => (null, 1)
+            };
+            var count = request[5] >> 4;
+            var start = ((request[5] & 0x0F) << 8) | request[6];
+            var elements = new byte[] {0x07};
+            if (value != null && start > 0 && (start - 1 + count) * elementSize <= value.Length)
+            {
+                elements = value.AsSpan((start - 1) * elementSize, count * elementSize).ToArray();
+            }
+            else
+            {
+                count = 0;
+            }
+
+            request[0] = 0xFB;
+            request[5] = (byte) ((count << 4) | (start >> 8));
+            return Concat(request, elements);
+        }
+
+        /// <summary>
+        /// On the TCP connection when there is one, else by UDP to the target.
+        /// </summary>
+        void Send(byte[] frame, IPEndPoint target, NetworkStream stream)
         {
             try
             {
-                _control.Send(frame, frame.Length, target);
+                if (stream != null)
+                {
+                    stream.Write(frame);
+                }
+                else
+                {
+                    _control.Send(frame, frame.Length, target);
+                }
             }
-            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+            catch (Exception e) when (e is SocketException || e is IOException || e is ObjectDisposedException)
             {
                 Console.WriteLine($"KNX/IP stand-in: sending to {target} failed: {e.Message}");
             }
@@ -252,7 +400,7 @@ namespace Melvolin.StandIn
 
         static byte[] Hpai(IPEndPoint endPoint)
         {
-            var hpai = (byte[]) EmptyHpai.Clone();
+            var hpai = new byte[8];
             hpai[0] = 8;
             hpai[1] = 1; // UDP over IPv4
             endPoint.Address.GetAddressBytes().CopyTo(hpai, 2);
@@ -272,15 +420,24 @@ namespace Melvolin.StandIn
             _macAddress.CopyTo(dib, 8); // serial number, taken from the MAC
             SearchGroup.GetAddressBytes().CopyTo(dib, 14);
             _macAddress.CopyTo(dib, 18);
-            var name = Encoding.Latin1.GetBytes(FriendlyName);
-            Array.Copy(name, 0, dib, 24, Math.Min(30, name.Length));
+            FriendlyNameField().CopyTo(dib, 24);
             return dib;
         }
 
         /// <summary>
-        /// Core and tunnelling, each version 1.
+        /// The friendly name in its 30 bytes, Latin-1, cut or padded with zeros.
         /// </summary>
-        static byte[] ServiceFamiliesDib() => new byte[] {6, 0x02, 0x02, 1, 0x04, 1};
+        byte[] FriendlyNameField()
+        {
+            var name = new byte[30];
+            Encoding.Latin1.GetBytes(FriendlyName, 0, Math.Min(30, FriendlyName.Length), name, 0);
+            return name;
+        }
+
+        /// <summary>
+        /// Core version 2 (TCP), device management and tunnelling version 1.
+        /// </summary>
+        static byte[] ServiceFamiliesDib() => new byte[] {8, 0x02, 0x02, 2, 0x03, 1, 0x04, 1};
 
         /// <summary>
         /// Medium status OK, max APDU 254, mask version 0x091A (TP1 IP interface).
@@ -311,9 +468,15 @@ namespace Melvolin.StandIn
             return result.ToArray();
         }
 
-        sealed class Tunnel
+        /// <summary>
+        /// A tunnel or a device management connection; over TCP, <see cref="Stream"/> is the TCP
+        /// connection it belongs to.
+        /// </summary>
+        sealed class Connection
         {
             public IPEndPoint DataEndPoint;
+            public NetworkStream Stream;
+            public bool IsManagement;
             public byte ReceiveSequence;
             public byte SendSequence;
         }

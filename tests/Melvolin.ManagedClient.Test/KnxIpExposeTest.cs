@@ -73,11 +73,8 @@ namespace Melvolin.ManagedClient.Test
             await client.ConnectAsync();
             var notifications = new RecordedNotifications();
             using var handler = new EtsClientHandler(client, line => { }, "RA - ", false, a => a(), notifications, true, false);
-            Assert.True(string.IsNullOrEmpty(await handler.DoExposeWithoutContinuousDiscover(true)));
-
-            var device = await WaitForAsync(() => handler.Devices.FirstOrDefault(d => d.KnxIpPort == DevicePort && d.ProxyIpPort != null));
-            Assert.Equal((ushort?) 35170, device.ProxyIpPort);
-            var proxy = new IPEndPoint(IPAddress.Loopback, 35170);
+            var proxy = await ExposeAsync(handler);
+            Assert.Equal(35170, proxy.Port);
 
             // A local search request is answered with the proxy endpoint.
             var search = new SearchRequest();
@@ -102,10 +99,8 @@ namespace Melvolin.ManagedClient.Test
             await SendAsync(state, proxy);
             Assert.Equal(ErrorCodes.NoError, (await ReceiveAsync(ConnectionStateResponse.IsOfType, new ConnectionStateResponse())).Status);
 
-            // L_Data.req of a group write: acknowledged, then confirmed (L_Data.con) by the device.
-            var request = new TunnelingRequest {KnxTelegram = new byte[] {0x11, 0, 0xBC, 0xE0, 0x11, 0xFB, 0x08, 0x01, 0x01, 0x00, 0x81}};
-            request.ConHeader.Channel = channel;
-            request.TotalLength += (ushort) request.KnxTelegram.Length;
+            // Acknowledged, then confirmed (L_Data.con) by the device.
+            var request = LDataRequest(channel);
             await SendAsync(request, proxy);
             var ack = await ReceiveAsync(TunnelingAck.IsOfType, new TunnelingAck());
             Assert.Equal((channel, 0, ErrorCodes.NoError), (ack.ConHeader.Channel, ack.ConHeader.SequenceCounter, ack.ConHeader.Status));
@@ -119,6 +114,69 @@ namespace Melvolin.ManagedClient.Test
 
             await DisconnectAsync(proxy, channel);
             Assert.Equal(notifications.Opened, notifications.Closed);
+        }
+
+        /// <summary>
+        /// The device announces core version 2, so the proxy also takes TCP clients on its port;
+        /// over TCP the answers come on the same connection and no tunnelling acks are sent.
+        /// </summary>
+        [Fact]
+        public async Task TcpClientTunnelsThroughTheProxy()
+        {
+            using var client = await _standIn.ConnectAsync();
+            var notifications = new RecordedNotifications();
+            using var handler = new EtsClientHandler(client, line => { }, "RA - ", false, a => a(), notifications, true, false);
+            using var ets = new TcpClient();
+            await ets.ConnectAsync(await ExposeAsync(handler));
+            var stream = ets.GetStream();
+
+            var connect = new ConnectRequest(ConnectionType.TunnelConnection, false);
+            ((CRITunnel) connect.Cri).Layer = KnxLayer.TunnelLinkLayer;
+            connect.ControlEndPoint.HostProtocol = HostProtocol.TcpIpv4;
+            connect.DataEndPoint.HostProtocol = HostProtocol.TcpIpv4;
+            await stream.WriteAsync(connect, 0, connect.TotalLength);
+            var connected = new ConnectResponse(ConnectionType.TunnelConnection);
+            connected.FromByteArray(await ReadFrameAsync(stream, ConnectResponse.IsOfType));
+            Assert.Equal(ErrorCodes.NoError, connected.StatusCode);
+            Assert.Single(notifications.Opened);
+
+            var request = LDataRequest(connected.Channel);
+            await stream.WriteAsync(request, 0, request.TotalLength);
+            var confirmation = new TunnelingRequest();
+            confirmation.FromByteArray(await ReadFrameAsync(stream, TunnelingRequest.IsOfType));
+            Assert.Equal(new byte[] {0x2E}.Concat(request.KnxTelegram.Skip(1)), confirmation.KnxTelegram);
+
+            var disconnect = new DisconnectRequest {Channel = connected.Channel};
+            disconnect.ControlEndPoint.HostProtocol = HostProtocol.TcpIpv4;
+            await stream.WriteAsync(disconnect, 0, disconnect.TotalLength);
+            Assert.Equal(connected.Channel, (await ReadFrameAsync(stream, DisconnectResponse.IsOfType))[6]);
+            Assert.Equal(notifications.Opened, notifications.Closed);
+        }
+
+        [Fact]
+        public async Task DeviceManagementConnectionReadsAPropertyOfTheInterface()
+        {
+            using var client = await _standIn.ConnectAsync();
+            using var handler = new EtsClientHandler(client, line => { }, "RA - ", false, a => a(), new RecordedNotifications(), true, false);
+            var proxy = await ExposeAsync(handler);
+            var channel = await ConnectAsync(proxy, ConnectionType.DeviceMgmtConnection);
+
+            // M_PropRead.req: KNXnet/IP parameter object (11), instance 1, PID_KNX_INDIVIDUAL_ADDRESS
+            // (52), one element from index 1.
+            var request = new DeviceConfigRequest {KnxTelegram = new byte[] {0xFC, 0, 11, 1, 52, 0x10, 1}};
+            request.ConHeader.Channel = channel;
+            request.TotalLength += (ushort) request.KnxTelegram.Length;
+            await SendAsync(request, proxy);
+            var ack = await ReceiveAsync(DeviceConfigAck.IsOfType, new DeviceConfigAck());
+            Assert.Equal((channel, 0, ErrorCodes.NoError), (ack.ConHeader.Channel, ack.ConHeader.SequenceCounter, ack.ConHeader.Status));
+            var confirmation = await ReceiveAsync(DeviceConfigRequest.IsOfType, new DeviceConfigRequest());
+            Assert.Equal(new byte[] {0xFB, 0, 11, 1, 52, 0x10, 1, 0x11, 0xFA}, confirmation.KnxTelegram);
+            var confirmationAck = new DeviceConfigAck();
+            confirmationAck.ConHeader.Channel = channel;
+            confirmationAck.ConHeader.SequenceCounter = confirmation.ConHeader.SequenceCounter;
+            await SendAsync(confirmationAck, proxy);
+
+            await DisconnectAsync(proxy, channel);
         }
 
         [Fact]
@@ -158,14 +216,38 @@ namespace Melvolin.ManagedClient.Test
 
         IPEndPoint EtsEndPoint => (IPEndPoint) _ets.Client.LocalEndPoint;
 
-        async Task<byte> ConnectAsync(IPEndPoint proxy)
+        /// <summary>
+        /// Exposes the stand-in device and gives its local proxy endpoint.
+        /// </summary>
+        async Task<IPEndPoint> ExposeAsync(EtsClientHandler handler)
         {
-            var connect = new ConnectRequest(ConnectionType.TunnelConnection, false);
-            ((CRITunnel) connect.Cri).Layer = KnxLayer.TunnelLinkLayer;
+            Assert.True(string.IsNullOrEmpty(await handler.DoExposeWithoutContinuousDiscover(true)));
+            var device = await WaitForAsync(() => handler.Devices.FirstOrDefault(d => d.KnxIpPort == DevicePort && d.ProxyIpPort != null));
+            return new IPEndPoint(IPAddress.Loopback, device.ProxyIpPort.Value);
+        }
+
+        /// <summary>
+        /// L_Data.req of a group write.
+        /// </summary>
+        static TunnelingRequest LDataRequest(byte channel)
+        {
+            var request = new TunnelingRequest {KnxTelegram = new byte[] {0x11, 0, 0xBC, 0xE0, 0x11, 0xFB, 0x08, 0x01, 0x01, 0x00, 0x81}};
+            request.ConHeader.Channel = channel;
+            request.TotalLength += (ushort) request.KnxTelegram.Length;
+            return request;
+        }
+
+        async Task<byte> ConnectAsync(IPEndPoint proxy, ConnectionType type = ConnectionType.TunnelConnection)
+        {
+            var connect = new ConnectRequest(type, false);
+            if (connect.Cri is CRITunnel tunnel)
+            {
+                tunnel.Layer = KnxLayer.TunnelLinkLayer;
+            }
             connect.ControlEndPoint.EndPoint = EtsEndPoint;
             connect.DataEndPoint.EndPoint = EtsEndPoint;
             await SendAsync(connect, proxy);
-            var connected = await ReceiveAsync(ConnectResponse.IsOfType, new ConnectResponse(ConnectionType.TunnelConnection));
+            var connected = await ReceiveAsync(ConnectResponse.IsOfType, new ConnectResponse(type));
             Assert.Equal(ErrorCodes.NoError, connected.StatusCode);
             // The client is to send its tunnelling requests to the proxy, not to the device.
             Assert.Equal(proxy, connected.DataEndPoint.EndPoint);
@@ -203,6 +285,21 @@ namespace Melvolin.ManagedClient.Test
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The next frame on the TCP stream, each as long as its header says; it must be of the
+        /// expected type.
+        /// </summary>
+        static async Task<byte[]> ReadFrameAsync(NetworkStream stream, Func<byte[], bool> isOfType)
+        {
+            var header = new byte[Header.Length];
+            await stream.ReadExactlyAsync(header).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+            var frame = new byte[Header.MakeUShort(header, 4)];
+            header.CopyTo(frame, 0);
+            await stream.ReadExactlyAsync(frame.AsMemory(Header.Length)).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.True(isOfType(frame), Header.TryGetServiceTypeIdAsString(frame));
+            return frame;
         }
 
         static async Task<T> WaitForAsync<T>(Func<T> find) where T : class
