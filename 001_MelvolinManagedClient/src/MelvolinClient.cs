@@ -300,6 +300,7 @@ namespace Melvolin.ManagedClient
             // Cleared so that an indication from the previous session is not seen as one for this
             // session.
             _disconnectIndicationReceived.Reset();
+            _helloResponseStatus = null;
 
             // A new token source is needed for each session, because the close cancels and
             // disposes the previous one.
@@ -348,9 +349,9 @@ namespace Melvolin.ManagedClient
             // Connected, the hello was rejected or something else came first.
             if (!await _receivedMessageEvent.WaitOneAsync(Timeout, _cancellationTokenSource.Token) || State != ConnectionState.Connected)
             {
-                State = ConnectionState.Disconnected;
                 if (_helloResponseStatus != null && _helloResponseStatus.Value != ClientConnectResult.Success)
                 {
+                    State = ConnectionState.Disconnected;
                     // ensure that all spawned fbox threads are finished before throwing exception
                     // to avoid initialize race conditions with the device when trying to reconnect
                     // the Process method on fbox is a bit lengthy later on, so for some Akeys it might happen
@@ -364,7 +365,9 @@ namespace Melvolin.ManagedClient
                     throw new ClientConnectException(_helloResponseStatus.Value);
                 }
 
-                LastDisconnectReason = ClientDisconnectReason.ClientHelloTimeout;
+                // Closes the hub connection and its read thread, so a later connect does not
+                // share them with this attempt.
+                await InternalForcedClose(ClientDisconnectReason.ClientHelloTimeout);
                 throw new ClientConnectException(ClientConnectResult.HubTimeout);
             }
 

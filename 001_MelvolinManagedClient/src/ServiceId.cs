@@ -137,8 +137,7 @@ namespace Melvolin.ManagedClient
         public bool Equals(ServiceId other)
         {
             // Equality compares only the pretty-printed first ten characters, so a long id and its
-            // short form are equal. GetHashCode, however, hashes the full _id, so a short and long
-            // pair are equal yet can hash differently. A null argument throws.
+            // short form are equal, and GetHashCode hashes the same text. A null argument throws.
             return (other.ToString().CompareTo(ToString()) == 0);
         }
 
@@ -208,7 +207,7 @@ namespace Melvolin.ManagedClient
                 return 0;
             }
 
-            return _id.GetHashCode();
+            return ToString().GetHashCode();
         }
 
         public override string ToString()

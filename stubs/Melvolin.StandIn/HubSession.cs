@@ -28,13 +28,15 @@ namespace Melvolin.StandIn
         private readonly StandInData _data;
         private readonly byte _clientId;
         private readonly ILogger _log;
+        private readonly bool _answerHello;
         private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
         private readonly CancellationTokenSource _end = new CancellationTokenSource();
         private readonly Dictionary<ushort, Socket> _sockets = new Dictionary<ushort, Socket>();
         private ushort _lastSocket;
 
-        public HubSession(WebSocket webSocket, PortalApi portal, StandInData data, byte clientId, ILogger log)
+        public HubSession(WebSocket webSocket, PortalApi portal, StandInData data, byte clientId, ILogger log, bool answerHello)
         {
+            _answerHello = answerHello;
             _webSocket = webSocket;
             _portal = portal;
             _data = data;
@@ -125,6 +127,16 @@ namespace Melvolin.StandIn
             }
 
             var hello = new HubMessageReader(frame);
+            if (!_answerHello)
+            {
+                // test hook: the hello gets no answer; the session waits for the client's close
+                while (await ReceiveAsync() != null)
+                {
+                }
+
+                return false;
+            }
+
             if (hello.Opcode != HubOpcode.HelloClientRequest)
             {
                 await _webSocket.CloseAsync(WebSocketCloseStatus.ProtocolError, "hello expected", CancellationToken.None);

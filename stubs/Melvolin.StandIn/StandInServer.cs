@@ -95,6 +95,12 @@ namespace Melvolin.StandIn
         /// <summary>The test CA; it can issue more server certificates for the site.</summary>
         public StandInCertificates Certificates { get; }
 
+        /// <summary>Test hook: when false, the hub leaves each hello unanswered.</summary>
+        public bool AnswerHello { get; set; } = true;
+
+        /// <summary>The hub sessions still open.</summary>
+        public int SessionCount => _sessions.Count;
+
         public Uri PortalUri => new Uri($"https://127.0.0.1:{_options.PortalPort}/");
 
         public Uri HubUri => new Uri($"wss://127.0.0.1:{_options.HubPort}/hub");
@@ -216,7 +222,7 @@ namespace Melvolin.StandIn
 
             using var webSocket = await context.WebSockets.AcceptWebSocketAsync();
             var clientId = (byte)(Interlocked.Increment(ref _lastClientId) % 255 + 1);
-            var session = new HubSession(webSocket, _portal, Data, clientId, _log);
+            var session = new HubSession(webSocket, _portal, Data, clientId, _log, AnswerHello);
             _sessions[session] = 0;
             try
             {

@@ -66,6 +66,31 @@ namespace Melvolin.ManagedClient.Test
         }
 
         [Fact]
+        public async Task UnansweredHelloTimesOutAndClosesTheHubConnection()
+        {
+            _standIn.Server.AnswerHello = false;
+            try
+            {
+                using var client = new MelvolinClient(_standIn.ServiceId, _standIn.AKey, "test") { Timeout = TimeSpan.FromSeconds(1) };
+
+                var refused = await Assert.ThrowsAsync<ClientConnectException>(client.ConnectAsync);
+
+                Assert.Equal(ClientConnectResult.HubTimeout, refused.Result);
+                Assert.Equal(ClientDisconnectReason.ClientHelloTimeout, client.LastDisconnectReason);
+                for (var i = 0; i < 50 && _standIn.Server.SessionCount != 0; i++)
+                {
+                    await Task.Delay(100);
+                }
+
+                Assert.Equal(0, _standIn.Server.SessionCount);
+            }
+            finally
+            {
+                _standIn.Server.AnswerHello = true;
+            }
+        }
+
+        [Fact]
         public async Task NamesResolveAtTheSite()
         {
             using var client = new MelvolinClient(_standIn.ServiceId, _standIn.AKey, "test");

@@ -4,7 +4,8 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Service ids, registration id checksum and the web-proxy URL mapping (no hub needed).
+    /// Service ids, registration id checksum, the web-proxy URL mapping and the client's action
+    /// runner (no hub needed).
     /// </summary>
     public class ServiceIdAndUtilsTest
     {
@@ -18,6 +19,7 @@ namespace Melvolin.ManagedClient.Test
             Assert.Equal(RegistrationId, id.Id);
             Assert.Equal("AB-12CDEFGH", id.ShortId);
             Assert.Equal(new ServiceId(RegistrationId), id);
+            Assert.Contains(new ServiceId(RegistrationId), new System.Collections.Generic.HashSet<ServiceId> { id });
             Assert.True(ServiceId.IsValidId("AB12CDEFGH"));
         }
 
@@ -30,6 +32,18 @@ namespace Melvolin.ManagedClient.Test
         {
             Assert.False(MelvolinClient.CheckRegistrationId(id));
             Assert.Throws<ArgumentException>(() => new ServiceId(RegistrationId) { Id = id });
+        }
+
+        [Fact]
+        public void RunnerStopRunsTheActionsStillQueued()
+        {
+            var runner = new Internal.AsyncTaskRunnerWithCounter(Logging.GetLogger(typeof(ServiceIdAndUtilsTest)), "test");
+            var ran = 0;
+            runner.ProcessAsync(() => System.Threading.Thread.Sleep(200));
+            runner.ProcessAsync(() => ran++);
+
+            Assert.True(runner.StopAndWaitForAllFinished());
+            Assert.Equal(1, ran);
         }
 
         [Fact]

@@ -53,7 +53,10 @@ namespace Melvolin.ManagedClient.Internal
             };
             _processThread.Start();
 
-            RunningAsyncThreads.Add(this);
+            lock (RunningAsyncThreads)
+            {
+                RunningAsyncThreads.Add(this);
+            }
         }
 
         public override string ToString()
@@ -134,16 +137,23 @@ namespace Melvolin.ManagedClient.Internal
         /// </summary>
         public bool StopAndWaitForAllFinished()
         {
-            if (RunningAsyncThreads.Contains(this))
+            lock (RunningAsyncThreads)
             {
-                RunningAsyncThreads.Remove(this);
+                if (RunningAsyncThreads.Contains(this))
+                {
+                    RunningAsyncThreads.Remove(this);
+                }
             }
 
-            _stopProcessing.Set();
+            // The stop is queued behind the actions already waiting, so they all run first; the
+            // join waits at most one second for them.
+            lock (_lock)
+            {
+                _queue.Enqueue(() => _stopProcessing.Set());
+            }
+
             _checkQueue.Set();
 
-            // Actions still queued when stop is set are not run; the join waits at most one second
-            // for the current action to finish.
             if (_processThread.IsAlive && !_processThread.Join(TimeSpan.FromSeconds(1)))
             {
                 _log.FatalFormat("failed to wait for all async tasks processed, having {0} tasks left", TasksRunning);
