@@ -159,9 +159,9 @@ namespace Melvolin.ManagedClient
             // only through the events.
             Task.Run(async () =>
             {
+                MelvolinClient localRef = null;
                 try
                 {
-                    MelvolinClient localRef;
                     lock (_lock)
                     {
                         // The field is copied under the lock because a close or a dispose may null
@@ -173,18 +173,18 @@ namespace Melvolin.ManagedClient
                         await localRef.ConnectAsync();
                         // Raised after every successful connect, including reconnects, not only
                         // the first one.
-                        MelvolinClientOpened();
+                        MelvolinClientOpened(localRef);
                     }
                 }
                 catch (ClientConnectException ex)
                 {
                     // Client failed to connect
-                    EventConnectFailedAndInitRetry(ex);
+                    EventConnectFailedAndInitRetry(ex, localRef);
                 }
                 catch (Exception ex)
                 {
                     // not expected, this method only throws ClientConnectException
-                    EventConnectFailedAndInitRetry(ex);
+                    EventConnectFailedAndInitRetry(ex, localRef);
                 }
             }, _cancellationTokenSource.Token);
         }
@@ -193,7 +193,7 @@ namespace Melvolin.ManagedClient
         /// Any failure other than ClientConnectException is reported to handlers as
         /// UserSessionDenied.
         /// </summary>
-        private void EventConnectFailedAndInitRetry(Exception connectException)
+        private void EventConnectFailedAndInitRetry(Exception connectException, MelvolinClient failedClient)
         {
             _log.InfoFormat("{2} - Failed to connect to {0}: {1}", _connectorId, connectException, this);
 
@@ -207,22 +207,29 @@ namespace Melvolin.ManagedClient
                     : ClientConnectResult.UserSessionDenied);
             }
 
-            // The failed client is unhooked and dropped so the next attempt can pass the
-            // already-initialized check.
+            // The failed client is unhooked, dropped and disposed so the next attempt can pass the
+            // already-initialized check. A close that came first has already done so and set up
+            // the retry.
             lock (_lock)
             {
-                // Throws if _melvolinClient was already cleared by a concurrent close.
-                _melvolinClient.Closed -= MelvolinClientClosed;
+                if (_melvolinClient != failedClient)
+                {
+                    return;
+                }
+
                 _melvolinClient = null;
             }
+
+            failedClient.Closed -= MelvolinClientClosed;
+            failedClient.Dispose();
             RetryCreatingMelvolinClient();
         }
 
-        private void MelvolinClientOpened()
+        private void MelvolinClientOpened(MelvolinClient client)
         {
             _log.InfoFormat("{0} - Opened MELVOLIN client", this);
             if (ConnectionOpened != null)
-                ConnectionOpened(_melvolinClient);
+                ConnectionOpened(client);
         }
 
         /// <summary>

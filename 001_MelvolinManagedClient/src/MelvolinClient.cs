@@ -624,13 +624,14 @@ namespace Melvolin.ManagedClient
                 if (hub.State == WebSocketState.Open)
                 {
                     await hub.CloseAsync(WebSocketCloseCode.Normal, "Graceful close");
-                    // Disposal runs in the background. An ObjectDisposedException there means the
-                    // hub is already gone and is ignored.
-                    Task.Run(() =>
-                    {
-                        IgnoreObjectDisposedAndLogAllOtherExceptions(() => hub.Dispose());
-                    });
                 }
+
+                // Disposal runs in the background, also for a hub that is already closed. An
+                // ObjectDisposedException there means the hub is already gone and is ignored.
+                Task.Run(() =>
+                {
+                    IgnoreObjectDisposedAndLogAllOtherExceptions(() => hub.Dispose());
+                });
                 if (reason != ClientDisconnectReason.ClientNormalClose)
                 {
                     // maximal 100ms to wait for client hub closed callback

@@ -83,7 +83,7 @@ namespace Melvolin.ManagedClient
         public static async Task<ServiceInfo> GetServiceInfoAsync(ServiceId id, string aKey)
         {
             var clientInitParameters = MelvolinClientInitParameters.GetClientParameters();
-            var webServiceCaller = new WebServiceCaller(aKey, id, clientInitParameters.ServerRoot,
+            using var webServiceCaller = new WebServiceCaller(aKey, id, clientInitParameters.ServerRoot,
                 clientInitParameters.GetWebserverCertificate(), MelvolinClient.DefaultTimeout);
             var response =
                 await webServiceCaller.PerformWebServiceApiCall(new Uri("api/melvolin-client/get_device_infos", UriKind.Relative)).ConfigureAwait(false);

@@ -20,8 +20,13 @@ namespace FENVEVEX.Editor
                 if (dialog.Owner != null)
                 {
                     dialog.WindowStartupLocation = WindowStartupLocation.Manual;
-                    dialog.Left = dialog.Owner.Left + (dialog.Owner.Width - dialog.ActualWidth) / 2;
-                    dialog.Top = dialog.Owner.Top + (dialog.Owner.Height - dialog.ActualHeight) / 2;
+                    // A maximized owner keeps its restored Left, Top, Width and Height, so its shown
+                    // position is taken from the screen and its size from ActualWidth/ActualHeight.
+                    var ownerTopLeft = dialog.Owner.WindowState == WindowState.Maximized
+                        ? PresentationSource.FromVisual(dialog.Owner).CompositionTarget.TransformFromDevice.Transform(dialog.Owner.PointToScreen(new Point(0, 0)))
+                        : new Point(dialog.Owner.Left, dialog.Owner.Top);
+                    dialog.Left = ownerTopLeft.X + (dialog.Owner.ActualWidth - dialog.ActualWidth) / 2;
+                    dialog.Top = ownerTopLeft.Y + (dialog.Owner.ActualHeight - dialog.ActualHeight) / 2;
                     // Setting Topmost on and then off again brings the dialog to the front without
                     // leaving it pinned above other windows.
                     dialog.Topmost = true;

@@ -130,9 +130,9 @@ namespace Melvolin.ManagedClient.Internal
                 // A malformed file throws here, inside the static constructor, which turns into a
                 // TypeInitializationException on first use of this type.
                 xmlDoc.LoadXml(File.ReadAllText(probingFile));
-                string serverHostname = xmlDoc["MelvolinServer"]?.InnerText;
+                string serverHostname = xmlDoc["MelvolinServer"]?.InnerText.Trim();
                 // A missing root element leaves the default host in place; an empty one is taken
-                // as given.
+                // as given. The text is trimmed, so the host may stand on its own indented line.
                 if (serverHostname != null)
                 {
                     PortalRootServer = serverHostname;

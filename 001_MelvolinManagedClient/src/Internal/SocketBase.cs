@@ -182,7 +182,7 @@ namespace Melvolin.ManagedClient.Internal
             // True when the socket was still open, so OnSocketClosed runs at most once per forced
             // close.
             bool wasClosed = State != ConnectionState.Disconnected;
-            State = ConnectionState.Disconnected;
+            UpdateState(ConnectionState.Disconnected);
             if (LocalPort != 0)
             {
                 MelvolinClient.Unregister(_socketImpl);
