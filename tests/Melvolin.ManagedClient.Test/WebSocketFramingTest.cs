@@ -11,6 +11,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Melvolin.ManagedClient.Internal;
 using Melvolin.ManagedClient.WebSocket;
 using Melvolin.ManagedClient.WebSocket.Common;
 using Melvolin.ManagedClient.WebSocket.Events;
@@ -143,7 +144,68 @@ namespace Melvolin.ManagedClient.Test
             }
         }
 
-        private static async Task<SysWebSocket> AcceptWebSocketAsync(TcpListener listener, X509Certificate2 serverCert, CancellationToken token)
+        [Fact]
+        public async Task FrameSentWithHandshakeResponseIsReceived()
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            var (caPublic, serverCert) = CreateCaAndServerCertificate();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                byte[] toClient = RandomBytes(300);
+                Task<SysWebSocket> serverTask = AcceptWebSocketAsync(listener, serverCert, cts.Token,
+                    EncodeFrame(true, WebSocketOpCode.BinaryFrame, toClient, null));
+                var client = new WebSocketClient(cts.Token, caPublic);
+                var received = new TaskCompletionSource<byte[]>();
+                client.BinaryFrame += (s, e) => received.TrySetResult(e.Payload);
+
+                await client.OpenAsync(new Uri($"wss://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/hub"));
+                using SysWebSocket server = await serverTask;
+
+                Assert.Equal(toClient, await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task HubConnectionTrustsTheHubCaItIsGiven()
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            var (caPublic, serverCert) = CreateCaAndServerCertificate();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                Task<SysWebSocket> serverTask = AcceptWebSocketAsync(listener, serverCert, cts.Token);
+                var hub = new HubConnection(caPublic, cts.Token, TimeSpan.FromMinutes(1), Logging.GetLogger(typeof(WebSocketFramingTest)));
+
+                await hub.ConnectAsync(new Uri($"wss://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/hub"), TimeSpan.FromSeconds(10), null);
+                using SysWebSocket server = await serverTask;
+
+                Assert.Equal(System.Net.WebSockets.WebSocketState.Open, hub.State);
+                hub.Dispose();
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void CertificateNamingAnIpv6AddressMatchesThatAddress()
+        {
+            var (caPublic, serverCert) = CreateCaAndServerCertificate(IPAddress.Parse("fd00::5"));
+            var validator = new MelvolinServerCertificateValidator(caPublic, new Uri("wss://[fd00::5]:44302/hub"));
+
+            Assert.True(validator.CheckForMelvolinBasedServerCertificate(serverCert,
+                SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors));
+        }
+
+        private static async Task<SysWebSocket> AcceptWebSocketAsync(TcpListener listener, X509Certificate2 serverCert, CancellationToken token, byte[] firstFrame = null)
         {
             TcpClient tcp = await listener.AcceptTcpClientAsync(token);
             var ssl = new SslStream(tcp.GetStream());
@@ -154,11 +216,11 @@ namespace Melvolin.ManagedClient.Test
             byte[] response = Encoding.ASCII.GetBytes(
                 "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
                 $"Sec-WebSocket-Accept: {accept}\r\n\r\n");
-            await ssl.WriteAsync(response, token);
+            await ssl.WriteAsync(response.Concat(firstFrame ?? Array.Empty<byte>()).ToArray(), token);
             return SysWebSocket.CreateFromStream(ssl, new SysWebSocketCreationOptions { IsServer = true, KeepAliveInterval = TimeSpan.Zero });
         }
 
-        private static (X509Certificate2 CaPublic, X509Certificate2 ServerCert) CreateCaAndServerCertificate()
+        private static (X509Certificate2 CaPublic, X509Certificate2 ServerCert) CreateCaAndServerCertificate(IPAddress address = null)
         {
             using RSA caKey = RSA.Create(2048);
             var caRequest = new CertificateRequest("CN=Framing Test Root", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -169,7 +231,7 @@ namespace Melvolin.ManagedClient.Test
             RSA serverKey = RSA.Create(2048);
             var serverRequest = new CertificateRequest("CN=127.0.0.1", serverKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             var san = new SubjectAlternativeNameBuilder();
-            san.AddIpAddress(IPAddress.Loopback);
+            san.AddIpAddress(address ?? IPAddress.Loopback);
             serverRequest.CertificateExtensions.Add(san.Build());
             using X509Certificate2 serverPublic = serverRequest.Create(ca, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1), RandomBytes(8));
             return (X509CertificateLoader.LoadCertificate(ca.RawData), serverPublic.CopyWithPrivateKey(serverKey));

@@ -57,8 +57,8 @@ IxU+ChHOQXb0veZbVzHQTtO3jA==
 ";
 
         /// <summary>
-        /// The built-in root certificate is passed to every WebSocketClient created by
-        /// ConnectAsync.
+        /// The built-in root certificate; the default client configuration gives the same
+        /// certificate as the hub CA that ConnectAsync passes to the WebSocketClient.
         /// </summary>
         internal static X509Certificate2 MelvolinCaPublic = new X509Certificate2(System.Text.Encoding.UTF8.GetBytes(MelvolinRootPublic));
 
@@ -146,7 +146,7 @@ IxU+ChHOQXb0veZbVzHQTtO3jA==
         {
             // Must be created before the handlers below are attached, and the handlers before
             // OpenAsync, so the open event cannot be missed.
-            _hubWebSocket = new WebSocketClient(_webSocketCancellationTokenSource.Token, MelvolinCaPublic);
+            _hubWebSocket = new WebSocketClient(_webSocketCancellationTokenSource.Token, (X509Certificate2)_hubServerCert);
             if (hostnameHook != null)
             {
                 _hubWebSocket.SetDnsHook(host => hostnameHook(host));

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
@@ -145,10 +146,16 @@ namespace Melvolin.ManagedClient.WebSocket
                         for ( int i = 0 ; i < extensionValues.Length ; i++ )
                         {
                             keyPairStrings[i] = string.Empty;
-                            string[] keyValue = extensionValues[i].Split( new[] { ':', '=' } );
+                            //split at the first separator only, so an IPv6 address keeps its colons
+                            string[] keyValue = extensionValues[i].Split( new[] { ':', '=' }, 2 );
                             if ( keyValue.Length == 2 )
                             {
                                 keyPairStrings[i] = keyValue[1].Trim( '\r' ).Trim( ); //odd, but it is what it is!
+                                //an IPv6 address is written out in full, while the uri host has its short form
+                                if ( keyPairStrings[i].Contains( ':' ) && IPAddress.TryParse( keyPairStrings[i], out IPAddress address ) )
+                                {
+                                    keyPairStrings[i] = address.ToString( );
+                                }
                             }
 
                         }

@@ -9,7 +9,8 @@ namespace Melvolin.ManagedClient.WebSocket.Common
     internal class HttpHelper
     {
         /// <summary>
-        /// Reads http header from stream
+        /// Reads http header from stream, one byte at a time so that no byte after the header
+        /// (such as a first websocket frame) is taken from the stream
         /// </summary>
         /// <param name="stream">Stream to read from</param>
         /// <exception cref="EntityTooLargeException">Http header too long to fit in buffer.</exception>
@@ -29,7 +30,7 @@ namespace Melvolin.ManagedClient.WebSocket.Common
                 }
 
 
-                bytesRead = await stream.ReadAsync( buffer, offset, bufferSize - offset ).ConfigureAwait( false );
+                bytesRead = await stream.ReadAsync( buffer, offset, 1 ).ConfigureAwait( false );
                 offset += bytesRead;
 
                 string allText = Encoding.UTF8.GetString( buffer, 0, offset );
