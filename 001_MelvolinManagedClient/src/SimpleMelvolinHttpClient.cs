@@ -24,10 +24,10 @@ namespace Melvolin.ManagedClient
         int _contentLength = 0;
         bool _chunked = false;
         /// <summary>
-        /// Used as its own lock object, and is replaced while locked. A thread that still holds the
-        /// old reference can lock a different object from the next caller.
+        /// Replaced while locked, so it is guarded by _receiveBufferLock, not by itself.
         /// </summary>
         byte[] _receiveBuffer = new byte[] { };
+        readonly object _receiveBufferLock = new object();
         readonly ManualResetEvent _connectionClosed = new ManualResetEvent(false);
         readonly AutoResetEvent _serverDataReceived = new AutoResetEvent(false);
 
@@ -47,7 +47,7 @@ namespace Melvolin.ManagedClient
             _contentLength = 0;
             _connectionClosed.Reset();
             _serverDataReceived.Reset();
-            lock (_receiveBuffer)
+            lock (_receiveBufferLock)
             {
                 _receiveBuffer = new byte[] { };
             }
@@ -86,7 +86,9 @@ namespace Melvolin.ManagedClient
                 // the total time passes Timeout. Each wait gets only the time that is left.
                 while (!_connectionClosed.WaitOne(0) && watch.Elapsed < Timeout)
                 {
-                    await Task.Run(() => WaitHandle.WaitAny(new WaitHandle[] { _serverDataReceived, _connectionClosed }, Timeout - watch.Elapsed)).ConfigureAwait(false);
+                    // The time left is taken as zero once it has run out after the check above.
+                    var timeLeft = TimeSpan.FromTicks(Math.Max(0L, (Timeout - watch.Elapsed).Ticks));
+                    await Task.Run(() => WaitHandle.WaitAny(new WaitHandle[] { _serverDataReceived, _connectionClosed }, timeLeft)).ConfigureAwait(false);
                 }
 
                 watch.Stop();
@@ -100,7 +102,7 @@ namespace Melvolin.ManagedClient
                 Log.DebugFormat("HTTP GET call took {0}", watch.Elapsed);
 
                 string entireResponse;
-                lock (_receiveBuffer)
+                lock (_receiveBufferLock)
                 {
                     entireResponse = System.Text.Encoding.UTF8.GetString(_receiveBuffer);
                 }
@@ -137,7 +139,14 @@ namespace Melvolin.ManagedClient
 
                 if (_chunked)
                 {
-                    body = DecodeChunkedBody(body);
+                    // Chunk sizes count bytes, so the chunks are taken from the raw body bytes (one
+                    // Latin-1 char per byte) and only the joined data is decoded as UTF-8.
+                    string rawBody;
+                    lock (_receiveBufferLock)
+                    {
+                        rawBody = Encoding.Latin1.GetString(_receiveBuffer, _bodyBeginPos, _receiveBuffer.Length - _bodyBeginPos);
+                    }
+                    body = Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(DecodeChunkedBody(rawBody)));
                 }
 
                 return body;
@@ -160,7 +169,7 @@ namespace Melvolin.ManagedClient
         internal int BodyReceivedLength
         {
            // Only to be used after all _receivedBuffer modifications are done (e.g. after receive finished and response returned)
-           get { lock (_receiveBuffer) { return _receiveBuffer.Length - _bodyBeginPos; } }
+           get { lock (_receiveBufferLock) { return _receiveBuffer.Length - _bodyBeginPos; } }
         }
 
         void ThrowResponseInvalid(string response, string reason)
@@ -185,7 +194,7 @@ namespace Melvolin.ManagedClient
 
             var sData = Encoding.UTF8.GetString(data);
             Log.DebugFormat("http received: '{0}'", sData.Substring(0, Math.Min(50, sData.Length)));
-            lock (_receiveBuffer)
+            lock (_receiveBufferLock)
             {
                 Array.Resize(ref _receiveBuffer, _receiveBuffer.Length + data.Length);
                 Array.Copy(data, 0, _receiveBuffer, _receiveBuffer.Length - data.Length, data.Length);
@@ -198,7 +207,7 @@ namespace Melvolin.ManagedClient
             {
                 string sEntireResponse = null;
                 var i = 0;
-                lock (_receiveBuffer)
+                lock (_receiveBufferLock)
                 {
                     // Scans the whole buffer again on every chunk until "\r\n\r\n" appears, so a
                     // terminator split across two chunks is still found. The "i + 4 <" bound

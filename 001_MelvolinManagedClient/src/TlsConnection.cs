@@ -41,11 +41,22 @@ namespace Melvolin.ManagedClient
             _sslStream = new SslStream(ts, false);
             Task.Run(() =>
             {
-                _sslStream.AuthenticateAsServer(
-                    serverCertificate,
-                    false,
-                    SslProtocols.None,
-                    false);
+                try
+                {
+                    _sslStream.AuthenticateAsServer(
+                        serverCertificate,
+                        false,
+                        SslProtocols.None,
+                        false);
+                }
+                catch (Exception e)
+                {
+                    // no read thread is started, so the close is signalled here
+                    Log.InfoFormat("{0} - TLS server handshake failed: {1}", this, e);
+                    DataReceived?.Invoke(this, Array.Empty<byte>());
+                    return;
+                }
+
                 _readThread = new Thread(ReadThread) { Name = "ReadThread " + ToString() };
                 _readThread.Start();
             });

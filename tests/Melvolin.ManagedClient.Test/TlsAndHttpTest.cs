@@ -89,8 +89,10 @@ namespace Melvolin.ManagedClient.Test
             Assert.Equal("<html><body><h1>Stand-in site</h1><p>/status</p></body></html>", body);
         }
 
-        [Fact]
-        public async Task HttpsGetDecodesChunkedBody()
+        [Theory]
+        [InlineData("5\r\nhello\r\n7\r\n, world\r\n0\r\n\r\n", "hello, world")]
+        [InlineData("7\r\nGrüße\r\n0\r\n\r\n", "Grüße")]
+        public async Task HttpsGetDecodesChunkedBody(string chunkedBody, string expected)
         {
             using var certificate = IssueSiteCertificate();
             using var site = new TcpListener(IPAddress.Loopback, 0);
@@ -99,8 +101,7 @@ namespace Melvolin.ManagedClient.Test
             {
                 using var reader = new StreamReader(tls, Encoding.ASCII, false, 1024, true);
                 Assert.Equal("GET /page?x=1 HTTP/1.0", await reader.ReadLineAsync());
-                await tls.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n"
-                                                              + "5\r\nhello\r\n7\r\n, world\r\n0\r\n\r\n"));
+                await tls.WriteAsync(Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n" + chunkedBody));
             });
             using var client = await _standIn.ConnectAsync();
             using var http = new SimpleMelvolinHttpClient(client);
@@ -108,8 +109,34 @@ namespace Melvolin.ManagedClient.Test
             // Well within the client's timeout: the close after the server has gone must not wait for it.
             var body = await http.Get(new Uri($"https://webserver.lan:{Port(site)}/page?x=1")).WaitAsync(TimeSpan.FromSeconds(5));
 
-            Assert.Equal("hello, world", body);
+            Assert.Equal(expected, body);
             await server.WaitAsync(Wait);
+        }
+
+        [Fact]
+        public async Task ServerSideTlsSignalsCloseWhenHandshakeFails()
+        {
+            using var certificate = IssueSiteCertificate();
+            using var client = await _standIn.ConnectAsync();
+            using var server = new TcpServer(client);
+            var accepted = new TaskCompletionSource<TlsConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var received = new BlockingCollection<byte[]>();
+            server.OnNewConnection += connection =>
+            {
+                var tls = new TlsConnection(connection, certificate);
+                tls.DataReceived += (c, data) => received.Add(data);
+                accepted.TrySetResult(tls);
+            };
+
+            await server.Start(0);
+            using var peer = new TcpClient();
+            await peer.ConnectAsync(server.LocalEndPoint);
+            using var tlsConnection = await accepted.Task.WaitAsync(Wait);
+            // the peer leaves before the TLS handshake
+            peer.Close();
+
+            Assert.True(received.TryTake(out var closed, Wait));
+            Assert.Empty(closed);
         }
 
         [Fact]

@@ -60,9 +60,8 @@ namespace Melvolin.ManagedClient.Internal
                 hostReplacementTarget = "[" + hostReplacementTarget + "]";
             }
 
-            // Replaces the host text everywhere it occurs in the URI string, not only in the
-            // authority part.
-            return new Uri(originalUri.ToString().Replace(originalUri.Host, hostReplacementTarget));
+            // Replaces the host in the authority part only; path and query stay as they are.
+            return new UriBuilder(originalUri) { Host = hostReplacementTarget }.Uri;
         }
 
         internal delegate IPAddress HostnameHook(string host);
