@@ -87,5 +87,31 @@ namespace Melvolin.ManagedClient.Test
             Assert.Same(relay, await closed.Task.WaitAsync(TimeSpan.FromSeconds(5)));
             Assert.Equal(0, await ets.GetStream().ReadAsync(new byte[16]).AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
         }
+
+        [Fact]
+        public async Task TcpServerTakesTheNextClientAfterOneFailedToSetUp()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var endPoint = (IPEndPoint) free.LocalEndpoint;
+            free.Stop();
+            var taken = new TaskCompletionSource<TcpClient>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var clients = 0;
+            using var server = new KnxIpTcpServer(endPoint, tcpClient =>
+            {
+                if (++clients == 1)
+                {
+                    throw new InvalidOperationException("setup failed");
+                }
+                taken.SetResult(tcpClient);
+            });
+
+            using var failing = new TcpClient();
+            await failing.ConnectAsync(endPoint);
+            Assert.Equal(0, await failing.GetStream().ReadAsync(new byte[16]).AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
+            using var next = new TcpClient();
+            await next.ConnectAsync(endPoint);
+            using var accepted = await taken.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        }
     }
 }

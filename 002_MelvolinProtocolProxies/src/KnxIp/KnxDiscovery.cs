@@ -150,11 +150,14 @@ namespace Melvolin.ProtocolProxies.KnxIp
         private void CheckForRemovedDevices()
         {
             var removed = new List<KnxIpDevice>();
-            foreach (var device in _knxDevices)
+            lock (_knxDevices)
             {
-                if (device.LatestDiscoveryResponse < DateTime.UtcNow - (_remoteDiscoveryCycle + _remoteDiscoveryCycle + _remoteDiscoveryCycle))
+                foreach (var device in _knxDevices)
                 {
-                    removed.Add(device);
+                    if (device.LatestDiscoveryResponse < DateTime.UtcNow - (_remoteDiscoveryCycle + _remoteDiscoveryCycle + _remoteDiscoveryCycle))
+                    {
+                        removed.Add(device);
+                    }
                 }
             }
 
@@ -162,7 +165,10 @@ namespace Melvolin.ProtocolProxies.KnxIp
             // it would throw.
             removed.ForEach(d =>
             {
-                _knxDevices.Remove(d);
+                lock (_knxDevices)
+                {
+                    _knxDevices.Remove(d);
+                }
                 if (OnKnxIpDeviceRemoved != null)
                     if (d.SupportsKnxIpDevMgmtV2 || d.SupportsTunneling)
                     {
@@ -215,8 +221,8 @@ namespace Melvolin.ProtocolProxies.KnxIp
         #region KNXIP discovery
 
         /// <summary>
-        /// Runs on the server's receive path without a lock around _knxDevices or
-        /// _unassignedExtendedResponses, which the timer also touches.
+        /// Runs on the server's receive path; _knxDevices, which the timer also changes, is read
+        /// and changed under its lock.
         /// </summary>
         private void UdpServerDataReceived(UdpServer a, IPEndPoint remoteIpEndPoint, byte[] data)
         {
@@ -234,8 +240,12 @@ namespace Melvolin.ProtocolProxies.KnxIp
                 Log.DebugFormat("KNXIP Discovery received SEARCH_RESPONSE {0}", response);
                 // A device is identified by MAC plus individual address, while extended responses
                 // are matched by MAC only.
-                var device = _knxDevices.FirstOrDefault(d => d.MacAddress.Equals(response.DeviceInfo.MacAddress)
+                KnxIpDevice device;
+                lock (_knxDevices)
+                {
+                    device = _knxDevices.FirstOrDefault(d => d.MacAddress.Equals(response.DeviceInfo.MacAddress)
                                                             && d.IndividualAddress.Address == response.DeviceInfo.IndividualAddress.Address);
+                }
                 if (device == null)
                 {
                     device = new KnxIpDevice(_proxyManagement, response)
@@ -267,7 +277,10 @@ namespace Melvolin.ProtocolProxies.KnxIp
                     }
 
 
-                    _knxDevices.Add(device);
+                    lock (_knxDevices)
+                    {
+                        _knxDevices.Add(device);
+                    }
                     // Every device is tracked, but only those with tunnelling or device management
                     // above v1 are announced.
                     if (OnKnxIpDeviceFound != null)
@@ -289,7 +302,11 @@ namespace Melvolin.ProtocolProxies.KnxIp
                 var responseExtended = new SearchResponseExtended();
                 responseExtended.FromByteArray(data);
                 Log.DebugFormat("received SEARCH_RESPONSE_EXTENDED {0}", responseExtended);
-                var device = _knxDevices.FirstOrDefault(d => d.MacAddress.Equals(responseExtended.DeviceInfo.MacAddress));
+                KnxIpDevice device;
+                lock (_knxDevices)
+                {
+                    device = _knxDevices.FirstOrDefault(d => d.MacAddress.Equals(responseExtended.DeviceInfo.MacAddress));
+                }
                 if (device != null)
                 {
                     Log.DebugFormat("UDP discovery - applied ext response {0} to device {1}", responseExtended, device);
@@ -312,7 +329,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
             {
                 if (Header.IsValidHeader(data))
                 {
-                    Log.InfoFormat("UDP discovery - unexpected KNX-IP data {3} from {0}: {1}", remoteIpEndPoint, data.ByteArrayToString(0), Header.TryGetServiceTypeIdAsString(data));
+                    Log.InfoFormat("UDP discovery - unexpected KNX-IP data {2} from {0}: {1}", remoteIpEndPoint, data.ByteArrayToString(0), Header.TryGetServiceTypeIdAsString(data));
                 }
                 else
                 {

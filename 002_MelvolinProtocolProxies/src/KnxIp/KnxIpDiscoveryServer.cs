@@ -118,7 +118,17 @@ namespace Melvolin.ProtocolProxies.KnxIp
                 // create discovery sockets on first reference
                 if (_refCount == 1)
                 {
-                    Start();
+                    try
+                    {
+                        Start();
+                    }
+                    catch
+                    {
+                        // A failed start closes what it opened and takes no reference.
+                        Stop();
+                        --_refCount;
+                        throw;
+                    }
                 }
 
                 Log.DebugFormat("discovery server addref, new refcount = {0}", _refCount);
@@ -132,17 +142,25 @@ namespace Melvolin.ProtocolProxies.KnxIp
             foreach (var ipAddress in myBindAddrList)
             {
                 var discoveySocket = new UdpClient();
-                // Address reuse lets several sockets share port 3671 on one host, so discovery can
-                // coexist with other KNXnet/IP software on the same machine.
-                discoveySocket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                discoveySocket.ExclusiveAddressUse = false;
-                discoveySocket.Client.Bind(new IPEndPoint(ipAddress, 3671));
+                try
+                {
+                    // Address reuse lets several sockets share port 3671 on one host, so discovery can
+                    // coexist with other KNXnet/IP software on the same machine.
+                    discoveySocket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    discoveySocket.ExclusiveAddressUse = false;
+                    discoveySocket.Client.Bind(new IPEndPoint(ipAddress, 3671));
 
-                var multicastAddress = IPAddress.Parse("224.0.23.12");
+                    var multicastAddress = IPAddress.Parse("224.0.23.12");
 
-                // Joins the group on this specific interface, so each socket receives the search
-                // broadcasts arriving on its own adapter.
-                discoveySocket.JoinMulticastGroup(multicastAddress, ipAddress);
+                    // Joins the group on this specific interface, so each socket receives the search
+                    // broadcasts arriving on its own adapter.
+                    discoveySocket.JoinMulticastGroup(multicastAddress, ipAddress);
+                }
+                catch
+                {
+                    discoveySocket.Close();
+                    throw;
+                }
 
                 var thread = new Thread(LocalDiscoveryReceiver) {Name = string.Format("Discovery thread for {0}", discoveySocket.Client.LocalEndPoint)};
 
@@ -268,11 +286,13 @@ namespace Melvolin.ProtocolProxies.KnxIp
                     searchRequest.FromByteArray(rcvBytes);
                     Log.DebugFormat("{0} received from {1}", searchRequest, remoteEP);
 
-                    if (OnSearchRequest != null)
+                    // Copied once, as the last reference may unsubscribe on another thread.
+                    var onSearchRequest = OnSearchRequest;
+                    if (onSearchRequest != null)
                     {
                         // Responses go out through the socket that received the request, so they
                         // leave from the same interface.
-                        OnSearchRequest(remoteEP, searchRequest, (response, targetEndpoint) =>
+                        onSearchRequest(remoteEP, searchRequest, (response, targetEndpoint) =>
                         {
                             localDisoverySocket.Send((byte[]) response, (int) response.TotalLength, targetEndpoint);
                         });
@@ -284,9 +304,10 @@ namespace Melvolin.ProtocolProxies.KnxIp
                 }
                 catch (SocketException ex)
                 {
-                    // Interrupted or reset means the socket was closed; other socket errors are
-                    // logged and the loop keeps receiving.
-                    if( ex.SocketErrorCode == SocketError.Interrupted || ex.SocketErrorCode == SocketError.ConnectionReset)
+                    // Interrupted means the socket was closed; other socket errors, such as a reset
+                    // reported for a client that closed its port, are logged and the loop keeps
+                    // receiving.
+                    if( ex.SocketErrorCode == SocketError.Interrupted)
                     {
                         Log.DebugFormat("stopping local discovery receive thread by socket ex {0}", ex.Message);
                         break; // stop thread

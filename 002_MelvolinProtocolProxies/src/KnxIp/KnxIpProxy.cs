@@ -174,11 +174,12 @@ namespace Melvolin.ProtocolProxies.KnxIp
                 {
                     var con = new KnxIpConnection(_activeConnections, _performOptimisticCommunication, tcpClient, _connectionNotifications, Device, CreateFriendlyName, _currentCon);
                     con.OnConnectionClosed += KnxIpConnectionClosed;
-                    con.Start();
+                    // Listed before it starts, so a close right after the start finds it there.
                     lock (_lock)
                     {
                         _activeKnxIpTcpConnections.Add(con);
                     }
+                    con.Start();
                 });
             }
         }

@@ -65,8 +65,17 @@ namespace Melvolin.ProtocolProxies.KnxIp
                     }
 
                     var tcpClient = local.AcceptTcpClient();
-                    Log.InfoFormat("AcceptThread accepted client on {0} from {1}", tcpClient.Client.LocalEndPoint, tcpClient.Client.RemoteEndPoint);
-                    _onClientConnected(tcpClient);
+                    try
+                    {
+                        Log.InfoFormat("AcceptThread accepted client on {0} from {1}", tcpClient.Client.LocalEndPoint, tcpClient.Client.RemoteEndPoint);
+                        _onClientConnected(tcpClient);
+                    }
+                    catch (Exception ex)
+                    {
+                        // Only this client is dropped; the loop goes on accepting others.
+                        Log.ErrorFormat("AcceptThread failed to take client: {0}", ex);
+                        tcpClient.Close();
+                    }
                 }
             }
             catch (SocketException)

@@ -25,14 +25,15 @@ namespace Melvolin.ProtocolProxies.KnxIp
             {
 				// open TCP connection to device in remote subnet
 				_tcpConnection = new TcpConnection(melvolinClient);
-				// Blocks on the async connect; a failed connect throws instead of leaving a
-				// half-built object.
+				// Blocks on the async connect; a failed connect releases the connection and throws
+				// instead of leaving a half-built object.
 				if (_tcpConnection.ConnectAsync(remoteEndPoint.Address, (ushort)remoteEndPoint.Port).GetAsyncBoolResult().Result)
 				{
 					Log.DebugFormat("opened remote TCP socket on Connector endpoint {0}:{1} to {2}", _tcpConnection.LocalAddress, _tcpConnection.LocalPort, remoteEndPoint);
 				}
 				else
 				{
+					_tcpConnection.Dispose();
 					throw new MelvolinProxyException(string.Format("could not open remote TCP connection to {0}", remoteEndPoint));
 				}
 				// The handler is attached only after a successful connect, so no data arrives
@@ -51,6 +52,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
 				}
 				else
 				{
+					_udpServer.Dispose();
 					throw new MelvolinProxyException(string.Format("could not open remote UDP connection to {0}", remoteEndPoint));
 				}
 				_udpServer.DataReceived += UdpData;
@@ -112,9 +114,8 @@ namespace Melvolin.ProtocolProxies.KnxIp
 
         protected virtual void OnOnDataHandler(IPEndPoint sourceEndPoint, byte[] data)
         {
-	        // For UDP the reported connector port is always 0, since only the TCP connection's
-	        // port is passed on.
-	        OnDataHandler?.Invoke(sourceEndPoint, data, _tcpConnection?.LocalPort ?? 0);
+	        // The connector port of whichever socket exists, UDP or TCP.
+	        OnDataHandler?.Invoke(sourceEndPoint, data, LocalPort);
         }
 
         public void SendToAsync(IPEndPoint targetEndPoint, byte[] data)
