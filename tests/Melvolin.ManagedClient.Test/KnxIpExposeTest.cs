@@ -214,7 +214,73 @@ namespace Melvolin.ManagedClient.Test
             }
         }
 
+        /// <summary>
+        /// A second expose on the same handler runs beside the first; unexposing closes both
+        /// discoveries, so the site releases the socket of the first one.
+        /// </summary>
+        [Fact]
+        public async Task UnexposeClosesTheDiscoveryOfAnEarlierExpose()
+        {
+            using var searches = new UdpClient(AddressFamily.InterNetwork);
+            searches.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            searches.Client.Bind(new IPEndPoint(IPAddress.Parse("224.0.23.12"), 3671));
+            searches.JoinMulticastGroup(IPAddress.Parse("224.0.23.12"), IPAddress.Loopback);
+            using var client = await _standIn.ConnectAsync();
+            using var handler = new EtsClientHandler(client, line => { }, "RA - ", false, a => a(), new RecordedNotifications(), true, false);
+            await ExposeAsync(handler);
+            var firstPort = await SearchRequestPortAsync(searches);
+            Assert.True(string.IsNullOrEmpty(await handler.DoExposeWithoutContinuousDiscover(true)));
+            Assert.NotEqual(firstPort, await SearchRequestPortAsync(searches));
+
+            handler.Dispose();
+
+            using var rebound = await WaitForAsync(() =>
+            {
+                try
+                {
+                    return new UdpClient(new IPEndPoint(IPAddress.Loopback, firstPort));
+                }
+                catch (SocketException)
+                {
+                    return null;
+                }
+            });
+        }
+
+        /// <summary>
+        /// Data on a remote UDP socket of the relay comes with that socket's connector port.
+        /// </summary>
+        [Fact]
+        public async Task RemoteUdpDataCarriesTheConnectorPortOfItsSocket()
+        {
+            using var client = await _standIn.ConnectAsync();
+            using var remote = new MelvolinUdpTcpConnection(client, Protocol.Udp, new IPEndPoint(IPAddress.Loopback, DevicePort), false);
+            var reported = new TaskCompletionSource<ushort>();
+            remote.OnDataHandler += (source, data, port) => reported.TrySetResult(port);
+
+            await _ets.SendAsync(new byte[] {1}, 1, new IPEndPoint(IPAddress.Loopback, remote.LocalPort));
+
+            Assert.Equal(remote.LocalPort, await reported.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        }
+
         IPEndPoint EtsEndPoint => (IPEndPoint) _ets.Client.LocalEndPoint;
+
+        /// <summary>
+        /// The HPAI port of the next search request sent to the KNX/IP search group.
+        /// </summary>
+        static async Task<int> SearchRequestPortAsync(UdpClient searches)
+        {
+            for (;;)
+            {
+                var data = (await searches.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer;
+                if (SearchRequest.IsOfType(data))
+                {
+                    var request = new SearchRequest();
+                    request.FromByteArray(data);
+                    return request.Hpai.Port;
+                }
+            }
+        }
 
         /// <summary>
         /// Exposes the stand-in device and gives its local proxy endpoint.

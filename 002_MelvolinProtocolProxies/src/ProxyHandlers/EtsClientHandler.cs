@@ -20,6 +20,7 @@ namespace Melvolin.ProtocolProxies.ProxyHandlers
         private readonly bool _exposeOnlyMelvolinTunnelingServer;
         private readonly MelvolinClient _melvolinClient;
         private KnxDiscovery _knxDiscovery;
+        private readonly List<KnxDiscovery> _earlierKnxDiscoveries = new List<KnxDiscovery>();
         private long _activeConnectionCount;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -93,7 +94,11 @@ namespace Melvolin.ProtocolProxies.ProxyHandlers
         private async Task<string> DoExpose(bool supportDevicesWithLocalIpAddressForTestPurposes)
         {
             // Each call builds a fresh discovery instance and subscribes to it; DoUnexpose undoes
-            // both.
+            // both. The one of an earlier call runs on beside it until DoUnexpose closes it too.
+            if (_knxDiscovery != null)
+            {
+                _earlierKnxDiscoveries.Add(_knxDiscovery);
+            }
             _knxDiscovery = new KnxDiscovery(_addLineToConnectionLog);
             _knxDiscovery.OnKnxIpDeviceFound += KnxDiscoveryOnOnKnxIpDeviceFound;
             _knxDiscovery.OnKnxIpDeviceRemoved += KnxDiscoveryOnOnKnxIpDeviceRemoved;
@@ -195,6 +200,11 @@ namespace Melvolin.ProtocolProxies.ProxyHandlers
             // progress.
             _knxDiscovery.OnKnxIpDeviceFound -= KnxDiscoveryOnOnKnxIpDeviceFound;
             _knxDiscovery.OnKnxIpDeviceRemoved -= KnxDiscoveryOnOnKnxIpDeviceRemoved;
+            foreach (var earlier in _earlierKnxDiscoveries)
+            {
+                earlier.OnKnxIpDeviceFound -= KnxDiscoveryOnOnKnxIpDeviceFound;
+                earlier.OnKnxIpDeviceRemoved -= KnxDiscoveryOnOnKnxIpDeviceRemoved;
+            }
             List<KnxIpDevice> allDevices;
             lock (Devices)
             {
@@ -222,6 +232,8 @@ namespace Melvolin.ProtocolProxies.ProxyHandlers
             await _knxDiscovery.CloseAsync().ConfigureAwait(false);
             _knxDiscovery.Dispose();
             _knxDiscovery = null;
+            _earlierKnxDiscoveries.ForEach(d => d.Dispose());
+            _earlierKnxDiscoveries.Clear();
             IsExposed = false;
         }
 
