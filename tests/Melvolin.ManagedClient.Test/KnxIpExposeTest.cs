@@ -254,13 +254,15 @@ namespace Melvolin.ManagedClient.Test
         public async Task RemoteUdpDataCarriesTheConnectorPortOfItsSocket()
         {
             using var client = await _standIn.ConnectAsync();
-            using var remote = new MelvolinUdpTcpConnection(client, Protocol.Udp, new IPEndPoint(IPAddress.Loopback, DevicePort), false);
+            var remote = new MelvolinUdpTcpConnection(client, Protocol.Udp, new IPEndPoint(IPAddress.Loopback, DevicePort), false);
             var reported = new TaskCompletionSource<ushort>();
             remote.OnDataHandler += (source, data, port) => reported.TrySetResult(port);
 
             await _ets.SendAsync(new byte[] {1}, 1, new IPEndPoint(IPAddress.Loopback, remote.LocalPort));
 
             Assert.Equal(remote.LocalPort, await reported.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+            // closed off the test's own context, as the proxy does
+            await Task.Run(remote.Dispose);
         }
 
         IPEndPoint EtsEndPoint => (IPEndPoint) _ets.Client.LocalEndPoint;
