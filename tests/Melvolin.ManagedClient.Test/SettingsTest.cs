@@ -74,5 +74,33 @@ namespace Melvolin.ManagedClient.Test
                 }
             }
         }
+
+        [Fact]
+        public void SaveBeforeAnyReadKeepsTheStoredUserNames()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "melvolin-users-" + Guid.NewGuid().ToString("N"));
+            ServiceIdSettings.AppSpecificSettingsPath = path;
+            try
+            {
+                UsernameSettings.Reset();
+                Assert.Equal("alice", UsernameSettings.Settings["alice"].Username);
+                UsernameSettings.Save();
+                // a new start saves before anything has read the settings
+                UsernameSettings.Reset();
+                UsernameSettings.Save();
+                UsernameSettings.Reset();
+
+                Assert.Equal(new[] {"alice"}, UsernameSettings.Settings.Select(s => s.Username));
+            }
+            finally
+            {
+                UsernameSettings.Reset();
+                ServiceIdSettings.AppSpecificSettingsPath = null;
+                if (Directory.Exists(path))
+                {
+                    Directory.Delete(path, true);
+                }
+            }
+        }
     }
 }

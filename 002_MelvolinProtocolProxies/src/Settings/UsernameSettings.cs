@@ -46,10 +46,11 @@ namespace Melvolin.ProtocolProxies.Settings {
 			if (ServiceIdSettings.LocalAppDataPath == null)
 				return;
 
-			// FileMode.Create truncates an existing file; if Settings was never read, the cached
-			// object is still null and that null is what gets serialized.
+			// FileMode.Create truncates an existing file, so the settings are read (loading the
+			// file if nothing has read them yet) before it is opened.
+			var settingsData = Settings;
 			using (var stream = new FileStream(Path.Combine(ServiceIdSettings.LocalAppDataPath, _settingsFilename), FileMode.Create, FileAccess.Write))
-				_serializer.Serialize(stream, _settingsData);
+				_serializer.Serialize(stream, settingsData);
 		}
 
 		private static UsernamesSettingsData Load() {
