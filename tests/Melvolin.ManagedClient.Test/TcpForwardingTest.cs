@@ -13,7 +13,8 @@ namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
     /// Job 18: local TCP ports forwarded through the hub to a TCP service at the remote site
-    /// (<see cref="TcpHandler.DoExpose"/>, <see cref="TcpProxy"/>). Local ports 47101-47102.
+    /// (<see cref="TcpHandler.DoExpose"/>, <see cref="TcpProxy"/>). Local ports 47101-47105
+    /// (47105 for the UDP proxy).
     /// </summary>
     [Collection(StandInCollection.Name)]
     public class TcpForwardingTest
@@ -84,6 +85,62 @@ namespace Melvolin.ManagedClient.Test
             Assert.Equal("next", await ReadAsync(accepted, 4));
         }
 
+        [Fact]
+        public async Task DisposingTheProxyReportsItsOpenConnectionClosed()
+        {
+            using var site = new SiteListener();
+            var notifications = new Notifications();
+            using var client = await _standIn.ConnectAsync();
+            var proxy = new TcpProxy(new ProxiesConfiguration.ProxyConfiguration("127.0.0.1", site.Port, 47103, "disposed"), _ => { }, notifications);
+            proxy.Start(client, true, null);
+            using var local = await ConnectLocalAsync(47103);
+            using var remote = await site.AcceptAsync();
+            Assert.True(notifications.Opened.TryTake(out var opened, Wait));
+
+            proxy.Dispose();
+            Assert.True(notifications.Removed.TryTake(out var removed, Wait));
+            Assert.Equal(opened.Id, removed);
+        }
+
+        [Fact]
+        public async Task ProxyKeepsServingAfterACloseTimesOut()
+        {
+            using var site = new SiteListener();
+            using var client = await _standIn.ConnectAsync();
+            using var proxy = new TcpProxy(new ProxiesConfiguration.ProxyConfiguration("127.0.0.1", site.Port, 47104, new TcpConnectionSendOptions { SendWindowSize = 2 }, "slow site", 1), _ => { }, null);
+            proxy.Start(client, true, null);
+            using (var local = await ConnectLocalAsync(47104))
+            using (var first = await site.AcceptAsync())
+            {
+                await local.GetStream().WriteAsync(Encoding.ASCII.GetBytes("ping"));
+                Assert.Equal("ping", await ReadAsync(first, 4));
+                // the site stops reading, so an upload stalls at the hub and the proxy's close of
+                // the connection is not answered within the client's timeout; its one connection
+                // slot still has to come free
+                client.Timeout = TimeSpan.FromMilliseconds(200);
+                _ = local.GetStream().WriteAsync(new byte[32000000]).AsTask();
+                await Task.Delay(2000);
+                client.Timeout = MelvolinClient.DefaultTimeout;
+            }
+
+            using var next = await ConnectLocalAsync(47104);
+            using var remote = await site.AcceptAsync();
+            await next.GetStream().WriteAsync(Encoding.ASCII.GetBytes("next"));
+            Assert.Equal("next", await ReadAsync(remote, 4));
+        }
+
+        [Fact]
+        public async Task UdpProxySurvivesARemoteNameThatResolvesToNothing()
+        {
+            using var client = await _standIn.ConnectAsync();
+            using var proxy = new SingleClientUdpProxy(new ProxiesConfiguration.ProxyConfiguration("nowhere.lan", 7, 47105, "UDP"), "UDP");
+            proxy.Start(client, IPAddress.Loopback);
+            using var local = new UdpClient(AddressFamily.InterNetwork);
+
+            // the name is looked up at the first datagram; the test process has to outlive that
+            await local.SendAsync(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, 47105));
+            await Task.Delay(1000);
+        }
 
         private static async Task<TcpClient> ConnectLocalAsync(int port)
         {

@@ -17,6 +17,7 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
         private readonly TcpConnectionSendOptions _sendOptions;
         private readonly ManualResetEvent _addNotificationHandlerCalled = new ManualResetEvent(false);
         private Thread _commThread;
+        private Task _closeHandlerTask;
 
         public RemoteTcpConnectionHandler(TcpConnection connection, TcpClient localClient, Action<RemoteTcpConnectionHandler> onConnectionClosed,
             TcpConnectionSendOptions sendOptions)
@@ -57,6 +58,12 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
             {
                 // Close should not block but only trigger teardown tasks via OnConnectionClosed
                 await CloseConnection();
+                // The close handler started by CloseConnection waits on the notification event,
+                // so it has to be done before the event is disposed below.
+                if (_closeHandlerTask != null)
+                {
+                    await Task.WhenAny(_closeHandlerTask);
+                }
 
                 // Allow OnConnectionClosed time to publish an assigned connection and wait for
                 // communication thread to become idle/close
@@ -88,9 +95,10 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
                 {
                     TcpConnection.SendWindowSize = _sendOptions.SendWindowSize.Value;
                 }
-                // The async lambda returns at its first await, so the thread ends early and the
-                // read loop carries on as tasks.
-                _commThread = new Thread((ThreadStart) (async () => await LocalConnectionReadThread()))
+                // The thread only starts the read loop, so it ends early and the loop carries on as
+                // tasks; an exception the loop lets through is logged, not left to end the process.
+                _commThread = new Thread(() => LocalConnectionReadThread().ContinueWith(
+                            t => Log.FatalFormat("{0} - fatal ex in CommThread: {1}", this, t.Exception), TaskContinuationOptions.OnlyOnFaulted))
                         { Name = $"TCP proxy com thread for {LocalClient?.Client.LocalEndPoint}" };
                 _commThread.Start();
             }
@@ -166,8 +174,8 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
                     System.Array.Copy(buffer, 0, data, 0, bytesRead);
                     if (Log.IsDebugEnabled)
                     {
-                        Log.DebugFormat("{4} - rec local data {3} bytes for {0}:{1}: {2}", TcpConnection.RemoteAddress,
-                            TcpConnection.RemotePort,
+                        Log.DebugFormat("{4} - rec local data {3} bytes for {0}:{1}: {2}", TcpConnection?.RemoteAddress,
+                            TcpConnection?.RemotePort,
                             data.ByteArrayToString(16), data.Length, this);
                     }
                     TcpConnection tcpConnection;
@@ -227,10 +235,12 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
             }
 
             Log.DebugFormat("{0} - closing client", this);
-            await tcpConnection.CloseAsync();
+            // A close the hub does not answer in time is logged and the teardown goes on, so the
+            // close handler still runs.
+            await tcpConnection.CloseAsync().GetAsyncBoolResult();
             tcpConnection.DataReceived -= RemoteData;
             tcpConnection.Dispose();
-            _ = Task.Run(() =>
+            _closeHandlerTask = Task.Run(() =>
             {
                 // Waits up to 100 ms for SetAddNotificationHandlerCalled, so the owner has
                 // registered this handler before it is told about the close.
@@ -248,7 +258,7 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
         {
             if (Log.IsDebugEnabled)
             {
-                if (data.Length == 0)
+                if (data == null || data.Length == 0)
                 {
                     Log.DebugFormat("{0} - closing as RemoteData provided data.Length == 0", this);
                 }

@@ -156,7 +156,8 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
 
         /// <summary>
         /// Runs as a thread entry but is async void: after the first await the rest continues on a
-        /// pool thread, and exceptions other than the two caught types are not caught here.
+        /// pool thread, so no exception may leave it; one that is not a socket or disposal error
+        /// (e.g. the remote name resolving to nothing) is logged and only that datagram dropped.
         /// </summary>
         private async void CommunicationThread()
         {
@@ -214,6 +215,11 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
                     Log.DebugFormat(
                         "closing down local TCP proxy socket because the stream has been disposed of: {0}", LocalEndpoint);
                     break;
+                }
+                catch (Exception ex)
+                {
+                    Log.ErrorFormat("failed to forward datagram to {0}:{1}: {2}", _configuration.RemoteIpOrDns,
+                                    _configuration.RemotePort, ex.Message);
                 }
             }
         }
