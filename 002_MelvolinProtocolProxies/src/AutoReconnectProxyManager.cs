@@ -105,6 +105,9 @@ namespace Melvolin.ProtocolProxies
             catch (Exception e)
             {
                 Log.ErrorFormat("Failed to start proxy: {0}", e.Message);
+                // The proxies already started are closed, so none is left running when the fatal
+                // error is signalled.
+                ConnectionClosed();
                 _signalFatalError();
             }
         }

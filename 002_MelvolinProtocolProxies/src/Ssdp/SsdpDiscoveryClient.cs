@@ -97,7 +97,7 @@ namespace Melvolin.ProtocolProxies.Ssdp
                             Manufacturer = GetXmlNodeValue(httpBody, "root", "device", "manufacturer"),
                             UniqueId = GetXmlNodeValue(httpBody, "root", "device", "UDN"),
                         };
-                        string urlBase = GetXmlNodeValue(httpBody, "root", "device", "URLBase");
+                        string urlBase = GetXmlNodeValue(httpBody, "root", "URLBase");
                         devInfo.PresentationUri = MakeUri(descriptionUri, urlBase, GetXmlNodeValue(httpBody, "root", "device", "presentationURL"));
                         devInfo.ModelUri = MakeUri(descriptionUri, urlBase, GetXmlNodeValue(httpBody, "root", "device", "modelURL"));
 
