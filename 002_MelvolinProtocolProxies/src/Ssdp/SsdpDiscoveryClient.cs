@@ -132,7 +132,7 @@ namespace Melvolin.ProtocolProxies.Ssdp
                 {
                     fullOrPartialUrl = "/" + fullOrPartialUrl;
                 }
-                fullOrPartialUrl = urlBase + fullOrPartialUrl;
+                fullOrPartialUrl = urlBase.TrimEnd('/') + fullOrPartialUrl;
             }
 
             if (fullOrPartialUrl.Length > 0)
