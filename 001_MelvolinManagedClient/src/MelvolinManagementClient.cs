@@ -83,15 +83,17 @@ namespace Melvolin.ManagedClient
         public static async Task<ServiceInfo> GetServiceInfoAsync(ServiceId id, string aKey)
         {
             var clientInitParameters = MelvolinClientInitParameters.GetClientParameters();
-            using var webServiceCaller = new WebServiceCaller(aKey, id, clientInitParameters.ServerRoot,
-                clientInitParameters.GetWebserverCertificate(), MelvolinClient.DefaultTimeout);
-            var response =
-                await webServiceCaller.PerformWebServiceApiCall(new Uri("api/melvolin-client/get_device_infos", UriKind.Relative)).ConfigureAwait(false);
-            // The "DeviceInfos" entry is handed on unchecked; if it is absent, the ServiceInfo
-            // constructor receives null.
-            var infoJson = response["DeviceInfos"];
+            using (var webServiceCaller = new WebServiceCaller(aKey, id, clientInitParameters.ServerRoot,
+                clientInitParameters.GetWebserverCertificate(), MelvolinClient.DefaultTimeout))
+            {
+                var response =
+                    await webServiceCaller.PerformWebServiceApiCall(new Uri("api/melvolin-client/get_device_infos", UriKind.Relative)).ConfigureAwait(false);
+                // The "DeviceInfos" entry is handed on unchecked; if it is absent, the ServiceInfo
+                // constructor receives null.
+                var infoJson = response["DeviceInfos"];
 
-            return new ServiceInfo(infoJson);
+                return new ServiceInfo(infoJson);
+            }
         }
     }
 }

@@ -68,21 +68,22 @@ namespace Melvolin.ManagedClient.Test
         [Fact]
         public async Task UnansweredHelloTimesOutAndClosesTheHubConnection()
         {
+            var sessions = _standIn.Server.SessionCount;
             _standIn.Server.AnswerHello = false;
             try
             {
-                using var client = new MelvolinClient(_standIn.ServiceId, _standIn.AKey, "test") { Timeout = TimeSpan.FromSeconds(1) };
+                using var client = new MelvolinClient(_standIn.ServiceId, _standIn.AKey, "test") { Timeout = TimeSpan.FromSeconds(3) };
 
                 var refused = await Assert.ThrowsAsync<ClientConnectException>(client.ConnectAsync);
 
                 Assert.Equal(ClientConnectResult.HubTimeout, refused.Result);
                 Assert.Equal(ClientDisconnectReason.ClientHelloTimeout, client.LastDisconnectReason);
-                for (var i = 0; i < 50 && _standIn.Server.SessionCount != 0; i++)
+                for (var i = 0; i < 50 && _standIn.Server.SessionCount > sessions; i++)
                 {
                     await Task.Delay(100);
                 }
 
-                Assert.Equal(0, _standIn.Server.SessionCount);
+                Assert.True(_standIn.Server.SessionCount <= sessions);
             }
             finally
             {

@@ -115,7 +115,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
         protected virtual void OnOnDataHandler(IPEndPoint sourceEndPoint, byte[] data)
         {
 	        // The connector port of whichever socket exists, UDP or TCP.
-	        OnDataHandler?.Invoke(sourceEndPoint, data, LocalPort);
+	        OnDataHandler?.Invoke(sourceEndPoint, data, _udpServer?.LocalPort ?? _tcpConnection?.LocalPort ?? 0);
         }
 
         public void SendToAsync(IPEndPoint targetEndPoint, byte[] data)

@@ -17,7 +17,6 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
         private readonly TcpConnectionSendOptions _sendOptions;
         private readonly ManualResetEvent _addNotificationHandlerCalled = new ManualResetEvent(false);
         private Thread _commThread;
-        private Task _closeHandlerTask;
 
         public RemoteTcpConnectionHandler(TcpConnection connection, TcpClient localClient, Action<RemoteTcpConnectionHandler> onConnectionClosed,
             TcpConnectionSendOptions sendOptions)
@@ -58,12 +57,6 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
             {
                 // Close should not block but only trigger teardown tasks via OnConnectionClosed
                 await CloseConnection();
-                // The close handler started by CloseConnection waits on the notification event,
-                // so it has to be done before the event is disposed below.
-                if (_closeHandlerTask != null)
-                {
-                    await Task.WhenAny(_closeHandlerTask);
-                }
 
                 // Allow OnConnectionClosed time to publish an assigned connection and wait for
                 // communication thread to become idle/close
@@ -77,7 +70,6 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
                     }
                     _commThread = null;
                 }
-                _addNotificationHandlerCalled.Dispose();
             });
         }
 
@@ -240,7 +232,7 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
             await tcpConnection.CloseAsync().GetAsyncBoolResult();
             tcpConnection.DataReceived -= RemoteData;
             tcpConnection.Dispose();
-            _closeHandlerTask = Task.Run(() =>
+            _ = Task.Run(() =>
             {
                 // Waits up to 100 ms for SetAddNotificationHandlerCalled, so the owner has
                 // registered this handler before it is told about the close.
@@ -251,6 +243,8 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
                 Log.DebugFormat("calling close handler");
                 // publish handler
                 _onConnectionClosed(this);
+                // Disposed here, by its only waiter, since a Dispose may run while this waits.
+                _addNotificationHandlerCalled.Dispose();
             });
         }
 
