@@ -59,38 +59,13 @@ namespace Melvolin.ManagedClient.Test
                 Assert.Equal("alice", UsernameSettings.Settings["alice"].Username);
                 Assert.Equal("bob", UsernameSettings.Settings["bob"].Username);
                 UsernameSettings.Save();
-                UsernameSettings.Reset();
-
-                Assert.True(File.Exists(Path.Combine(path, "usersettings.config")));
-                Assert.Equal(new[] {"alice", "bob"}, UsernameSettings.Settings.Select(s => s.Username));
-            }
-            finally
-            {
-                UsernameSettings.Reset();
-                ServiceIdSettings.AppSpecificSettingsPath = null;
-                if (Directory.Exists(path))
-                {
-                    Directory.Delete(path, true);
-                }
-            }
-        }
-
-        [Fact]
-        public void SaveBeforeAnyReadKeepsTheStoredUserNames()
-        {
-            var path = Path.Combine(Path.GetTempPath(), "melvolin-users-" + Guid.NewGuid().ToString("N"));
-            ServiceIdSettings.AppSpecificSettingsPath = path;
-            try
-            {
-                UsernameSettings.Reset();
-                Assert.Equal("alice", UsernameSettings.Settings["alice"].Username);
-                UsernameSettings.Save();
                 // a new start saves before anything has read the settings
                 UsernameSettings.Reset();
                 UsernameSettings.Save();
                 UsernameSettings.Reset();
 
-                Assert.Equal(new[] {"alice"}, UsernameSettings.Settings.Select(s => s.Username));
+                Assert.True(File.Exists(Path.Combine(path, "usersettings.config")));
+                Assert.Equal(new[] {"alice", "bob"}, UsernameSettings.Settings.Select(s => s.Username));
             }
             finally
             {
