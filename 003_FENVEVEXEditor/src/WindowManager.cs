@@ -36,14 +36,14 @@ namespace FENVEVEX.Editor
                 }
             };
 
-            if (parent is IAbdunkelbaresFenster HauptFenster)
-                HauptFenster.FensterAbdunkeln.Visibility = Visibility.Visible;
+            if (parent is IAbdunkelbaresFenster abdunkelbaresFenster)
+                abdunkelbaresFenster.FensterAbdunkeln.Visibility = Visibility.Visible;
 
             dialog.ShowDialog();
 
             // ShowDialog blocks until the dialog closes, so the overlay is hidden only afterwards.
-            if (parent is IAbdunkelbaresFenster HauptFenster2)
-                HauptFenster2.FensterAbdunkeln.Visibility = Visibility.Collapsed;
+            if (parent is IAbdunkelbaresFenster abgedunkeltesFenster)
+                abgedunkeltesFenster.FensterAbdunkeln.Visibility = Visibility.Collapsed;
         }
 
         private static Window FensterErmitteln()
