@@ -18,7 +18,7 @@ namespace Melvolin.ProtocolProxies.Settings
             {
                 return false;
             }
-            if ((object)this == other)
+            if (this == other)
             {
                 return true;
             }

@@ -75,7 +75,7 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
                     }
 
                     _remoteEndPoint = new IPEndPoint(host,
-                        (int) _configuration.RemotePort);
+                        _configuration.RemotePort);
                 }
 
                 return _remoteEndPoint;
@@ -134,7 +134,7 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
 
                 _melvolinClient = client;
                 _localSocket =
-                    new UdpClient(new IPEndPoint(localIpAddress, (int) _configuration.LocalPort));
+                    new UdpClient(new IPEndPoint(localIpAddress, _configuration.LocalPort));
                 _communicationThread = new Thread(CommunicationThread)
                 {
                     Name = string.Format("TCP proxy com thread for {0}", LocalEndpoint)

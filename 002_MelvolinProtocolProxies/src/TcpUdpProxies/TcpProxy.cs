@@ -110,7 +110,7 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
                     }
                 }
                 _melvolinClient = client;
-                _localListener = new TcpListener(localIpAddress, (int) _configuration.LocalPort);
+                _localListener = new TcpListener(localIpAddress, _configuration.LocalPort);
                 // Backlog of 1 keeps few pending connections queued while the concurrency limit
                 // holds.
                 _localListener.Start(1);
