@@ -75,7 +75,7 @@ namespace Melvolin.ProtocolProxies
             {
                 // Each proxy is added to the list only after Start returns, so a proxy whose Start
                 // throws is not disposed by ConnectionClosed.
-                _proxyConfigurations?.ForEach(lb => { var proxy = new TcpProxy(lb, _logMessage, null); proxy.Start(melvolinClient, true, null); _proxies.Add(proxy); });
+                _proxyConfigurations?.ForEach(configuration => { var proxy = new TcpProxy(configuration, _logMessage, null); proxy.Start(melvolinClient, true, null); _proxies.Add(proxy); });
                 if (_knxIpProxyMode != KnxIpProxyMode.None)
                 {
                     // The dispatcher a => a() runs callbacks inline on the calling thread.
@@ -171,34 +171,34 @@ namespace Melvolin.ProtocolProxies
 
         internal void RemoveOpenedProxy(string id)
         {
-            ConnectionInfo proxy;
+            ConnectionInfo connection;
             lock (_lock)
             {
                 // For an unknown id FirstOrDefault yields a default struct whose Id is null;
                 // Remove then does nothing.
-                proxy = _openConnections.FirstOrDefault(co => co.Id == id);
-                _openConnections.Remove(proxy);
+                connection = _openConnections.FirstOrDefault(co => co.Id == id);
+                _openConnections.Remove(connection);
             }
 
             // Skips the closed event for ids that were never recorded.
-            if (!string.IsNullOrEmpty(proxy.Id))
+            if (!string.IsNullOrEmpty(connection.Id))
             {
-                KnxIpConnectionClosed?.Invoke(proxy.ToString());
+                KnxIpConnectionClosed?.Invoke(connection.ToString());
             }
         }
 
         internal void AddOpenedConnection(string id, string type, string details)
         {
-            ConnectionInfo proxy;
+            ConnectionInfo connection;
             lock (_lock)
             {
-                proxy = new ConnectionInfo(id, type, details);
-                _openConnections.Add(proxy);
+                connection = new ConnectionInfo(id, type, details);
+                _openConnections.Add(connection);
             }
 
             // The event is raised outside the lock so handlers cannot block other sessions being
             // recorded.
-            KnxIpConnectionOpened?.Invoke(proxy.ToString());
+            KnxIpConnectionOpened?.Invoke(connection.ToString());
         }
 
         /// <summary>

@@ -143,20 +143,20 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
                         // A limit of 0 or less means no limit.
                         if (_configuration.MaximumConcurrentConnections > 0)
                         {
-                            int currentCloseCount;
+                            int openConnectionCount;
                             do
                             {
                                 lock (_openConnections)
                                 {
-                                    currentCloseCount = _openConnections.Count;
+                                    openConnectionCount = _openConnections.Count;
                                 }
-                                if (currentCloseCount < _configuration.MaximumConcurrentConnections)
+                                if (openConnectionCount < _configuration.MaximumConcurrentConnections)
                                 {
                                     break;
                                 }
                                 Logger.InfoFormat(
                                     "{0}: waiting for free connection, currently active {1}, max = {2}", this,
-                                    currentCloseCount, _configuration.MaximumConcurrentConnections);
+                                    openConnectionCount, _configuration.MaximumConcurrentConnections);
                                 // Blocks until stop or a closed connection; index 0 is _stop
                                 // because it is listed first.
                                 var queueResult = WaitHandle.WaitAny(new WaitHandle[] {_stop, _connectionClosed});
@@ -166,11 +166,11 @@ namespace Melvolin.ProtocolProxies.TcpUdpProxies
                                 }
                                 lock (_openConnections)
                                 {
-                                    currentCloseCount = _openConnections.Count;
+                                    openConnectionCount = _openConnections.Count;
                                 }
 
                                 Logger.InfoFormat("{0}: connection free (again), currently {1}/{2}", this,
-                                                  currentCloseCount,
+                                                  openConnectionCount,
                                                   _configuration.MaximumConcurrentConnections);
                             } while (!_stop.WaitOne(0));
                         }
