@@ -80,9 +80,9 @@ namespace Melvolin.ProtocolProxies.ProxyHandlers {
 				foreach (var tcpProxy in _openConnections) {
 					// Proxies are matched to their settings by local port, so two settings sharing
 					// a local port would have only the first one's comment cleared.
-					var s = ProxiesConfiguration.ProxyConfigurations.FirstOrDefault(x => x.LocalPort == tcpProxy.LocalPort);
-					if (s != null)
-						s.Comment = string.Empty;
+					var configuration = ProxiesConfiguration.ProxyConfigurations.FirstOrDefault(x => x.LocalPort == tcpProxy.LocalPort);
+					if (configuration != null)
+						configuration.Comment = string.Empty;
 					tcpProxy.Dispose();
 				}
 			} finally {

@@ -47,9 +47,9 @@ namespace Melvolin.ProtocolProxies.ProxyHandlers {
 			_txData = new byte[telegramSize];
 			// Fills the payload with a rising byte pattern that wraps at 256, e.g. 175, 176, ...
 			// 255, 0, 1; the first four bytes are then overwritten by the index.
-			var num = 175;
+			var patternValue = 175;
 			for (var i = 0; i < telegramSize; i++)
-				_txData[i] = (byte) (num++ & 255);
+				_txData[i] = (byte) (patternValue++ & 255);
 
 			var ip = _melvolinClient.RemoteIp;
 			if (!await _udpServer.Start(ip, 0, false, true).GetAsyncBoolResult()) {

@@ -59,11 +59,11 @@ namespace Melvolin.ProtocolProxies.Settings {
 				if (AppSpecificSettingsPath == null)
 					return null;
 
-				var p = Path.Combine(AppSpecificSettingsPath, "ServiceConfigs");
-				if (!Directory.Exists(p))
-					Directory.CreateDirectory(p);
+				var configsPath = Path.Combine(AppSpecificSettingsPath, "ServiceConfigs");
+				if (!Directory.Exists(configsPath))
+					Directory.CreateDirectory(configsPath);
 
-				return p;
+				return configsPath;
 			}
 		}
 

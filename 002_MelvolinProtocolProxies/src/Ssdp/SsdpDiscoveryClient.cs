@@ -85,8 +85,8 @@ namespace Melvolin.ProtocolProxies.Ssdp
                     {
                         XmlDocument httpBody = new XmlDocument();
                         var descriptionUri = new Uri(location);
-                        var result1 = await httpClient.Get(descriptionUri);
-                        httpBody.LoadXml(result1);
+                        var description = await httpClient.Get(descriptionUri);
+                        httpBody.LoadXml(description);
                         UpnpDeviceInfo devInfo = new UpnpDeviceInfo
                         {
                             DeviceType = GetXmlNodeValue(httpBody, "root", "device", "deviceType"),
@@ -163,7 +163,7 @@ namespace Melvolin.ProtocolProxies.Ssdp
 
             return xml.InnerText;
         }
-        private void udpServer_OnDataHandler(UdpServer a, IPEndPoint remoteEndpoint, byte[] data)
+        private void udpServer_OnDataHandler(UdpServer udpServer, IPEndPoint remoteEndpoint, byte[] data)
         {
             lock (_lockObject)
             {
