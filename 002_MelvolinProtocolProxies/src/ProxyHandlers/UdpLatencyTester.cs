@@ -51,8 +51,7 @@ namespace Melvolin.ProtocolProxies.ProxyHandlers {
 			for (var i = 0; i < telegramSize; i++)
 				_txData[i] = (byte) (patternValue++ & 255);
 
-			var ip = _melvolinClient.RemoteIp;
-			if (!await _udpServer.Start(ip, 0, false, true).GetAsyncBoolResult()) {
+			if (!await _udpServer.Start(_melvolinClient.RemoteIp, 0, false, true).GetAsyncBoolResult()) {
 				Log.ErrorFormat("Error opening UDP server!");
 				Cleanup();
 				return false;
