@@ -40,7 +40,7 @@ namespace Melvolin.ManagedClient
         private HostnameHook _hostnameHook;
 
         private static int InstanceCounter = 1;
-        private readonly int _unqiueId;
+        private readonly int _uniqueId;
         public static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(10);
 
         private static readonly IAnyLog Log = Logging.GetLogger(typeof(MelvolinClient));
@@ -85,7 +85,7 @@ namespace Melvolin.ManagedClient
             // InstanceCounter starts at 1 and Interlocked.Increment returns the new value, so the
             // first instance gets #2. The id is only used in log text and the read thread's task
             // runner name.
-            _unqiueId = Interlocked.Increment(ref InstanceCounter);
+            _uniqueId = Interlocked.Increment(ref InstanceCounter);
             _userAgent = userAgent ?? throw new ArgumentNullException(nameof(userAgent));
             _user = user ?? throw new ArgumentNullException(nameof(user));
             // The password is not kept in a field. It is passed only to the WebServiceCaller.
@@ -114,7 +114,7 @@ namespace Melvolin.ManagedClient
         /// <exception cref="ArgumentNullException">serviceId or aKey or userAgent is null</exception>
         public MelvolinClient(ServiceId serviceId, string aKey, string userAgent)
         {
-            _unqiueId = Interlocked.Increment(ref InstanceCounter);
+            _uniqueId = Interlocked.Increment(ref InstanceCounter);
             _userAgent = userAgent ?? throw new ArgumentNullException(nameof(userAgent));
             ServiceId = serviceId ?? throw new ArgumentNullException(nameof(serviceId));
             // An empty key is rejected here as well, with ArgumentNullException.
@@ -257,7 +257,7 @@ namespace Melvolin.ManagedClient
         {
             // For access-key clients only the word "akey" is shown; the key itself never appears
             // in this text.
-            return $"MelvolinClient #{_unqiueId}, clientId #{_clientId}/" + (_aKey != null ? "akey" : _user ?? "") + $"/{ServiceId}";
+            return $"MelvolinClient #{_uniqueId}, clientId #{_clientId}/" + (_aKey != null ? "akey" : _user ?? "") + $"/{ServiceId}";
         }
         /// <summary>
         /// Creates MELVOLIN Hub through MELVOLIN Web Service connect and connects to Hub
@@ -904,7 +904,7 @@ namespace Melvolin.ManagedClient
             try
             {
                 Log.InfoFormat($"{this}: read thread started with managed thread id #{_receiveThread.ManagedThreadId}");
-                taskRunner = new AsyncTaskRunnerWithCounter(Log, $"MelvolinClient #{_unqiueId}");
+                taskRunner = new AsyncTaskRunnerWithCounter(Log, $"MelvolinClient #{_uniqueId}");
                 byte[] remainingMessage = new byte[0];
                 while (!_cancellationTokenSource.IsCancellationRequested && _hubConnection != null)
                 {
