@@ -226,14 +226,14 @@ namespace Melvolin.ManagedClient
         {
             try
             {
-                var basistBuffer = new byte[5000];
+                var readBuffer = new byte[5000];
                 
                 while (true)
                 {
                     if (_sslStream == null)
                         break;
 
-                    var count = _sslStream.Read(basistBuffer, 0, basistBuffer.Length);
+                    var count = _sslStream.Read(readBuffer, 0, readBuffer.Length);
                     Log.DebugFormat("{0} - read {1} bytes", this, count);
 
                     if (count == 0)
@@ -242,7 +242,7 @@ namespace Melvolin.ManagedClient
                     }
 
                     var dataCopy = new byte[count];
-                    Array.Copy(basistBuffer, 0, dataCopy, 0, dataCopy.Length);
+                    Array.Copy(readBuffer, 0, dataCopy, 0, dataCopy.Length);
                     DataReceived?.Invoke(this, dataCopy);
                 }
             }
