@@ -325,8 +325,8 @@ namespace Melvolin.ManagedClient.WebSocket
         private async Task<Stream> GetStreamAsync(  TcpClient tcpClient, string host, Uri uri )
         {
             //note that this will be the cypher stream...
-            var melvolinSslCertifcateValidator = new MelvolinServerCertificateValidator( _serverRootCaPublicCert, uri );
-            SslStream sslStream = new SslStream( tcpClient.GetStream( ), false, melvolinSslCertifcateValidator.CheckForMelvolinBasedServerCertificate );
+            var melvolinSslCertificateValidator = new MelvolinServerCertificateValidator( _serverRootCaPublicCert, uri );
+            SslStream sslStream = new SslStream( tcpClient.GetStream( ), false, melvolinSslCertificateValidator.CheckForMelvolinBasedServerCertificate );
             _logger.DebugFormat( "{0} - Attempting to secure connection", this );
             await sslStream.AuthenticateAsClientAsync( host ).ConfigureAwait( false );
             _logger.DebugFormat( "{0} - Connection successfully secured", this );
