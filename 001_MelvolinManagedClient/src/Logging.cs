@@ -50,12 +50,12 @@ namespace Melvolin.ManagedClient
                 var log4NetType = Type.GetType("log4net.LogManager, log4net");
                 if (log4NetType != null)
                 {
-                    var GetLoggerMethod = log4NetType.GetMethod("GetLogger", new[] { typeof(Type) });
-                    if (GetLoggerMethod != null)
+                    var getLoggerMethod = log4NetType.GetMethod("GetLogger", new[] { typeof(Type) });
+                    if (getLoggerMethod != null)
                     {
                         _loggerFactory = logType =>
                         {
-                            var loggerObject = GetLoggerMethod.Invoke(null, new object[] { logType });
+                            var loggerObject = getLoggerMethod.Invoke(null, new object[] { logType });
                             return new Log4NetLogger(loggerObject);
                         };
                     }
