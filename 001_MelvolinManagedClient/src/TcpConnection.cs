@@ -264,11 +264,11 @@ namespace Melvolin.ManagedClient
 
         internal override void OnMessageFromRemote(MelvolinMessageWithSocket msg)
         {
-            var conReq = msg as TcpConnectResponse;
-            if (conReq != null)
+            var connectResponse = msg as TcpConnectResponse;
+            if (connectResponse != null)
             {
                 // Treated as failure when a socket is already assigned or the remote port is 0.
-                if ((Socket != 0) || (conReq.RemotePort == 0))
+                if ((Socket != 0) || (connectResponse.RemotePort == 0))
                 {
                     Log.ErrorFormat("connect failed to {0}, socket #{1}, msg={2}", _connectTargetEndPoint, Socket, msg);
                     UpdateState(ConnectionState.Disconnected);
@@ -276,11 +276,11 @@ namespace Melvolin.ManagedClient
                     return;
                 }
 
-                Socket = conReq.Socket;
-                LocalAddress = conReq.LocalAddress;
-                LocalPort = conReq.LocalPort;
-                RemoteAddress = conReq.RemoteAddress;
-                RemotePort = conReq.RemotePort;
+                Socket = connectResponse.Socket;
+                LocalAddress = connectResponse.LocalAddress;
+                LocalPort = connectResponse.LocalPort;
+                RemoteAddress = connectResponse.RemoteAddress;
+                RemotePort = connectResponse.RemotePort;
 
                 UpdateState(ConnectionState.Connected);
                 return;

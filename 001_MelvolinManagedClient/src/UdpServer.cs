@@ -163,8 +163,8 @@ namespace Melvolin.ManagedClient
                     UpdateState(ConnectionState.Connected);
 
                     break;
-                case UdpDataIndication udpIndicationResponse:
-                    DataReceived?.Invoke(this, new IPEndPoint(udpIndicationResponse.RemoteAddress, udpIndicationResponse.RemotePort), udpIndicationResponse.Data);
+                case UdpDataIndication udpDataIndication:
+                    DataReceived?.Invoke(this, new IPEndPoint(udpDataIndication.RemoteAddress, udpDataIndication.RemotePort), udpDataIndication.Data);
                     break;
 
                 default:
