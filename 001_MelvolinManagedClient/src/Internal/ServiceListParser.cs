@@ -13,9 +13,9 @@ namespace Melvolin.ManagedClient.Internal
 
             // Throws if "Services" is absent; every element must be accepted by the ServiceInfo
             // constructor.
-            foreach (var obj in json["Services"])
+            foreach (var serviceJson in json["Services"])
             {
-                Services.Add(new ServiceInfo(obj));
+                Services.Add(new ServiceInfo(serviceJson));
             }
         }
 
