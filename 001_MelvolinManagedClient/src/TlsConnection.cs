@@ -37,8 +37,7 @@ namespace Melvolin.ManagedClient
 
             _tcpConnection = tcpConnection ?? throw new ArgumentNullException(nameof(tcpConnection));
             _client = tcpConnection.MelvolinClient;
-            var ts = new TcpStream(_tcpConnection);
-            _sslStream = new SslStream(ts, false);
+            _sslStream = new SslStream(new TcpStream(_tcpConnection), false);
             Task.Run(() =>
             {
                 try
