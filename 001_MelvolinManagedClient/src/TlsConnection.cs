@@ -37,8 +37,7 @@ namespace Melvolin.ManagedClient
 
             _tcpConnection = tcpConnection ?? throw new ArgumentNullException(nameof(tcpConnection));
             _client = tcpConnection.MelvolinClient;
-            var ts = new TcpStream(_tcpConnection);
-            _sslStream = new SslStream(ts, false);
+            _sslStream = new SslStream(new TcpStream(_tcpConnection), false);
             Task.Run(() =>
             {
                 try
@@ -226,14 +225,14 @@ namespace Melvolin.ManagedClient
         {
             try
             {
-                var basistBuffer = new byte[5000];
+                var readBuffer = new byte[5000];
                 
                 while (true)
                 {
                     if (_sslStream == null)
                         break;
 
-                    var count = _sslStream.Read(basistBuffer, 0, basistBuffer.Length);
+                    var count = _sslStream.Read(readBuffer, 0, readBuffer.Length);
                     Log.DebugFormat("{0} - read {1} bytes", this, count);
 
                     if (count == 0)
@@ -242,7 +241,7 @@ namespace Melvolin.ManagedClient
                     }
 
                     var dataCopy = new byte[count];
-                    Array.Copy(basistBuffer, 0, dataCopy, 0, dataCopy.Length);
+                    Array.Copy(readBuffer, 0, dataCopy, 0, dataCopy.Length);
                     DataReceived?.Invoke(this, dataCopy);
                 }
             }
