@@ -27,20 +27,20 @@ namespace Melvolin.ProtocolProxies.KnxIp
 
         IProxyManagement _proxyManagement;
 
-        internal KnxIpDevice(IProxyManagement proxyManagement, SearchResponse orignalResponse)
+        internal KnxIpDevice(IProxyManagement proxyManagement, SearchResponse originalResponse)
         {
             LatestDiscoveryResponse = DateTime.UtcNow;
 
             _proxyManagement = proxyManagement;
             // An extended reply is stored only as OriginalResponseExtended, so OriginalResponse
             // stays null for such devices; readers must check both.
-            if (orignalResponse is SearchResponseExtended)
+            if (originalResponse is SearchResponseExtended)
             {
-                OriginalResponseExtended = (SearchResponseExtended)orignalResponse;
+                OriginalResponseExtended = (SearchResponseExtended)originalResponse;
             }
             else
             {
-                OriginalResponse = orignalResponse;
+                OriginalResponse = originalResponse;
             }
             _optimisticKnx = false;
         }

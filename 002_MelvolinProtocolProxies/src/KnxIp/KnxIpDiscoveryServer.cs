@@ -141,34 +141,34 @@ namespace Melvolin.ProtocolProxies.KnxIp
 
             foreach (var ipAddress in myBindAddrList)
             {
-                var discoveySocket = new UdpClient();
+                var discoverySocket = new UdpClient();
                 try
                 {
                     // Address reuse lets several sockets share port 3671 on one host, so discovery can
                     // coexist with other KNXnet/IP software on the same machine.
-                    discoveySocket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                    discoveySocket.ExclusiveAddressUse = false;
-                    discoveySocket.Client.Bind(new IPEndPoint(ipAddress, 3671));
+                    discoverySocket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    discoverySocket.ExclusiveAddressUse = false;
+                    discoverySocket.Client.Bind(new IPEndPoint(ipAddress, 3671));
 
                     var multicastAddress = IPAddress.Parse("224.0.23.12");
 
                     // Joins the group on this specific interface, so each socket receives the search
                     // broadcasts arriving on its own adapter.
-                    discoveySocket.JoinMulticastGroup(multicastAddress, ipAddress);
+                    discoverySocket.JoinMulticastGroup(multicastAddress, ipAddress);
                 }
                 catch
                 {
-                    discoveySocket.Close();
+                    discoverySocket.Close();
                     throw;
                 }
 
-                var thread = new Thread(LocalDiscoveryReceiver) {Name = string.Format("Discovery thread for {0}", discoveySocket.Client.LocalEndPoint)};
+                var thread = new Thread(LocalDiscoveryReceiver) {Name = string.Format("Discovery thread for {0}", discoverySocket.Client.LocalEndPoint)};
 
                 // Registered before the thread starts so Stop can always find and close the
                 // socket.
-                _discoveryReceiver.Add(new Tuple<Thread, UdpClient>(thread, discoveySocket));
+                _discoveryReceiver.Add(new Tuple<Thread, UdpClient>(thread, discoverySocket));
 
-                thread.Start(discoveySocket);
+                thread.Start(discoverySocket);
 
                 Log.InfoFormat("created discovery socket and worker thread for {0}", ipAddress);
             }
@@ -244,7 +244,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
 
         void LocalDiscoveryReceiver(object socket)
         {
-            var localDisoverySocket = (UdpClient) socket;
+            var localDiscoverySocket = (UdpClient) socket;
             var remoteEP = new IPEndPoint(IPAddress.Any, 0);
 
             // local discovery receiver thread
@@ -253,14 +253,14 @@ namespace Melvolin.ProtocolProxies.KnxIp
             {
                 try
                 {
-                    var localSocket = localDisoverySocket.Client;
+                    var localSocket = localDiscoverySocket.Client;
                     if (localSocket == null)
                     {
                         break; // exit on socket destruction
                     }
 
                     Log.DebugFormat("start reading discovery telegrams on {0}", localSocket.LocalEndPoint);
-                    var rcvBytes = localDisoverySocket.Receive(ref remoteEP);
+                    var rcvBytes = localDiscoverySocket.Receive(ref remoteEP);
                     // Non-search telegrams are skipped; responses and routing-type traffic on the
                     // multicast group are expected and not logged, anything else is logged once
                     // per telegram.
@@ -294,7 +294,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
                         // leave from the same interface.
                         onSearchRequest(remoteEP, searchRequest, (response, targetEndpoint) =>
                         {
-                            localDisoverySocket.Send((byte[]) response, (int) response.TotalLength, targetEndpoint);
+                            localDiscoverySocket.Send((byte[]) response, (int) response.TotalLength, targetEndpoint);
                         });
                     }
                     else
