@@ -224,7 +224,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
         /// Runs on the server's receive path; _knxDevices, which the timer also changes, is read
         /// and changed under its lock.
         /// </summary>
-        private void UdpServerDataReceived(UdpServer a, IPEndPoint remoteIpEndPoint, byte[] data)
+        private void UdpServerDataReceived(UdpServer server, IPEndPoint remoteIpEndPoint, byte[] data)
         {
             if (remoteIpEndPoint == null)
                 return;

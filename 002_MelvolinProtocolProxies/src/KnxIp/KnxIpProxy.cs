@@ -90,17 +90,17 @@ namespace Melvolin.ProtocolProxies.KnxIp
                 _localKnxIpConnection = null;
             }
 
-            var tCon = new KnxIpConnection[0];
+            var tcpConnections = new KnxIpConnection[0];
             lock (_lock)
             {
                 if (_activeKnxIpTcpConnections != null)
                 {
-                    tCon = _activeKnxIpTcpConnections.ToArray(); // create copy as KnxIpConnections will be removed from the main list during TcpClient.Dispose()
+                    tcpConnections = _activeKnxIpTcpConnections.ToArray(); // create copy as KnxIpConnections will be removed from the main list during TcpClient.Dispose()
                     _activeKnxIpTcpConnections.Clear();
                 }
             }
 
-            foreach (var con in tCon)
+            foreach (var con in tcpConnections)
             {
                 try
                 {

@@ -97,13 +97,13 @@ namespace Melvolin.ProtocolProxies.KnxIp
 	        return $"MELVOLIN {(IsUdp ? "UDP" : "TCP")} socket on Connector port {LocalPort}";
         }
 
-        private void TcpData(IGeneralTcpConnection a, byte[] data)
+        private void TcpData(IGeneralTcpConnection connection, byte[] data)
         {
             Log.DebugFormat("receiving TCP bytes #{0} from {1}:{2}", data.Length, _tcpConnection.RemoteAddress, _tcpConnection.RemotePort);
             OnOnDataHandler(_tcpConnection.RemoteEndPoint, data);
         }
 
-        void UdpData(UdpServer a, IPEndPoint sourceEndPoint, byte[] data)
+        void UdpData(UdpServer server, IPEndPoint sourceEndPoint, byte[] data)
         {
             Log.DebugFormat("receiving UDP bytes #{0} from {1}", data.Length, sourceEndPoint);
             OnOnDataHandler(sourceEndPoint, data);
