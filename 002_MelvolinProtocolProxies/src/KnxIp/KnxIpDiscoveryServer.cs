@@ -22,7 +22,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
         /// Shared instance, reset to null in Stop so the next GetRunningServerInstance builds a
         /// fresh server.
         /// </summary>
-        static KnxIpDiscoveryServer _this;
+        static KnxIpDiscoveryServer _instance;
 
         #endregion
 
@@ -195,7 +195,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
             }
 
             _discoveryReceiver.Clear();
-            _this = null;
+            _instance = null;
         }
 
         /// <summary>
@@ -328,12 +328,12 @@ namespace Melvolin.ProtocolProxies.KnxIp
         /// </summary>
         public static KnxIpDiscoveryServerRef GetRunningServerInstance()
         {
-            if( _this == null )
+            if( _instance == null )
             {
-                _this = new KnxIpDiscoveryServer();
+                _instance = new KnxIpDiscoveryServer();
             }
 
-            return new KnxIpDiscoveryServerRef( _this );
+            return new KnxIpDiscoveryServerRef( _instance );
         }
     }
 }

@@ -177,7 +177,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
 					try
 					{
 						sender = (IPEndPoint)_tcpClient.Client.RemoteEndPoint;
-						var senderSave = _tcpClient.Client.LocalEndPoint;
+						var clientLocalEndPoint = _tcpClient.Client.LocalEndPoint;
 						// At most 1000 bytes are read per call, so a larger TCP message arrives
 						// split over several calls.
 						var bytes = stream.Read(buffer, 0, buffer.Length);
@@ -189,7 +189,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
 						}
 						else
 						{
-							Log.InfoFormat("TCP client {0} closed", senderSave);
+							Log.InfoFormat("TCP client {0} closed", clientLocalEndPoint);
 							ClientDisconnected();
 							return ZeroByteArray;
 						}
