@@ -15,10 +15,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
 
         private byte[] _srpData = {0x08, 0x04, 0x01, 0x02, 0x08, 0x06, 0x07, 0x00};
 
-        /// <summary>
-        /// The 0x020B service id is used because it has no name in ServiceTypeId here.
-        /// </summary>
-        public SearchRequestExtended() : base((ServiceTypeId)0x020B)
+        public SearchRequestExtended() : base(ServiceTypeId.SearchRequestExtended)
         {
         }
 
@@ -52,7 +49,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
 
         public new static bool IsOfType(byte[] data)
         {
-            return data.Length >= 14 && IsValidHeader(data) && MakeUShort(data, 2) == 0x020B;
+            return data.Length >= 14 && IsValidHeader(data) && MakeUShort(data, 2) == (ushort)ServiceTypeId.SearchRequestExtended;
         }
 
         protected override int GetDefaultTotalLength()

@@ -5,7 +5,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
     /// </summary>
     internal class SearchResponseExtended : SearchResponse
     {
-        public SearchResponseExtended() : base((ServiceTypeId)0x020C)
+        public SearchResponseExtended() : base(ServiceTypeId.SearchResponseExtended)
         {
         }
 
@@ -17,7 +17,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
         public new static bool IsOfType(byte[] data)
         {
             // Same layout and minimum size as SearchResponse, but with service id 0x020C.
-            return data.Length > 69 && IsValidHeader(data) && MakeUShort(data, 2) == 0x020C;
+            return data.Length > 69 && IsValidHeader(data) && MakeUShort(data, 2) == (ushort)ServiceTypeId.SearchResponseExtended;
         }
     }
 }
