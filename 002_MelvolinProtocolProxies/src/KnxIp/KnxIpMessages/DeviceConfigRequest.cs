@@ -45,7 +45,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
 
         public static bool IsOfType(byte[] data)
         {
-            return data.Length >= 10 && IsValidHeader(data) && MakeUShort(data, 2) == (ushort)ServiceTypeId.DeviceConfigRequest;
+            return data.Length >= FullHeaderLength && IsValidHeader(data) && MakeUShort(data, 2) == (ushort)ServiceTypeId.DeviceConfigRequest;
         }
     }
 }

@@ -23,7 +23,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
 
         protected override int GetDefaultTotalLength()
         {
-            return 10; //0x0A
+            return FullHeaderLength;
         }
 
         public override void FromByteArray(byte[] data)
