@@ -85,7 +85,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
                 await SendSearchRequests();
 
                 Log.InfoFormat("KNXIP Discovery UDP server running on {0}:{1}, sent out initial SEARCH_REQUEST + EXTENDED",
-                    _udpServer.LocalAddress, ((SocketBase)_udpServer).LocalPort);
+                    _udpServer.LocalAddress, _udpServer.LocalPort);
 
                 // The timer stops itself while a cycle runs, so a slow send cannot overlap the
                 // next tick. It is rescheduled in finally unless disposed, which also resets any
@@ -195,16 +195,16 @@ namespace Melvolin.ProtocolProxies.KnxIp
                 // The HPAI carries the remote IP and the local port of the relayed socket, so
                 // replies return through that socket.
                 request.Hpai.IpAddress = _remoteIp;
-                request.Hpai.Port = ((SocketBase)server).LocalPort;
+                request.Hpai.Port = server.LocalPort;
                 await server.SendToAsync(new IPEndPoint(IPAddress.Parse(@"224.0.23.12"), 3671), (byte[])request);
 
                 // search request extended - host protocol ipv4-udp
                 var requestExtended = new SearchRequestExtended();
                 requestExtended.Hpai.IpAddress = _remoteIp;
-                requestExtended.Hpai.Port = ((SocketBase)server).LocalPort;
+                requestExtended.Hpai.Port = server.LocalPort;
                 await server.SendToAsync(new IPEndPoint(IPAddress.Parse(@"224.0.23.12"), 3671), (byte[])requestExtended);
 
-                Log.DebugFormat("sent out SEARCH_REQUEST + EXTENDED from {0}:{1}", _remoteIp, ((SocketBase)server).LocalPort);
+                Log.DebugFormat("sent out SEARCH_REQUEST + EXTENDED from {0}:{1}", _remoteIp, server.LocalPort);
 
             }
             // Set even when nothing was sent, so TriggerSendSearchRequest treats a disconnected
@@ -357,7 +357,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
             if (server != null)
             {
                 server.DataReceived -= UdpServerDataReceived;
-                ((SocketBase)server).Dispose();
+                server.Dispose();
             }
         }
 

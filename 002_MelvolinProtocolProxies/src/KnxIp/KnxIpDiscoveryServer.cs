@@ -294,7 +294,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
                         // leave from the same interface.
                         onSearchRequest(remoteEP, searchRequest, (response, targetEndpoint) =>
                         {
-                            localDiscoverySocket.Send((byte[]) response, (int) response.TotalLength, targetEndpoint);
+                            localDiscoverySocket.Send((byte[]) response, response.TotalLength, targetEndpoint);
                         });
                     }
                     else

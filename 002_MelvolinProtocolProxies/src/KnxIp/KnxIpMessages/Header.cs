@@ -33,7 +33,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
         public static ushort MakeUShort(byte[] data, int offset)
         {
             // Big-endian. Example: bytes 0x02,0x05 give 0x0205.
-            return (ushort)((ushort)(data[offset] << 8) | (ushort)data[offset + 1]);
+            return (ushort)((data[offset] << 8) | data[offset + 1]);
         }
 
         public static void SetUShort(ushort value, byte[] data, int offset)
