@@ -64,9 +64,8 @@ namespace Melvolin.ProtocolProxies.KnxIp
         /// started. Any previous timer and server are released first, so calling it again starts a
         /// fresh discovery.
         /// </summary>
-        public async Task<string> Run(MelvolinClient activeConnection, IProxyManagement proxyManagement)
+        public async Task<string> Run(MelvolinClient melvolinClient, IProxyManagement proxyManagement)
         {
-            var melvolinClient = activeConnection;
             FreeResources();
 
             _proxyManagement = proxyManagement;
@@ -79,7 +78,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
             // The handler is detached again in FreeResources before the server is disposed.
             _udpServer.DataReceived += UdpServerDataReceived;
 
-            _remoteIp = activeConnection.RemoteIp;
+            _remoteIp = melvolinClient.RemoteIp;
             if (await _udpServer.Start(IPAddress.Parse(@"224.0.23.12"), 0, false, true).GetAsyncBoolResult())
             {
                 await SendSearchRequests();

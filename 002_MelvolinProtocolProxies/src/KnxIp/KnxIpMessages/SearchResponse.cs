@@ -46,8 +46,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
         {
             base.ToByteArray(data);
             Hpai.ToByteArray(data, Length);
-            int index = (Length + HpaIv4.Length);
-            DeviceInfoContainer.ToByteArray(data, index);
+            DeviceInfoContainer.ToByteArray(data, Length + HpaIv4.Length);
         }
 
         public static bool IsOfType(byte[] data)
