@@ -43,7 +43,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
 
         public bool GetProxyState(KnxIpDevice device)
         {
-            return _activeProxies.Any(d => d.Device == device);
+            return _activeProxies.Any(p => p.Device == device);
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
         /// </summary>
         public void SetProxyState(KnxIpDevice device, bool publish)
         {
-            var activeProxy = _activeProxies.FirstOrDefault(d => d.Device == device);
+            var activeProxy = _activeProxies.FirstOrDefault(p => p.Device == device);
             var isActive = activeProxy != null;
 
             if (isActive == publish)
