@@ -64,9 +64,8 @@ namespace Melvolin.ProtocolProxies.KnxIp
         /// started. Any previous timer and server are released first, so calling it again starts a
         /// fresh discovery.
         /// </summary>
-        public async Task<string> Run(MelvolinClient activeConnection, IProxyManagement proxyManagement)
+        public async Task<string> Run(MelvolinClient melvolinClient, IProxyManagement proxyManagement)
         {
-            var melvolinClient = activeConnection;
             FreeResources();
 
             _proxyManagement = proxyManagement;
@@ -79,13 +78,13 @@ namespace Melvolin.ProtocolProxies.KnxIp
             // The handler is detached again in FreeResources before the server is disposed.
             _udpServer.DataReceived += UdpServerDataReceived;
 
-            _remoteIp = activeConnection.RemoteIp;
+            _remoteIp = melvolinClient.RemoteIp;
             if (await _udpServer.Start(IPAddress.Parse(@"224.0.23.12"), 0, false, true).GetAsyncBoolResult())
             {
                 await SendSearchRequests();
 
                 Log.InfoFormat("KNXIP Discovery UDP server running on {0}:{1}, sent out initial SEARCH_REQUEST + EXTENDED",
-                    _udpServer.LocalAddress, ((SocketBase)_udpServer).LocalPort);
+                    _udpServer.LocalAddress, _udpServer.LocalPort);
 
                 // The timer stops itself while a cycle runs, so a slow send cannot overlap the
                 // next tick. It is rescheduled in finally unless disposed, which also resets any
@@ -195,16 +194,16 @@ namespace Melvolin.ProtocolProxies.KnxIp
                 // The HPAI carries the remote IP and the local port of the relayed socket, so
                 // replies return through that socket.
                 request.Hpai.IpAddress = _remoteIp;
-                request.Hpai.Port = ((SocketBase)server).LocalPort;
+                request.Hpai.Port = server.LocalPort;
                 await server.SendToAsync(new IPEndPoint(IPAddress.Parse(@"224.0.23.12"), 3671), (byte[])request);
 
                 // search request extended - host protocol ipv4-udp
                 var requestExtended = new SearchRequestExtended();
                 requestExtended.Hpai.IpAddress = _remoteIp;
-                requestExtended.Hpai.Port = ((SocketBase)server).LocalPort;
+                requestExtended.Hpai.Port = server.LocalPort;
                 await server.SendToAsync(new IPEndPoint(IPAddress.Parse(@"224.0.23.12"), 3671), (byte[])requestExtended);
 
-                Log.DebugFormat("sent out SEARCH_REQUEST + EXTENDED from {0}:{1}", _remoteIp, ((SocketBase)server).LocalPort);
+                Log.DebugFormat("sent out SEARCH_REQUEST + EXTENDED from {0}:{1}", _remoteIp, server.LocalPort);
 
             }
             // Set even when nothing was sent, so TriggerSendSearchRequest treats a disconnected
@@ -224,7 +223,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
         /// Runs on the server's receive path; _knxDevices, which the timer also changes, is read
         /// and changed under its lock.
         /// </summary>
-        private void UdpServerDataReceived(UdpServer a, IPEndPoint remoteIpEndPoint, byte[] data)
+        private void UdpServerDataReceived(UdpServer server, IPEndPoint remoteIpEndPoint, byte[] data)
         {
             if (remoteIpEndPoint == null)
                 return;
@@ -357,7 +356,7 @@ namespace Melvolin.ProtocolProxies.KnxIp
             if (server != null)
             {
                 server.DataReceived -= UdpServerDataReceived;
-                ((SocketBase)server).Dispose();
+                server.Dispose();
             }
         }
 
