@@ -6,7 +6,7 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Job 3: AutoReconnectMelvolinClient keeps a session up across a dropped hub connection,
+    /// AutoReconnectMelvolinClient keeps a session up across a dropped hub connection,
     /// reports failed connects, and stops on Dispose.
     /// </summary>
     [Collection(StandInCollection.Name)]

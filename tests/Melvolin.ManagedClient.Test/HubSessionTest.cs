@@ -6,7 +6,7 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Jobs 1, 2, 4 and 5: connecting through portal and hub (by user and by access key), refusals,
+    /// Connecting through portal and hub (by user and by access key), refusals,
     /// name lookup through the hub, and the session's end from either side.
     /// </summary>
     [Collection(StandInCollection.Name)]

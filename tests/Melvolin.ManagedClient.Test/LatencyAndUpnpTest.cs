@@ -8,7 +8,7 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Jobs 19 and 20: the UDP latency test and UPnP discovery, both at the remote site through the
+    /// The UDP latency test and UPnP discovery, both at the remote site through the
     /// hub. UPnP uses 239.255.255.250:1900 through 127.0.0.1 (shared, ReuseAddress).
     /// </summary>
     [Collection(StandInCollection.Name)]

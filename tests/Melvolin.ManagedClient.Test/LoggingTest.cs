@@ -9,7 +9,7 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Job 15: the logger factory and the level filtering of the two built-in loggers.
+    /// The logger factory and the level filtering of the two built-in loggers.
     /// </summary>
     public class LoggingTest
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Jobs 11 and 12: the user's services and a device's info from the portal, and access keys
+    /// The user's services and a device's info from the portal, and access keys
     /// created, listed, validated and deleted.
     /// </summary>
     [Collection(StandInCollection.Name)]

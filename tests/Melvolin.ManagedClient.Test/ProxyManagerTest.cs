@@ -10,7 +10,7 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Job 16: AutoReconnectProxyManager opens its TCP proxies on connect, closes them on a drop
+    /// AutoReconnectProxyManager opens its TCP proxies on connect, closes them on a drop
     /// and opens them again on reconnect. Local port 47111.
     /// </summary>
     [Collection(StandInCollection.Name)]

@@ -9,7 +9,7 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Jobs 6, 7 and 8: sockets opened through the hub at the remote site (this machine's
+    /// Sockets opened through the hub at the remote site (this machine's
     /// loopback): a TCP connection, a remote TCP server, and a UDP socket.
     /// </summary>
     [Collection(StandInCollection.Name)]

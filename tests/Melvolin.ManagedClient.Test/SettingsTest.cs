@@ -8,7 +8,7 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Job 21: settings saved and loaded as XML (the KNX/IP port mapping is in
+    /// Settings saved and loaded as XML (the KNX/IP port mapping is in
     /// <see cref="KnxIpExposeTest"/>). In the stand-in collection because the settings path is
     /// process-wide, as in <see cref="KnxIpExposeTest"/>.
     /// </summary>

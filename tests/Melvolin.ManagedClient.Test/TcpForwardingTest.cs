@@ -12,7 +12,7 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Job 18: local TCP ports forwarded through the hub to a TCP service at the remote site
+    /// Local TCP ports forwarded through the hub to a TCP service at the remote site
     /// (<see cref="TcpHandler.DoExpose"/>, <see cref="TcpProxy"/>). Local ports 47101-47105
     /// (47105 for the UDP proxy).
     /// </summary>

@@ -15,7 +15,7 @@ using Xunit;
 namespace Melvolin.ManagedClient.Test
 {
     /// <summary>
-    /// Jobs 9 and 10: TLS over a relayed TCP connection and HTTP(S) GET in the remote LAN. The site
+    /// TLS over a relayed TCP connection and HTTP(S) GET in the remote LAN. The site
     /// servers run on 127.0.0.1, reached by the site name webserver.lan that the hub resolves.
     /// </summary>
     [Collection(StandInCollection.Name)]
