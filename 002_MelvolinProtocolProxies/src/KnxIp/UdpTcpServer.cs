@@ -56,7 +56,6 @@ namespace Melvolin.ProtocolProxies.KnxIp
 			_protocol = Protocol.Tcp;
 			_isClosed = false;
 			_localEndPoint = (IPEndPoint)tcpClient.Client.LocalEndPoint;
-			_tcpClient = tcpClient;
 			_tcpStream = _tcpClient.GetStream();
 			// Reads block for at most 10 seconds; a timeout surfaces as IOException and Receive
 			// returns an empty array.
