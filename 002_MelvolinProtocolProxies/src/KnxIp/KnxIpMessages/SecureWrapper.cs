@@ -1,3 +1,4 @@
+using System;
 using Melvolin.ManagedClient.Internal;
 
 namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
@@ -92,18 +93,18 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
         {
             base.FromByteArray(data);
             SecureSessionIdentifier = MakeUShort(data, Length);
-            global::System.Array.Copy(data, Length + 2, SequenceInfo, 0, SequenceInfo.Length);
-            global::System.Array.Copy(data, Length + 2 + 6, KnxSerNo, 0, KnxSerNo.Length);
+            Array.Copy(data, Length + 2, SequenceInfo, 0, SequenceInfo.Length);
+            Array.Copy(data, Length + 2 + 6, KnxSerNo, 0, KnxSerNo.Length);
             MessageTag = MakeUShort(data, Length + 2 + 6 + 6);
             var frameLength = TotalLength - Length - 2 - 6 - 6 - 2 - _macLength;
             if (frameLength < 0 || Length + 2 + 6 + 6 + 2 + frameLength + _macLength > data.Length)
             {
-                throw new global::System.ArgumentException("Total length does not match the secure wrapper data.", nameof(data));
+                throw new ArgumentException("Total length does not match the secure wrapper data.", nameof(data));
             }
             KnxIpFrame = new byte[frameLength];
-            global::System.Array.Copy(data, Length + 2 + 6 + 6 + 2, KnxIpFrame, 0, KnxIpFrame.Length);
+            Array.Copy(data, Length + 2 + 6 + 6 + 2, KnxIpFrame, 0, KnxIpFrame.Length);
 
-            global::System.Array.Copy(data,
+            Array.Copy(data,
                                       Length + 2 + 6 + 6 + 2 + KnxIpFrame.Length,
                                       MessageAuthenticationCode,
                                       0,
@@ -118,12 +119,12 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
         {
             base.ToByteArray(data);
             SetUShort(SecureSessionIdentifier, data, Length);
-            global::System.Array.Copy(SequenceInfo, 0, data, Length + 2, SequenceInfo.Length);
-            global::System.Array.Copy(KnxSerNo, 0, data, Length + 2 + 6, KnxSerNo.Length);
+            Array.Copy(SequenceInfo, 0, data, Length + 2, SequenceInfo.Length);
+            Array.Copy(KnxSerNo, 0, data, Length + 2 + 6, KnxSerNo.Length);
             SetUShort(MessageTag, data, Length + 2 + 6 + 6);
-            global::System.Array.Copy(KnxIpFrame, 0, data, Length + 2 + 6 + 6 + 2, KnxIpFrame.Length);
+            Array.Copy(KnxIpFrame, 0, data, Length + 2 + 6 + 6 + 2, KnxIpFrame.Length);
 
-            global::System.Array.Copy(MessageAuthenticationCode,
+            Array.Copy(MessageAuthenticationCode,
                                       0,
                                       data,
                                       Length + 2 + 6 + 6 + 2 + KnxIpFrame.Length,

@@ -1,3 +1,5 @@
+using System;
+
 namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
 {
     /// <summary>
@@ -77,7 +79,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
             FeatureIdentifier = (TunnelingFeatureIdentifier)data[FullHeaderLength];
             ReturnCode = ConvertSignedByteToInt(data[FullHeaderLength + 1]);
             FeatureValue = new byte[data.Length - FullHeaderLength - 2];
-            global::System.Array.Copy(data, FullHeaderLength + 2, FeatureValue, 0, FeatureValue.Length);
+            Array.Copy(data, FullHeaderLength + 2, FeatureValue, 0, FeatureValue.Length);
         }
 
         /// <summary>
@@ -89,7 +91,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
             base.ToByteArray(data);
             data[FullHeaderLength] = (byte)FeatureIdentifier;
             data[FullHeaderLength + 1] = ConvertIntToSignedByte(ReturnCode);
-            global::System.Array.Copy(FeatureValue, 0, data, FullHeaderLength + 2, FeatureValue.Length);
+            Array.Copy(FeatureValue, 0, data, FullHeaderLength + 2, FeatureValue.Length);
         }
 
         /// <summary>

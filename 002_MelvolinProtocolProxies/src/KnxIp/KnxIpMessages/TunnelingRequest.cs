@@ -1,3 +1,4 @@
+using System;
 using Melvolin.ManagedClient.Internal;
 
 namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
@@ -67,7 +68,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
         {
             base.FromByteArray(data);
             KnxTelegram = new byte[data.Length - FullHeaderLength];
-            global::System.Array.Copy(data, FullHeaderLength, KnxTelegram, 0, KnxTelegram.Length);
+            Array.Copy(data, FullHeaderLength, KnxTelegram, 0, KnxTelegram.Length);
         }
 
         /// <summary>
@@ -77,7 +78,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
         public override void ToByteArray(byte[] data)
         {
             base.ToByteArray(data);
-            global::System.Array.Copy(KnxTelegram, 0, data, FullHeaderLength, KnxTelegram.Length);
+            Array.Copy(KnxTelegram, 0, data, FullHeaderLength, KnxTelegram.Length);
         }
 
         /// <summary>

@@ -1,3 +1,5 @@
+using System;
+
 namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
 {
     /// <summary>
@@ -26,7 +28,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
         public override bool FromByteArray(byte[] data, int index)
         {
             RawData = new byte[data[index]];
-            global::System.Array.Copy(data, index, RawData, 0, RawData.Length);
+            Array.Copy(data, index, RawData, 0, RawData.Length);
             return true;
         }
 
@@ -37,7 +39,7 @@ namespace Melvolin.ProtocolProxies.KnxIp.KnxIpMessages
         /// <param name="index">The index.</param>
         public override void ToByteArray(byte[] data, int index)
         {
-            global::System.Array.Copy(RawData, 0, data, index, RawData.Length);
+            Array.Copy(RawData, 0, data, index, RawData.Length);
         }
 
         /// <summary>
